@@ -1,0 +1,29 @@
+namespace Telvatec.Mdm.Tool.DataModel {
+    
+    
+    /// <summary>
+    /// set automatic lamp switching in case of a limit breach
+    /// </summary>
+    public enum AutoResponseMode {
+        
+        /// <summary>
+        /// off
+        /// </summary>
+        OFF = 0,
+        
+        /// <summary>
+        /// only green lamp on
+        /// </summary>
+        GREEN = 1,
+        
+        /// <summary>
+        /// only red lamp on
+        /// </summary>
+        RED = 2,
+        
+        /// <summary>
+        /// red/green
+        /// </summary>
+        REDGREEN = 3,
+    }
+}

@@ -1,0 +1,17 @@
+using Telvatec.Mdm.Tool.ConfigService;
+
+namespace Telvatec.Mdm.Tool.DataModel
+{
+    public class ComPortInputModel : InputModel
+    {
+        public ComPortInputModel(string id, MdmWcfConfigInterfaceClient configClient) : base(id, configClient)
+        {
+        }
+        /// <summary>
+        /// Left empty because this input type needs no extra handling of updates.
+        /// </summary>
+        public override void UpdatedEventEX(string parameter, string[] value)
+        {
+        }
+    }
+}

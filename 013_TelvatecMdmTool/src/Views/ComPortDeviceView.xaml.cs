@@ -1,0 +1,56 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using Telvatec.Mdm.Tool.ViewModels;
+using Telvatec.Mdm.Tool.EventArguments;
+using Telvatec.Mdm.Tool.Dialogs;
+
+namespace Telvatec.Mdm.Tool.Views
+{
+    /// <summary>
+    /// Interaction logic for ComPortDeviceView.xaml
+    /// </summary>
+    public partial class ComPortDeviceView : UserControl
+    {
+        ComPortDeviceViewModel _deviceViewModel;
+        public ComPortDeviceView()
+        {
+            InitializeComponent();
+            DataContextChanged += new DependencyPropertyChangedEventHandler(InputTreeView_DataContextChanged);
+        }
+
+        void InputTreeView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            // Each DataContext change subscribes to RemoveDialog on the new view model. The old
+            // view model keeps its handler.
+            _deviceViewModel = DataContext as ComPortDeviceViewModel;
+            if (_deviceViewModel != null)
+            {
+                _deviceViewModel.RemoveDialog += new EventHandler<DeviceObjectEventArgs>(_deviceViewModel_RemoveDialog);
+            }
+        }
+
+        void _deviceViewModel_RemoveDialog(object sender, DeviceObjectEventArgs e)
+        {
+            RemoveDeviceDialog dlg = new RemoveDeviceDialog();
+            // Without a device nothing is shown and the callback is not invoked.
+            if (e.DeviceVM != null)
+            {
+                dlg.Data = e.DeviceVM;
+                bool? result = dlg.ShowDialog();
+                // The callback runs only on explicit confirmation; cancel or close returns false
+                // or null.
+                if (result == true)
+                {
+                    e.Callback(dlg.Data);
+                }
+            }
+        }
+
+        private void ComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+
+        }
+
+    }
+}

@@ -1,0 +1,73 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Telvatec.Mdm.Tool.Dialogs;
+using Telvatec.Mdm.Tool.EventArguments;
+using Telvatec.Mdm.Tool.ViewModels;
+
+namespace Telvatec.Mdm.Tool.Views
+{
+    /// <summary>
+    /// Interaktionslogik für MeasurementDeviceView.xaml
+    /// </summary>
+    public partial class MeasurementDeviceView : UserControl
+    {
+        private MeasurementDeviceViewModel _deviceViewModel;
+
+        public MeasurementDeviceView()
+        {
+            InitializeComponent();
+
+            DataContextChanged += InputTreeView_DataContextChanged;
+        }
+
+        private void InputTreeView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            _deviceViewModel = DataContext as MeasurementDeviceViewModel;
+
+            if (_deviceViewModel != null)
+            {
+                _deviceViewModel.RemoveDialog += _deviceViewModel_RemoveDialog;
+            }
+        }
+
+        /// <summary>
+        /// Mirrors the request view: it confirms removal of e.DeviceVM and reports dialog.Data back
+        /// only on a true result.
+        /// </summary>
+        private void _deviceViewModel_RemoveDialog(object sender, DeviceObjectEventArgs e)
+        {
+            var dialog = new RemoveDeviceDialog();
+
+            if (e.DeviceVM != null)
+            {
+                dialog.Data = e.DeviceVM;
+                if (dialog.ShowDialog() == true)
+                {
+                    e.Callback(dialog.Data);
+                }
+            }
+        }
+
+        private void UIElement_OnKeyDown(object sender, KeyEventArgs e)
+        {
+            var listViewer = sender as ListView;
+            // Senders that are not a ListView are ignored.
+            if (listViewer == null) return;
+
+            // The mask test matches Ctrl+A even with Shift or Alt also held, because only the
+            // Control bit is compared.
+            if (e.Key == Key.A &&
+                (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
+            {
+                foreach (object test in listViewer.Items)
+                {
+                    // A direct cast, so any item that is not a ListViewItem container throws
+                    // InvalidCastException instead of being skipped.
+                    var item = (ListViewItem)test;
+                    item.IsSelected = true;
+                }
+            }
+        }
+    }
+}
