@@ -1,0 +1,4 @@
+using Xunit;
+
+// The tests share one service, its ports and its settings files: they run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
