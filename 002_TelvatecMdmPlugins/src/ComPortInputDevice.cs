@@ -553,6 +553,7 @@ namespace Telvatec.Mdm.Plugins
                 //Packagesuche
                 String packagePattern = _packages["package"];
                 Match m = Regex.Match(_globalBuffer, packagePattern);
+                int removedLength = 0;
 
                 while (m.Success)
                 {
@@ -576,7 +577,9 @@ namespace Telvatec.Mdm.Plugins
                         }
                     }
 
-                    _globalBuffer = _globalBuffer.Remove(m.Index, m.Value.Length);
+                    // Match indices refer to the buffer before the first removal.
+                    _globalBuffer = _globalBuffer.Remove(m.Index - removedLength, m.Value.Length);
+                    removedLength += m.Value.Length;
                     m = m.NextMatch();
                 }
 
