@@ -25,5 +25,15 @@ namespace Telvatec.Mdm.Tool.DataModel {
         /// red/green
         /// </summary>
         REDGREEN = 3,
+        
+        /// <summary>
+        /// The service's own names for an output's auto response (AutoResponseMode of the output
+        /// plug-ins), which it sends as "AutoResponse"; parsed and sent back under the same names.
+        /// </summary>
+        None = 4,
+        
+        Send = 5,
+        
+        OnlyResponse = 6,
     }
 }

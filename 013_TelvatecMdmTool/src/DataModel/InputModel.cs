@@ -89,6 +89,7 @@ namespace Telvatec.Mdm.Tool.DataModel {
                     typeToCreate = typeof(MeasurementDeviceModel);
                     break;
                 case (DeviceCatagoryEnum.ComPortDevice):
+                case (DeviceCatagoryEnum.Scanner):
                     typeToCreate = typeof(ComPortDeviceModel);
                     break;
                 case (DeviceCatagoryEnum.RequestDevice):

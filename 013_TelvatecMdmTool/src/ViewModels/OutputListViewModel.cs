@@ -48,7 +48,7 @@ namespace Telvatec.Mdm.Tool.ViewModels
         {
             if (FunctionPasswordProtection.Instance.IsProtected)
             {
-                _canConfigExpand = FunctionPasswordProtection.Instance.GetFunctionProtectionState(FunctionPasswordProtection.FunctionName.OpenInputConfigEnabled)? false : true;
+                _canConfigExpand = FunctionPasswordProtection.Instance.GetFunctionProtectionState(FunctionPasswordProtection.FunctionName.OpenOutputConfigEnabled)? false : true;
             }
             else
             {

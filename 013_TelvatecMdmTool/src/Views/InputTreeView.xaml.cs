@@ -110,6 +110,11 @@ namespace Telvatec.Mdm.Tool.Views
             return null;
         }
         
+        private void ValtetraComPorts_DropDownOpened(object sender, System.EventArgs e)
+        {
+            ((ValtetraInputViewModel)((FrameworkElement)sender).DataContext).OnDropDownOpened();
+        }
+
         void ScrollViewerScrollChanged(object sender, ScrollChangedEventArgs e)
         {
             // Reports the vertical offset on every scroll change. Horizontal changes also trigger

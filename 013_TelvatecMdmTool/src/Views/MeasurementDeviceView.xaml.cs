@@ -62,10 +62,9 @@ namespace Telvatec.Mdm.Tool.Views
             {
                 foreach (object test in listViewer.Items)
                 {
-                    // A direct cast, so any item that is not a ListViewItem container throws
-                    // InvalidCastException instead of being skipped.
-                    var item = (ListViewItem)test;
-                    item.IsSelected = true;
+                    // The items are the bound values; their containers are asked of the generator.
+                    var item = (ListViewItem)listViewer.ItemContainerGenerator.ContainerFromItem(test);
+                    if (item != null) item.IsSelected = true;
                 }
             }
         }
