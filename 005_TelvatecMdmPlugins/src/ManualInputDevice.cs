@@ -34,7 +34,7 @@ namespace Telvatec.Mdm.Plugins
         protected override bool SetConfigParameter(ParameterValueUpdate parameterValueUpdate)
         {
             var requestedParam = parameterValueUpdate.Parameter;
-            string newVal = parameterValueUpdate.Value;
+            string[] newVal = parameterValueUpdate.Value;
 
             _logger.Trace("ManualInputDevice SetConfigParameter. ({0})", parameterValueUpdate);
 

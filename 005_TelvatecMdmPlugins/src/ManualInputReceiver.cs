@@ -559,9 +559,8 @@ namespace Telvatec.Mdm.Plugins
             if (ManualFormat.Equals("Manual10", System.StringComparison.OrdinalIgnoreCase) || ManualFormat.Equals("Manual50", System.StringComparison.OrdinalIgnoreCase))
             {
                 this._manualFormat = ManualFormat;
-                // The event is raised under the name "ComPort" while carrying the format value, so
-                // listeners filtering on the name see it as a port change.
-                base.FireupdatedConfigDataEvent("ComPort", new string[] { ManualFormat });
+                // Announced under "ManualFormat", the name the configuration tool reads it by.
+                base.FireupdatedConfigDataEvent("ManualFormat", new string[] { ManualFormat });
             }
             else
             {
