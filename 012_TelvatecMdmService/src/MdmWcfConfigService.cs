@@ -36,7 +36,7 @@ namespace Telvatec.Mdm.Service {
             try {
                 // The callback channel identifies the client session, so the same session always
                 // yields the same entry in the list.
-                MdmWcfConfigCallback callback = OperationContext.Current.GetCallbackChannel<MdmWcfConfigCallback>();
+                MdmWcfConfigCallback callback = MdmWcfCallbackChannel.Get<MdmWcfConfigCallback>();
                 if(!configSubscribers.Contains(callback)) {
                     configSubscribers.Add(callback);
                     // Only the first subscriber flips the flags. Later subscribers find them
@@ -66,7 +66,7 @@ namespace Telvatec.Mdm.Service {
         /// </summary>
         public void UnsubscribeConfigCallback() {
             _logger.Trace("MdmWcfConfigService UnsubscribeConfigCallback");
-            MdmWcfConfigCallback callback = OperationContext.Current.GetCallbackChannel<MdmWcfConfigCallback>();
+            MdmWcfConfigCallback callback = MdmWcfCallbackChannel.Get<MdmWcfConfigCallback>();
             configSubscribers.Remove(callback);
             _logger.Debug("> Config Session closed");
             // Flags are cleared only when the last subscriber leaves. This mirrors the
@@ -104,7 +104,7 @@ namespace Telvatec.Mdm.Service {
                 _logger.ErrorException(ex, "MdmWcfConfigService GetInputConfigParameter failed to load parameter of input in Database(InputID: {0}, Parameter: {1})", inputId, parameter);
                 throw new System.ServiceModel.FaultException<InvalidConfigParameterDetail>(detail, ex.Message);
             }
-            catch(Exception ex) {
+            catch(Exception ex) when (!(ex is FaultException)) {
                 _logger.ErrorException(ex, "MdmWcfConfigService GetInputConfigParameter failed to load input in Database(InputID: {0}, Parameter: {1})", inputId, parameter);
                 // Anything not matched above reaches the client as an untyped fault carrying only
                 // the message.
@@ -133,7 +133,7 @@ namespace Telvatec.Mdm.Service {
                 _logger.ErrorException(ex, "MdmWcfConfigService GetOutputConfigParameter failed to load of parameter in Database(OutputID: {0}, Parameter: {1})", outputId, parameter);
                 throw new System.ServiceModel.FaultException<InvalidConfigParameterDetail>(detail, ex.Message);
             }
-            catch(Exception ex) {
+            catch(Exception ex) when (!(ex is FaultException)) {
                 _logger.ErrorException(ex, "MdmWcfConfigService GetOutputConfigParameter failed to load output in Database(OutputID: {0}, Parameter: {1})", outputId, parameter);
                 throw new System.ServiceModel.FaultException(ex.Message);
             }
@@ -179,7 +179,7 @@ namespace Telvatec.Mdm.Service {
                 _logger.ErrorException(ex, "MdmWcfConfigService SetInputConfigParameter failed to load value of input in Database(InputID: {0}, Parameter: {1}, Value: {2})", inputId, parameter, value);
                 throw new System.ServiceModel.FaultException<InvalidValueDetail>(detail, ex.Message);
             }
-            catch(Exception ex) {
+            catch(Exception ex) when (!(ex is FaultException)) {
                 _logger.ErrorException(ex, "MdmWcfConfigService GetOutputConfigParameter failed to load input in Database(InputID: {0}, Parameter: {1}, Value: {2})", inputId, parameter, value);
                 throw new System.ServiceModel.FaultException(ex.Message);
             }
@@ -220,7 +220,7 @@ namespace Telvatec.Mdm.Service {
                 _logger.ErrorException(ex, "MdmWcfConfigService SetOutputConfigParameter failed to load value of output in Database(InputID: {0}, Parameter: {1}, Value: {2})", outputId, parameter, value);
                 throw new System.ServiceModel.FaultException<InvalidValueDetail>(detail, ex.Message);
             }
-            catch(Exception ex) {
+            catch(Exception ex) when (!(ex is FaultException)) {
                 _logger.ErrorException(ex, "MdmWcfConfigService SetOutputConfigParameter failed to load output in Database(InputID: {0}, Parameter: {1}, Value: {2})", outputId, parameter, value);
                 throw new System.ServiceModel.FaultException(ex.Message);
             }
@@ -257,7 +257,7 @@ namespace Telvatec.Mdm.Service {
                 _logger.Warn("MdmWcfConfigService GetDeviceConfigParameter failed to get parameter because parameter problem of device in Database(InputID: {0}, SerialNumber: {1}, Parameter: {2})", inputId, serialNumber, parameter);
                 throw new FaultException<InvalidConfigParameterDetail>(detail, ex.Message);
             }
-            catch(Exception ex) {
+            catch(Exception ex) when (!(ex is FaultException)) {
                 _logger.ErrorException(ex, "MdmWcfConfigService GetDeviceConfigParameter failed to load device in Database(InputID: {0}, SerialNumber: {1}, Parameter: {2})", inputId, serialNumber, parameter);
                 throw new FaultException(ex.Message);
             }
@@ -306,7 +306,7 @@ namespace Telvatec.Mdm.Service {
                 _logger.ErrorException(ex, "MdmWcfConfigService SetDeviceConfigParameter failed to set parameter because value problem of device in Database(InputID: {0}, SerialNumber: {1}, Parameter: {2}, Value: {3} )", inputId, serialNumber, parameter, value);
                 throw new FaultException<InvalidValueDetail>(detail, ex.Message);
             }
-            catch(Exception ex) {
+            catch(Exception ex) when (!(ex is FaultException)) {
                 _logger.ErrorException(ex,"MdmWcfConfigService SetDeviceConfigParameter failed to load device in Database(InputID: {0}, SerialNumber: {1}, Parameter: {2}, Value: {3} )", inputId, serialNumber, parameter, value);
                 throw new FaultException(ex.Message);
             }
@@ -411,7 +411,7 @@ namespace Telvatec.Mdm.Service {
                     throw new FaultException<InvalidConfigParameterDetail>(new InvalidConfigParameterDetail() { Id = "Main", Serialnumber = string.Empty, Parameter = parameter }, string.Format("Invalid parameter: \"{0}\" for \"{1}\"", parameter, "Main"));
                 }
             }
-            catch(Exception ex) {
+            catch(Exception ex) when (!(ex is FaultException)) {
                 _logger.ErrorException(ex, "MdmWcfConfigService SetMainConfigParameter failed to set parameter in Database(Parameter: {0}, Value: {1} )", parameter, value);
                 throw new FaultException(ex.Message);
             }
@@ -579,7 +579,7 @@ namespace Telvatec.Mdm.Service {
                 else
                     throw new FaultException<InvalidConfigParameterDetail>(new InvalidConfigParameterDetail() { Id = "Main", Serialnumber = string.Empty, Parameter = parameter }, string.Format("Invalid parameter: \"{0}\" for \"{1}\"", parameter, "Main"));
             }
-            catch(Exception ex) {
+            catch(Exception ex) when (!(ex is FaultException)) {
                 _logger.ErrorException(ex, "MdmWcfConfigService GetMainConfigParameter failed to get parameter in Database(Parameter: {0})", parameter);
                 throw new FaultException(ex.Message);
             }

@@ -109,7 +109,7 @@ namespace Telvatec.Mdm.Service
             try
             {
                 // Add for Callback
-                var callback = OperationContext.Current.GetCallbackChannel<MdmWcfMeasurementCallback>();
+                var callback = MdmWcfCallbackChannel.Get<MdmWcfMeasurementCallback>();
                 // The callback channel is per client session, so a repeated subscribe from the
                 // same session returns false and is not added twice.
                 if (!measurementSubscribers.Contains(callback))
@@ -141,7 +141,7 @@ namespace Telvatec.Mdm.Service
         {
             _logger.Trace("MdmWcfMeasurementService UnsubscribeMeasurementCallback");
 
-            var callback = OperationContext.Current.GetCallbackChannel<MdmWcfMeasurementCallback>();
+            var callback = MdmWcfCallbackChannel.Get<MdmWcfMeasurementCallback>();
             // Remove on a callback that never subscribed does nothing, yet the closed message is
             // still logged.
             measurementSubscribers.Remove(callback);
