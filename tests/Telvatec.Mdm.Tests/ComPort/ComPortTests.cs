@@ -1,0 +1,291 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Ports;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using Ionic.Zip;
+using Telvatec.Mdm.Plugins;
+using Telvatec.Mdm.Service;
+using Xunit;
+
+namespace Telvatec.Mdm.Tests
+{
+    /// <summary>
+    /// The ComPort plug-in (002) joined to the service hosted in this process, behind the licence, with
+    /// its settings (ComPortInputConfig.xml) naming the socat pty /tmp/mdmComPort0; a second pair
+    /// /tmp/mdmComPort1 is there for a port change. The other ends (/tmp/mdmComPortSimN) play the instrument.
+    /// </summary>
+    public sealed class ComPortFixture : IDisposable
+    {
+        public const string InputId = "ComPortInput_0001";
+        public const string Serial = "ComPortSim1";
+
+        private readonly List<Process> _socat = new List<Process>();
+        private readonly List<FileStream> _sims = new List<FileStream>();
+        private readonly List<StringBuilder> _simReceived = new List<StringBuilder>();
+
+        public ComPortFixture()
+        {
+            try
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    StartPty(i);
+                }
+                string settings = Path.Combine(Path.GetDirectoryName(new Uri(typeof(ComPortFixture).Assembly.CodeBase).LocalPath), "ComPort", "ComPortInputConfig.xml");
+                MdmPaths.WritePluginSettings("ComPortInputConfig.xml", File.ReadAllText(settings));
+                Host = new MdmHostedService();
+                Plugin = new ComPortInputPlugin();
+                Host.JoinInputPlugin(Plugin);
+                // One client of each kind for all tests: closing a client takes long under Mono.
+                Config = MdmClients.Config();
+                Assert.True(Config.Service.SubscribeConfigCallback());
+                Measurement = MdmClients.Measurement();
+                Assert.True(Measurement.Service.SubscribeMeasurementCallback("CAQ"));
+            }
+            catch (Exception)
+            {
+                Dispose();
+                throw;
+            }
+        }
+
+        public MdmHostedService Host { get; private set; }
+
+        public ComPortInputPlugin Plugin { get; private set; }
+
+        public MdmClient<MdmWcfConfigInterface> Config { get; private set; }
+
+        public MdmClient<MdmWcfMeasurementInterface> Measurement { get; private set; }
+
+        public ComPortInputDevice Device
+        {
+            get { return (ComPortInputDevice)Plugin.Inputs[InputId].StoredDevices[Serial]; }
+        }
+
+        public static string PortName(int pair)
+        {
+            return "/tmp/mdmComPort" + pair;
+        }
+
+        /// <summary>
+        /// The instrument sends text on pair N. Mono's SerialPort raises no DataReceived, so once the
+        /// bytes are pending on the device's open port the test does that part of the framework: it
+        /// calls the device's public DataReceived handler itself.
+        /// </summary>
+        public void Deliver(int pair, string text)
+        {
+            byte[] bytes = Encoding.ASCII.GetBytes(text);
+            _sims[pair].Write(bytes, 0, bytes.Length);
+            _sims[pair].Flush();
+            FieldInfo portField = typeof(ComPortInputDevice).GetField("_comPort", BindingFlags.NonPublic | BindingFlags.Instance);
+            WaitUntil(() =>
+            {
+                SerialPort port = (SerialPort)portField.GetValue(Device);
+                try
+                {
+                    return port != null && port.IsOpen && port.PortName == PortName(pair) && port.BytesToRead >= bytes.Length;
+                }
+                catch (Exception)
+                {
+                    // The device's keep-alive may close the port meanwhile.
+                    return false;
+                }
+            });
+            Device.DataReceived(null, null);
+        }
+
+        /// <summary>Takes what the instrument on pair N has received so far.</summary>
+        public string TakeReceived(int pair)
+        {
+            lock (_simReceived[pair])
+            {
+                string text = _simReceived[pair].ToString();
+                _simReceived[pair].Clear();
+                return text;
+            }
+        }
+
+        /// <summary>The line speed the pty's port was last opened with, as stty reads it.</summary>
+        public static string Speed(int pair)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("stty", "-F " + PortName(pair) + " speed") { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process stty = Process.Start(info))
+            {
+                string speed = stty.StandardOutput.ReadToEnd().Trim();
+                stty.WaitForExit();
+                return speed;
+            }
+        }
+
+        public static void WaitUntil(Func<bool> condition, int seconds = 15)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.Elapsed.TotalSeconds > seconds)
+                {
+                    throw new TimeoutException("Condition not met after " + seconds + " s");
+                }
+                Thread.Sleep(50);
+            }
+        }
+
+        private void StartPty(int pair)
+        {
+            string sim = "/tmp/mdmComPortSim" + pair;
+            // Links left by a run that was cut short would point at old ptys.
+            File.Delete(sim);
+            File.Delete(PortName(pair));
+            Process socat = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + PortName(pair) + " pty,raw,echo=0,link=" + sim) { UseShellExecute = false });
+            _socat.Add(socat);
+            WaitUntil(() => File.Exists(sim) && File.Exists(PortName(pair)));
+            FileStream stream = new FileStream(sim, FileMode.Open, FileAccess.ReadWrite);
+            StringBuilder received = new StringBuilder();
+            _sims.Add(stream);
+            _simReceived.Add(received);
+            // Collects what the plug-in writes; the read ends when socat ends.
+            new Thread(() =>
+            {
+                byte[] buffer = new byte[64];
+                try
+                {
+                    int count;
+                    while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        lock (received)
+                        {
+                            received.Append(Encoding.ASCII.GetString(buffer, 0, count));
+                        }
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Dispose()
+        {
+            Host?.Dispose();
+            Config?.Dispose();
+            Measurement?.Dispose();
+            foreach (Process socat in _socat)
+            {
+                // SIGTERM lets socat remove its links.
+                Process.Start("kill", "-TERM " + socat.Id).WaitForExit();
+                socat.WaitForExit();
+            }
+            File.Delete(Path.Combine(MdmPaths.PluginFolder, "ComPortInputConfig.xml"));
+        }
+    }
+
+    public class ComPortTests : IClassFixture<ComPortFixture>
+    {
+        private const string InputId = ComPortFixture.InputId;
+        private const string Serial = ComPortFixture.Serial;
+
+        private readonly ComPortFixture _fixture;
+        private readonly MdmWcfConfigInterface _config;
+        private readonly MdmCallbacks _measured;
+
+        public ComPortTests(ComPortFixture fixture)
+        {
+            _fixture = fixture;
+            _config = fixture.Config.Service;
+            _measured = fixture.Measurement.Callbacks;
+        }
+
+        [Fact]
+        public void ValueOnThePtyReachesMeasurementClient()
+        {
+            _fixture.Deliver(0, "+ 12,50 g\r\n");
+            // The device passes "+12,50"; the service turns the decimal comma into a dot.
+            _measured.WaitFor("OnNewMeasure", InputId, Serial, "+12.50");
+        }
+
+        [Fact]
+        public void TwoLinesInOneReadGiveEachValueOnce()
+        {
+            _fixture.Deliver(0, "1.5\r\n2.5\r\n");
+            _fixture.Deliver(0, "3.5\r\n");
+            string[] values = { "1.5", "2.5", "3.5" };
+            foreach (string value in values)
+            {
+                _measured.WaitFor("OnNewMeasure", InputId, Serial, value);
+            }
+            // Each callback is sent on its own task, so the order may vary.
+            Assert.Equal(values, _measured.Calls.Where(c => c[0] == "OnNewMeasure" && values.Contains(c[3])).Select(c => c[3]).OrderBy(v => v));
+        }
+
+        [Fact]
+        public void RequestFromMeasurementClientWritesPToThePty()
+        {
+            _fixture.TakeReceived(0);
+            // On Mono the device's keep-alive read times out on an idle line and closes the port
+            // until its next 2 s tick; a request in that gap is dropped, so the client asks again.
+            ComPortFixture.WaitUntil(() =>
+            {
+                _fixture.Measurement.Service.RequestMeasurement(Serial, LedStatusEnum.NONE);
+                Thread.Sleep(1500);
+                return _fixture.TakeReceived(0).Contains("P\r");
+            });
+        }
+
+        [Fact]
+        public void BaudRateAndPortNameReopenThePort()
+        {
+            ComPortFixture.WaitUntil(() => ComPortFixture.Speed(0) == "19200");
+            try
+            {
+                _config.SetDeviceConfigParameter(InputId, Serial, "BaudRate", new[] { "9600" });
+                ComPortFixture.WaitUntil(() => ComPortFixture.Speed(0) == "9600");
+
+                string reply = MdmClients.RawConfigCall("SetDeviceConfigParameter", "<inputId>" + InputId + "</inputId><serialNumber>" + Serial + "</serialNumber><parameter>BaudRate</parameter><value xmlns:a=\"http://schemas.microsoft.com/2003/10/Serialization/Arrays\"><a:string>fast</a:string></value>");
+                Assert.Contains("Fault>", reply);
+                Assert.Matches("<InvalidValueDetail[^>]*>", reply);
+                Assert.Contains("<Parameter>BaudRate</Parameter>", reply);
+
+                _config.SetDeviceConfigParameter(InputId, Serial, "portName", new[] { ComPortFixture.PortName(1) });
+                _fixture.Deliver(1, "7.5\r\n");
+                _measured.WaitFor("OnNewMeasure", InputId, Serial, "7.5");
+            }
+            finally
+            {
+                _config.SetDeviceConfigParameter(InputId, Serial, "portName", new[] { ComPortFixture.PortName(0) });
+                _config.SetDeviceConfigParameter(InputId, Serial, "BaudRate", new[] { "19200" });
+            }
+        }
+
+        [Fact]
+        public void DeviceListSurvivesReload()
+        {
+            string zipPath = Path.Combine(Path.GetTempPath(), "mdm-comport-reload.zip");
+            try
+            {
+                _config.SetDeviceConfigParameter(InputId, Serial, "Name", new[] { "Scale 2" });
+                Func<string> list = () => string.Join(" | ", _config.GetDeviceList(InputId, "stored").Select(d => d.SerialNumber + ", " + d.Name + ", " + d.IsActive));
+                Assert.Equal(Serial + ", Scale 2, True", list());
+                // A settings archive as a user restores it, holding the file the plug-in saved.
+                using (ZipFile zip = new ZipFile())
+                {
+                    zip.AddEntry("ComPortInputConfig.xml", File.ReadAllBytes(Path.Combine(MdmPaths.PluginFolder, "ComPortInputConfig.xml")));
+                    zip.Save(zipPath);
+                }
+                _config.SetMainConfigParameter("ReloadConfigs", new[] { zipPath });
+                _fixture.Config.Callbacks.WaitFor("OnBaseUpdate", "Main", "all");
+                Assert.Equal(Serial + ", Scale 2, True", list());
+                Assert.Equal(new[] { ComPortFixture.PortName(0) }, _config.GetDeviceConfigParameter(InputId, Serial, "PortName"));
+            }
+            finally
+            {
+                _config.SetDeviceConfigParameter(InputId, Serial, "Name", new[] { "Scale" });
+                File.Delete(zipPath);
+            }
+        }
+    }
+}
