@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Reflection;
+using System.ServiceModel;
 using System.Text;
 using System.Threading;
 using Ionic.Zip;
@@ -171,6 +172,12 @@ namespace Telvatec.Mdm.Tests
 
         public void Dispose()
         {
+            // Closing a session waits about a minute for Mono's service to answer; the sessions are
+            // cut instead, so the service also stops at once.
+            foreach (object client in new object[] { Config?.Service, Measurement?.Service })
+            {
+                ((ICommunicationObject)client)?.Abort();
+            }
             Host?.Dispose();
             Config?.Dispose();
             Measurement?.Dispose();
