@@ -130,7 +130,10 @@ namespace Telvatec.Mdm.Plugins
         public void UnloadPlugin()
         {
             _logger.Trace("ValtetraInputPlugin UnloadPlugin.");
-            //Nichts zum löschen
+            // The DLL holds one gateway connection per process: switching the receivers off stops
+            // their timers and closes it, so the receivers loaded next can connect.
+            foreach (IInputBase receiver in _inputs.Values)
+                receiver.IsActive = false;
         }
         #endregion
 

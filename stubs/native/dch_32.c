@@ -9,7 +9,9 @@
  * Lines are read when HINET_Get is called (and while HINET_Init2 waits for the count); the trigger
  * flags HINET_Trigger reports belong to that reading. Only the current value (type 0) is kept.
  */
+#define _GNU_SOURCE
 #include <fcntl.h>
+#include <locale.h>
 #include <poll.h>
 #include <pthread.h>
 #include <stdio.h>
@@ -46,19 +48,28 @@ static speed_t speed_of(int baud)
 
 static void parse_line(void)
 {
-    int ch;
-    double v;
-    char t = 0;
+    static locale_t c_locale;
+    char *end, *rest;
     line[linelen] = 0;
-    if (sscanf(line, "N %d", &ch) == 1)
-        channels = ch < 0 ? 0 : (ch > MAXCH ? MAXCH : ch);
-    else if (sscanf(line, "%d %lf %c", &ch, &v, &t) >= 2 && ch >= 1 && ch <= MAXCH)
-    {
-        values[ch - 1] = v;
-        if (t == 'T')
-            triggered[ch - 1] = 1;
-    }
     linelen = 0;
+    if (line[0] == 'N')
+    {
+        long n = strtol(line + 1, NULL, 10);
+        channels = n < 0 ? 0 : (n > MAXCH ? MAXCH : (int)n);
+        return;
+    }
+    long ch = strtol(line, &end, 10);
+    if (end == line || ch < 1 || ch > MAXCH)
+        return;
+    /* values always use '.', whatever locale the host process has set */
+    if (!c_locale)
+        c_locale = newlocale(LC_NUMERIC_MASK, "C", (locale_t)0);
+    double v = strtod_l(end, &rest, c_locale);
+    if (rest == end)
+        return;
+    values[ch - 1] = v;
+    if (strchr(rest, 'T'))
+        triggered[ch - 1] = 1;
 }
 
 /* Reads what the gateway has sent so far (non-blocking) and takes over every complete line. */
