@@ -82,9 +82,18 @@ namespace Telvatec.Mdm.Tests
             // Under Mono each open net.tcp channel blocks a pool thread; the receiver's timers need more.
             ThreadPool.SetMinThreads(16, 16);
             _gateway = new DcHiNetGateway("/tmp/ttyMdmValtetra", 3);
-            MdmPaths.WritePluginSettings("ValtetraInput.xml", File.ReadAllText(SettingsXml));
-            _service = new MdmHostedService();
-            _service.JoinInputPlugin(new ValtetraInputPlugin());
+            try
+            {
+                MdmPaths.WritePluginSettings("ValtetraInput.xml", File.ReadAllText(SettingsXml));
+                _service = new MdmHostedService();
+                _service.JoinInputPlugin(new ValtetraInputPlugin());
+            }
+            catch
+            {
+                _service?.Dispose();
+                _gateway.Dispose();
+                throw;
+            }
         }
 
         public void Dispose()
