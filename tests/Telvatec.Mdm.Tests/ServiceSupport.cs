@@ -32,6 +32,43 @@ namespace Telvatec.Mdm.Tests
             return path;
         }
 
+        private static TcpListener _guard;
+
+        /// <summary>
+        /// Waits (up to 10 min) until no other test run on this machine holds the service's ports,
+        /// then holds them: a listener on port 18735 serves as the machine-wide lock.
+        /// </summary>
+        public static void AcquireServicePorts()
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (_guard == null)
+            {
+                try
+                {
+                    TcpListener guard = new TcpListener(System.Net.IPAddress.Loopback, MeasurementPort + 1) { ExclusiveAddressUse = true };
+                    guard.Start();
+                    _guard = guard;
+                }
+                catch (SocketException)
+                {
+                    if (watch.Elapsed.TotalMinutes > 10)
+                    {
+                        throw;
+                    }
+                    Thread.Sleep(500);
+                }
+            }
+            // A run of an older copy of these helpers does not take the lock; wait for its end too.
+            WaitForPorts(false, 600);
+        }
+
+        /// <summary>Lets other test runs have the service's ports again.</summary>
+        public static void ReleaseServicePorts()
+        {
+            _guard?.Stop();
+            _guard = null;
+        }
+
         /// <summary>True while something accepts connections on the port.</summary>
         public static bool PortAnswers(int port)
         {
@@ -50,7 +87,7 @@ namespace Telvatec.Mdm.Tests
         }
 
         /// <summary>Polls until the config and measurement ports answer (true) or are closed (false).</summary>
-        public static void WaitForPorts(bool open, int seconds = 30)
+        public static void WaitForPorts(bool open, int seconds = 60)
         {
             Stopwatch watch = Stopwatch.StartNew();
             while (open ? !(PortAnswers(ConfigPort) && PortAnswers(MeasurementPort)) : PortAnswers(ConfigPort) || PortAnswers(MeasurementPort))
@@ -92,8 +129,8 @@ namespace Telvatec.Mdm.Tests
         /// <summary>Starts the service and waits until both ports answer.</summary>
         public void Start()
         {
-            MdmPaths.WaitForPorts(false);
-            string lockFile = Path.Combine(Path.GetTempPath(), "mdm-test.lock");
+            MdmPaths.AcquireServicePorts();
+            string lockFile = Path.Combine(Path.GetTempPath(), "mdm-test-" + Process.GetCurrentProcess().Id + ".lock");
             File.Delete(lockFile);
             ProcessStartInfo info = new ProcessStartInfo("mono-service", "--no-daemon -l:" + lockFile + " \"" + ExePath + "\"")
             {
@@ -132,6 +169,7 @@ namespace Telvatec.Mdm.Tests
         public void Dispose()
         {
             Stop();
+            MdmPaths.ReleaseServicePorts();
         }
     }
 
@@ -140,7 +178,7 @@ namespace Telvatec.Mdm.Tests
     {
         public MdmHostedService()
         {
-            MdmPaths.WaitForPorts(false);
+            MdmPaths.AcquireServicePorts();
             Service = new MdmMainService();
             Invoke("OnStart", new object[] { new string[0] });
             MdmPaths.WaitForPorts(true);
@@ -173,6 +211,7 @@ namespace Telvatec.Mdm.Tests
         {
             Invoke("OnStop", new object[0]);
             MdmPaths.WaitForPorts(false);
+            MdmPaths.ReleaseServicePorts();
         }
 
         private void Invoke(string method, object[] args)
@@ -244,17 +283,11 @@ namespace Telvatec.Mdm.Tests
 
         public MdmCallbacks Callbacks { get; private set; }
 
+        /// <summary>Aborts the session: under Mono a graceful Close of a duplex channel waits a minute.</summary>
         public void Dispose()
         {
-            try
-            {
-                ((ICommunicationObject)Service).Close();
-                _factory.Close();
-            }
-            catch (Exception)
-            {
-                _factory.Abort();
-            }
+            ((ICommunicationObject)Service).Abort();
+            _factory.Abort();
         }
     }
 
