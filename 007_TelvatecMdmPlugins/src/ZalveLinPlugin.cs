@@ -5,6 +5,7 @@ using FTD2XX_NET;
 using System;
 using System.ComponentModel;
 using System.Timers;
+using FTDIDevice = Telvatec.Common.Serial.FtdiReceiver.FTDIDevice;
 
 namespace Telvatec.Mdm.Plugins
 {
@@ -135,17 +136,6 @@ namespace Telvatec.Mdm.Plugins
             }
         }
 
-        public struct FTDIDevice
-        {
-            // Data
-            public string FTDISerialNumber;
-            public string FTDIId;
-            public string FTDILocId;
-            public string FTDIftHandle;
-            public string FTDIType;
-            public string FTDIDescription;
-            public string FTDIFlags;
-        }
         #endregion
 
         public void ConnectValtetra()
