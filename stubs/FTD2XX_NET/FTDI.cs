@@ -70,9 +70,8 @@ namespace FTD2XX_NET
 
         private const int O_RDWR = 2, O_NOCTTY = 0x100, POLLIN = 1, EINTR = 4;
 
-        private int _fd = -1;
-        private bool _lost;
-        private Thread _reader;
+        private volatile int _fd = -1;
+        private volatile bool _lost;
         private readonly List<byte> _rxQueue = new List<byte>();
         private uint _eventMask;
         private EventWaitHandle _eventHandle;
@@ -127,15 +126,14 @@ namespace FTD2XX_NET
             _lost = false;
             _fd = fd;
             ApplyLineSettings();
-            _reader = new Thread(() => ReadLoop(fd)) { IsBackground = true, Name = "FTDI stand-in " + serialnumber };
-            _reader.Start();
+            new Thread(() => ReadLoop(fd)) { IsBackground = true, Name = "FTDI stand-in " + serialnumber }.Start();
             return FT_STATUS.FT_OK;
         }
 
         private void ReadLoop(int fd)
         {
             byte[] buffer = new byte[4096];
-            while (_fd == fd)
+            while (_fd == fd && !_lost)
             {
                 // struct pollfd: the fd, then events (POLLIN) and revents (0) as two shorts.
                 int[] pollfd = { fd, POLLIN };
@@ -149,26 +147,27 @@ namespace FTD2XX_NET
                 {
                     // The tty was hung up: the adapter is gone.
                     _lost = true;
-                    return;
+                    break;
                 }
                 lock (_rxQueue)
                 {
-                    _rxQueue.AddRange(buffer.Take(count));
+                    if (_fd == fd)
+                        _rxQueue.AddRange(buffer.Take(count));
                 }
                 if ((_eventMask & FT_EVENTS.FT_EVENT_RXCHAR) != 0 && _eventHandle != null)
                     _eventHandle.Set();
             }
+            // The descriptor is closed here, after Close, so its number is not reused while open.
+            while (_fd == fd)
+                Thread.Sleep(100);
+            close(fd);
         }
 
         public FT_STATUS Close()
         {
-            int fd = _fd;
-            if (fd < 0)
+            if (_fd < 0)
                 return FT_STATUS.FT_DEVICE_NOT_OPENED;
             _fd = -1;
-            if (_reader != Thread.CurrentThread)
-                _reader.Join();
-            close(fd);
             return FT_STATUS.FT_OK;
         }
 
