@@ -171,6 +171,10 @@ namespace Telvatec.Mdm.Tests
         internal static void Leave(InfraDatProPlugin plugin)
         {
             plugin.UnloadPlugin();
+            // A search already re-armed (at most 1.5 s ahead) still runs once after the unload and
+            // may open the next test's adapter; wait for it, then shut what it opened.
+            Thread.Sleep(1600);
+            plugin.UnloadPlugin();
             Database.Instance.InputPlugins.Remove(plugin);
             foreach (string id in plugin.Inputs.Keys)
             {
