@@ -189,12 +189,12 @@ namespace Telvatec.Mdm.Plugins
         {
             _logger.Trace("messageId {0}, deviceId {1}, parameter {2}", messageId, deviceId, parameter);
 
-            switch ((MwlMessageEnum)messageId)
+            switch ((MwlMessageIdEnum)messageId)
             {
-                case MwlMessageEnum.MessageAutoTick:
+                case MwlMessageIdEnum.WM_MarWL_Tick:
                     _logger.Trace("Mwl Message Callback Tick");
                     break;
-                case MwlMessageEnum.MessageUsbStickCountChanged:
+                case MwlMessageIdEnum.WM_MarWL_UsbStickCountChanged:
                     _logger.Debug("Mwl Message Callback UsbStickCountChanged to : {0}", parameter);
                     // Counts that repeat are ignored; only changes start the handling below.
                     if (parameter != _usbStickCount)
@@ -224,10 +224,10 @@ namespace Telvatec.Mdm.Plugins
                         }
                     }
                     break;
-                case MwlMessageEnum.MessageDeviceOpened:
+                case MwlMessageIdEnum.WM_MarWL_DeviceOpened:
                     _logger.Debug("Mwl Message Callback DeviceOpened");
                     break;
-                case MwlMessageEnum.MessageDeviceChanged:
+                case MwlMessageIdEnum.WM_MarWL_DeviceConnected:
 
                     if (IsInSearchMode)
                     {
@@ -278,7 +278,7 @@ namespace Telvatec.Mdm.Plugins
                         }
                     }
                     break;
-                case MwlMessageEnum.MessageNewMeasVal:
+                case MwlMessageIdEnum.WM_MarWL_NewMeasVal:
                     _logger.Debug("Mwl Message Callback NewMeasVal");
                     break;
             }
