@@ -3,14 +3,14 @@
  * gauges), used by 004 through MwlWrapper.cs. Built as bin/libMwl.so; Mono finds DllImport("Mwl.dll")
  * as libMwl.so. It is no radio: it plays the stick and the gauges in range from these settings,
  * read from the environment when the library is used:
- *   MWL_STICKS   number of i-Sticks plugged in, reported through the message callback (default 1)
+ *   MWL_STICKS   number of i-Sticks plugged in (default 1); watched while a message callback is
+ *                registered, and each change is reported through it, as plugging a stick in or out
  *   MWL_GAUGES   comma list of device numbers of gauges in range; opening one of them connects it
  *   MWL_PAIRING  comma list of gauge type ids (MwlDeviceEnum) now in pairing mode; a pairing open
  *                of that type connects, and its device number then counts as in range
  *   MWL_TRACE    file to which each open, close and data request is appended as a line
- * Messages (stick count, device opened, device connected) reach the message callback from a thread
- * of their own after a short delay (the connect after the longest), as the stick's messages come
- * after the call that caused them.
+ * Messages reach the message callback from threads of the stand-in, as the stick's messages come
+ * after the call that caused them: the device messages (opened, then connected) after a short delay.
  * The data callback is kept but never called: Mono cannot marshal its unsized arrays to managed code,
  * so values are handed to the device's public DataCallback instead (see the 004 tests).
  */
@@ -50,7 +50,7 @@ typedef struct { int open, seq, deviceNo; DataCallback data; void *context; } Ch
 typedef struct { int generation, seq, messageId, deviceId, parameter, delayMs; } Message;
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
-static int initialized, generation, sequence, sticks;
+static int initialized, generation, sequence, sticks, reportedSticks, watchedGeneration;
 static MsgCallback msgCallback;
 static Channel channels[MAX_CHANNELS];
 static int pairedNumbers[MAX_CHANNELS], pairedCount;
@@ -92,6 +92,42 @@ static int inRange(int deviceNo)
     return listed("MWL_GAUGES", deviceNo);
 }
 
+static int stickSetting(void)
+{
+    const char *s = getenv("MWL_STICKS");
+    return s && *s ? atoi(s) : 1;
+}
+
+static void post(int messageId, int channel, int parameter, int delayMs);
+
+/*
+ * Polls MWL_STICKS while a message callback is registered and reports each change. It never calls
+ * managed code itself (a thread Mono has met would keep the process from ending): post does.
+ */
+static void *watchSticks(void *arg)
+{
+    int gen = (int)(long)arg;
+    for (;;)
+    {
+        pthread_mutex_lock(&lock);
+        if (!initialized || generation != gen || !msgCallback)
+        {
+            if (watchedGeneration == gen)
+                watchedGeneration = 0;
+            pthread_mutex_unlock(&lock);
+            return NULL;
+        }
+        sticks = stickSetting();
+        if (sticks != reportedSticks)
+        {
+            reportedSticks = sticks;
+            post(WM_MarWL_UsbStickCountChanged, -1, sticks, 0);
+        }
+        pthread_mutex_unlock(&lock);
+        usleep(100000);
+    }
+}
+
 static void *deliver(void *arg)
 {
     Message m = *(Message *)arg;
@@ -108,7 +144,7 @@ static void *deliver(void *arg)
     return NULL;
 }
 
-/* Called with the lock held; channel is -1 for a message about no device. */
+/* Delivers a message from a thread of its own; channel is -1 for none. Called with the lock held. */
 static void post(int messageId, int channel, int parameter, int delayMs)
 {
     Message *m = malloc(sizeof *m);
@@ -130,10 +166,9 @@ int MwlInitializeLibrary(void)
     pthread_mutex_lock(&lock);
     if (!initialized)
     {
-        const char *s = getenv("MWL_STICKS");
         initialized = 1;
         generation++;
-        sticks = s && *s ? atoi(s) : 1;
+        sticks = stickSetting();
         memset(channels, 0, sizeof channels);
     }
     pthread_mutex_unlock(&lock);
@@ -163,8 +198,14 @@ int MwlRegisterMsgCallback(MsgCallback cb)
     int result = initialized ? MCI_SUCCESS : MCI_FAILURE;
     if (initialized)
     {
+        pthread_t t;
         msgCallback = cb;
-        post(WM_MarWL_UsbStickCountChanged, -1, sticks, 50);
+        reportedSticks = -1;
+        if (watchedGeneration != generation && pthread_create(&t, NULL, watchSticks, (void *)(long)generation) == 0)
+        {
+            watchedGeneration = generation;
+            pthread_detach(t);
+        }
     }
     pthread_mutex_unlock(&lock);
     return result;
