@@ -29,20 +29,20 @@ namespace Telvatec.Mdm.Tests
 
         public MahrIntegratedWirelessTests()
         {
+            _service = new MdmHostedService();
             // Stored: gauge 4711 active, 4712 inactive; both are in range of the stick.
             MdmPaths.WritePluginSettings(SettingsName, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Mahr", SettingsName)));
             Environment.SetEnvironmentVariable("MWL_STICKS", "1");
             Environment.SetEnvironmentVariable("MWL_GAUGES", "4711,4712");
             Environment.SetEnvironmentVariable("MWL_PAIRING", null);
             Environment.SetEnvironmentVariable("MWL_TRACE", _trace);
-            _service = new MdmHostedService();
         }
 
         public void Dispose()
         {
-            _service.Dispose();
             File.Delete(_trace);
             File.Delete(Path.Combine(MdmPaths.PluginFolder, SettingsName));
+            _service.Dispose();
         }
 
         [Fact]
