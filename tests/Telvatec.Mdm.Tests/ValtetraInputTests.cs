@@ -72,7 +72,7 @@ namespace Telvatec.Mdm.Tests
     public class ValtetraInputTests : IDisposable
     {
         private const string Id = "ValtetraInput_0001";
-        private static readonly string SettingsXml = Path.Combine(Path.GetDirectoryName(new Uri(typeof(ValtetraInputTests).Assembly.CodeBase).LocalPath), "Settings", "ValtetraInput.xml");
+        private static readonly string SettingsXml = Path.Combine(Path.GetDirectoryName(new Uri(typeof(ValtetraInputTests).Assembly.CodeBase).LocalPath), "Valtetra", "ValtetraInput.xml");
 
         private readonly DcHiNetGateway _gateway;
         private readonly MdmHostedService _service;
