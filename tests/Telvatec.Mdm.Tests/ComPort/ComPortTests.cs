@@ -178,16 +178,22 @@ namespace Telvatec.Mdm.Tests
             {
                 ((ICommunicationObject)client)?.Abort();
             }
-            Host?.Dispose();
-            Config?.Dispose();
-            Measurement?.Dispose();
-            foreach (Process socat in _socat)
+            try
             {
-                // SIGTERM lets socat remove its links.
-                Process.Start("kill", "-TERM " + socat.Id).WaitForExit();
-                socat.WaitForExit();
+                Host?.Dispose();
+                Config?.Dispose();
+                Measurement?.Dispose();
             }
-            File.Delete(Path.Combine(MdmPaths.PluginFolder, "ComPortInputConfig.xml"));
+            finally
+            {
+                foreach (Process socat in _socat)
+                {
+                    // SIGTERM lets socat remove its links.
+                    Process.Start("kill", "-TERM " + socat.Id).WaitForExit();
+                    socat.WaitForExit();
+                }
+                File.Delete(Path.Combine(MdmPaths.PluginFolder, "ComPortInputConfig.xml"));
+            }
         }
     }
 
