@@ -153,8 +153,8 @@ namespace Telvatec.Mdm.Tests
         {
             object handler = typeof(MdmMainService).GetField("_newDataHandler", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Service);
             Database.Instance.OutputList.Add(output.Id, output);
-            output.NewResponseData += (EventHandler<EventResponseData>)Delegate.CreateDelegate(typeof(EventHandler<EventResponseData>), handler, "NewResponseData");
-            output.UpdatedConfig += (EventHandler<EventUpdatedConfig>)Delegate.CreateDelegate(typeof(EventHandler<EventUpdatedConfig>), handler, "UpdatedConfigData");
+            output.NewResponseData += (EventHandler<EventResponseData>)Delegate.CreateDelegate(typeof(EventHandler<EventResponseData>), handler, handler.GetType().GetMethod("NewResponseData"));
+            output.UpdatedConfig += (EventHandler<EventUpdatedConfig>)Delegate.CreateDelegate(typeof(EventHandler<EventUpdatedConfig>), handler, handler.GetType().GetMethod("UpdatedConfigData"));
             if (Database.Instance.ParameterList["PresetOutput"][0].Equals(""))
             {
                 Database.Instance.ParameterList["PresetOutput"] = new string[1] { output.Id };

@@ -1,0 +1,188 @@
+using System;
+using System.IO;
+using System.Linq;
+using Telvatec.Mdm.Interface;
+using Xunit;
+
+namespace Telvatec.Mdm.Tests
+{
+    [CollectionDefinition("SerialInputs")]
+    public class SerialInputsCollection : ICollectionFixture<SerialInputsFixture>
+    {
+    }
+
+    /// <summary>
+    /// ManualInput (005) on a pty, through the service as its clients see it.
+    /// </summary>
+    [Collection("SerialInputs")]
+    public class ManualInputTests
+    {
+        private const string Manual = SerialInputsFixture.Manual;
+        private const string Device = SerialInputsFixture.ManualDevice;
+        private readonly SerialInputsFixture _f;
+
+        public ManualInputTests(SerialInputsFixture fixture)
+        {
+            _f = fixture;
+        }
+
+        [Fact]
+        public void Manual10ValueReachesMeasurementAndConfigClients()
+        {
+            // Type 1 is not a value to pass on; it goes first, so it would have arrived before the value.
+            _f.ManualLine.Write("11A+99.9\r\n");
+            _f.ManualLine.Write("01A+12.345\r\n");
+            _f.Measurement.Callbacks.WaitFor("OnNewMeasure", Manual, Device, "+12.345");
+            _f.Config.Callbacks.WaitFor("OnNewMeasure", Manual, Device, "+12.345");
+            Assert.DoesNotContain(_f.Measurement.Callbacks.Calls.Concat(_f.Config.Callbacks.Calls), c => c.Contains("+99.9"));
+        }
+
+        [Fact]
+        public void GermanSeparatorsAreTurnedForMeasurementClientsOnly()
+        {
+            _f.ManualLine.Write("01A1.002,5\r\n");
+            _f.Measurement.Callbacks.WaitFor("OnNewMeasure", Manual, Device, "1,002.5");
+            _f.Config.Callbacks.WaitFor("OnNewMeasure", Manual, Device, "1.002,5");
+        }
+
+        [Fact]
+        public void Manual50FormatIsReportedAndParsed()
+        {
+            try
+            {
+                _f.Config.Service.SetInputConfigParameter(Manual, "ManualFormat", new[] { "Manual50" });
+                _f.Config.Callbacks.WaitFor("OnBaseUpdate", Manual, "ManualFormat", "Manual50");
+                Assert.Equal(new[] { "Manual50" }, _f.Config.Service.GetInputConfigParameter(Manual, "ManualFormat"));
+                _f.ManualLine.Write("1 MW +23.456 mm\r\n");
+                _f.Measurement.Callbacks.WaitFor("OnNewMeasure", Manual, Device, "+23.456");
+            }
+            finally
+            {
+                _f.Config.Service.SetInputConfigParameter(Manual, "ManualFormat", new[] { "Manual10" });
+            }
+        }
+
+        [Fact]
+        public void ConfigServiceReadsInputParameters()
+        {
+            Assert.Equal(new[] { "ManualInput" }, _f.Config.Service.GetInputConfigParameter(Manual, "Name"));
+            Assert.Equal(new[] { "True" }, _f.Config.Service.GetInputConfigParameter(Manual, "isActive"));
+            Assert.Equal(new[] { "Manual10" }, _f.Config.Service.GetInputConfigParameter(Manual, "ManualFormat"));
+            Assert.Equal(new[] { _f.ManualLine.PortName }, _f.Config.Service.GetInputConfigParameter(Manual, "ComPort"));
+            Assert.Equal(new[] { "9600" }, _f.Config.Service.GetInputConfigParameter(Manual, "BaudRate"));
+        }
+
+        [Fact]
+        public void UnknownIdSerialNumberOrParameterComeBackAsTypedFaults()
+        {
+            // Mono's WCF client reads no fault, so the replies are read as they come.
+            Assert.Matches("<InvalidIdDetail[^>]*>\\s*<Id>NoInput_0001</Id>",
+                MdmClients.RawConfigCall("GetInputConfigParameter", "<inputId>NoInput_0001</inputId><parameter>Name</parameter>"));
+            Assert.Matches("<InvalidSerialNumberDetail[^>]*>\\s*<Id>ManualInput_0001</Id>\\s*<Serialnumber>NoDevice</Serialnumber>",
+                MdmClients.RawConfigCall("GetDeviceConfigParameter", "<inputId>ManualInput_0001</inputId><serialNumber>NoDevice</serialNumber><parameter>Name</parameter>"));
+            Assert.Matches("<InvalidConfigParameterDetail[^>]*>\\s*<Id>ManualInput_0001</Id>\\s*<Parameter>NoParameter</Parameter>",
+                MdmClients.RawConfigCall("GetInputConfigParameter", "<inputId>ManualInput_0001</inputId><parameter>NoParameter</parameter>"));
+        }
+
+        [Fact]
+        public void RenamedDeviceIsReportedAndSaved()
+        {
+            _f.Config.Service.SetDeviceConfigParameter(Manual, Device, "Name", new[] { "Caliper" });
+            _f.Config.Callbacks.WaitFor("OnDeviceUpdate", Manual, Device, "Name", "Caliper");
+            Assert.Contains("Name=\"Caliper\"", File.ReadAllText(_f.ManualSettingsFile));
+        }
+
+        [Fact]
+        public void RelatedOutputGetsEachValue()
+        {
+            RecordingOutput output = new RecordingOutput();
+            _f.Host.JoinOutputPlugin(output);
+            try
+            {
+                _f.Config.Service.SetDeviceConfigParameter(Manual, Device, "toggleRelation", new[] { output.Id });
+                _f.ManualLine.Write("01A+41.0\r\n01A+42.0\r\n");
+                Poll.Until(() => output.Values.Contains(Device + "=+42.0"), "values at the output");
+                Assert.Contains(Device + "=+41.0", output.Values);
+            }
+            finally
+            {
+                _f.Config.Service.SetDeviceConfigParameter(Manual, Device, "toggleRelation", new[] { output.Id });
+                Database.Instance.OutputList.Remove(output.Id);
+                if (Database.Instance.ParameterList["PresetOutput"][0] == output.Id)
+                {
+                    Database.Instance.ParameterList["PresetOutput"] = new[] { "" };
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// MuxInput (010) with three channels on a pty.
+    /// </summary>
+    [Collection("SerialInputs")]
+    public class MuxInputTests
+    {
+        private const string Mux = SerialInputsFixture.Mux;
+        private readonly SerialInputsFixture _f;
+
+        public MuxInputTests(SerialInputsFixture fixture)
+        {
+            _f = fixture;
+        }
+
+        [Fact]
+        public void TelegramsReachTheDeviceOfTheirChannel()
+        {
+            _f.MuxLine.Write("03X-0.5\r\n");
+            _f.Measurement.Callbacks.WaitFor("OnNewMeasure", Mux, Mux + "_3", "-0.5");
+            try
+            {
+                _f.Config.Service.SetInputConfigParameter(Mux, "MuxFormat", new[] { "MUX50" });
+                _f.MuxLine.Write("3 MW +7.25 mm\r\n");
+                _f.Measurement.Callbacks.WaitFor("OnNewMeasure", Mux, Mux + "_3", "+7.25");
+            }
+            finally
+            {
+                _f.Config.Service.SetInputConfigParameter(Mux, "MuxFormat", new[] { "MUX10" });
+            }
+        }
+
+        [Fact]
+        public void InactiveDevicePassesNothingOn()
+        {
+            _f.Config.Service.SetDeviceConfigParameter(Mux, Mux + "_1", "isActive", new[] { "False" });
+            try
+            {
+                // The lines are handled in the order they came, so channel 1's is done once channel 2's value is in.
+                _f.MuxLine.Write("01X+5.5\r\n02X+6.5\r\n");
+                _f.Measurement.Callbacks.WaitFor("OnNewMeasure", Mux, Mux + "_2", "+6.5");
+                Assert.DoesNotContain(_f.Measurement.Callbacks.Calls, c => c.Contains("+5.5"));
+            }
+            finally
+            {
+                _f.Config.Service.SetDeviceConfigParameter(Mux, Mux + "_1", "isActive", new[] { "True" });
+            }
+        }
+
+        [Fact]
+        public void NumberOfChannelsAddsAndRemovesDevices()
+        {
+            try
+            {
+                _f.Config.Service.SetInputConfigParameter(Mux, "NumberOfChannels", new[] { "5" });
+                Assert.Equal(new[] { "1", "2", "3", "4", "5" }, StoredChannels());
+                _f.Config.Service.SetInputConfigParameter(Mux, "NumberOfChannels", new[] { "2" });
+                Assert.Equal(new[] { "1", "2" }, StoredChannels());
+            }
+            finally
+            {
+                _f.Config.Service.SetInputConfigParameter(Mux, "NumberOfChannels", new[] { "3" });
+            }
+        }
+
+        private string[] StoredChannels()
+        {
+            return _f.Config.Service.GetDeviceList(Mux, "stored").Select(d => d.SerialNumber.Substring(Mux.Length + 1)).OrderBy(s => s).ToArray();
+        }
+    }
+}
