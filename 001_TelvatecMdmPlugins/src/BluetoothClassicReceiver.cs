@@ -213,11 +213,11 @@ namespace Telvatec.Mdm.Plugins
                             int serialnumber = 0;
                             _logger.Trace("DiscoverDevicesComplete new found: {0} {1}", address, device.DeviceName);
                             // Skips devices whose name is still their address and accepts only
-                            // 13-character names whose characters 5 to 12 parse as an integer,
-                            // which becomes the key.
+                            // 13-character names whose 5 characters after "TELVATEC" parse as an
+                            // integer, which becomes the key.
                             if (!address.Equals(device.DeviceName.Replace(":", ""))
                                 && device.DeviceName.StartsWith("TELVATEC")
-                                && device.DeviceName.Length == 13 && int.TryParse(device.DeviceName.Substring(5, 8), out serialnumber)
+                                && device.DeviceName.Length == 13 && int.TryParse(device.DeviceName.Substring(8, 5), out serialnumber)
                                 && !NewDevices.ContainsKey(serialnumber.ToString())
                                 && !StoredDevices.ContainsKey(serialnumber.ToString())
                                 )
@@ -229,9 +229,7 @@ namespace Telvatec.Mdm.Plugins
                                     _logger.Trace("added but new Name");
                                     NewDevices.Remove(address);
                                 }
-                                // Unlike other paths, this device's serial number is its address
-                                // string, not the parsed number.
-                                BluetoothClassicDevice newDevice = new BluetoothClassicDevice(this, address.ToString(), device);
+                                BluetoothClassicDevice newDevice = new BluetoothClassicDevice(this, serialnumber.ToString(), device);
                                 NewDevices.Add(serialnumber.ToString(), newDevice);
                             }
                         }
@@ -242,7 +240,7 @@ namespace Telvatec.Mdm.Plugins
                         {
                             int serialnumber = 0;
                             if (device.DeviceName.StartsWith("TELVATEC")
-                                && device.DeviceName.Length == 13 && int.TryParse(device.DeviceName.Substring(5, 8), out serialnumber)
+                                && device.DeviceName.Length == 13 && int.TryParse(device.DeviceName.Substring(8, 5), out serialnumber)
                                 && !StoredDevices.ContainsKey(serialnumber.ToString()))
                             {
                                 // Devices found at start are stored inactive; they connect only
@@ -299,7 +297,7 @@ namespace Telvatec.Mdm.Plugins
                             int serialnumber = 0;
                             // Progress results are keyed by parsed serial number; the completion
                             // handler rechecks the same names.
-                            if (device.DeviceName.Length == 13 && int.TryParse(device.DeviceName.Substring(5, 8), out serialnumber)
+                            if (device.DeviceName.Length == 13 && int.TryParse(device.DeviceName.Substring(8, 5), out serialnumber)
                                 && !NewDevices.ContainsKey(serialnumber.ToString()) && !StoredDevices.ContainsKey(serialnumber.ToString()))
                             {
                                 if (NewDevices.ContainsKey(device.DeviceAddress.ToString()))

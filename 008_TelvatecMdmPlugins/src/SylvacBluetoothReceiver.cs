@@ -408,7 +408,7 @@ namespace Telvatec.Mdm.Plugins
                                 else
                                 {
                                     var dev = GetStoredDevice(instrument.macAdress) as ISylvacBluetoothDevice;
-                                    if (dev != null && dev.IsActive)
+                                    if (dev != null && ((DeviceBase)dev).IsActive)
                                     {
                                         // Keeps the write handle of the stored record, since a
                                         // freshly found record does not supply it.
