@@ -35,7 +35,7 @@ typedef struct {
 
 #define MAX_DONGLES 8
 #define MAX_INSTR 32
-typedef struct { char id[64]; int scanning; int stop; } dongle_t;
+typedef struct { char id[64]; int scan; } dongle_t;     /* scan: id of the running scan, 0 = none */
 typedef struct {
     int dongle; char mac[32]; char name[32]; int port;
     int found; int fd; int busy; int desired; uint16_t bond; uint16_t writeHandle;
@@ -50,6 +50,7 @@ static dongle_t dongles[MAX_DONGLES];
 static int ndongles;
 static instr_t instrs[MAX_INSTR];
 static int ninstrs;
+static int scans;
 
 static BSTR bstr(const char *s)
 {
@@ -183,7 +184,7 @@ void SY_quit(void)
         if (instrs[i].fd >= 0)
             shutdown(instrs[i].fd, SHUT_RDWR);
     for (int d = 0; d < ndongles; d++)
-        dongles[d].stop = 1;
+        dongles[d].scan = 0;
     pthread_mutex_unlock(&st);
     pthread_mutex_unlock(&cbm);
 }
@@ -220,7 +221,7 @@ BSTR SY_toString(uint32_t deviceNumber)
     return bstr(text);
 }
 
-typedef struct { int dongle; int ms; int gen; } scan_t;
+typedef struct { int dongle; int ms; int gen; int id; } scan_t;
 
 static void *scan_thread(void *arg)
 {
@@ -234,7 +235,7 @@ static void *scan_thread(void *arg)
         if (waited == 300 || (s.ms <= 300 && waited == 0)) {
             for (int i = 0;; i++) {
                 pthread_mutex_lock(&st);
-                int go = i < ninstrs && !dongles[s.dongle].stop;
+                int go = i < ninstrs && dongles[s.dongle].scan == s.id;
                 int hit = go && instrs[i].dongle == s.dongle && !instrs[i].busy;
                 if (hit) {
                     instrs[i].found = 1;
@@ -249,11 +250,13 @@ static void *scan_thread(void *arg)
         }
         usleep(10000);
         pthread_mutex_lock(&st);
-        stopped = dongles[s.dongle].stop;
+        stopped = dongles[s.dongle].scan != s.id;
         pthread_mutex_unlock(&st);
     }
     pthread_mutex_lock(&st);
-    dongles[s.dongle].scanning = 0;
+    stopped = dongles[s.dongle].scan != s.id;
+    if (!stopped)
+        dongles[s.dongle].scan = 0;
     pthread_mutex_unlock(&st);
     if (!stopped) {
         char text[128];
@@ -273,11 +276,9 @@ void SY_runAScan(int typeScan, BSTR arg, uint32_t deviceNumber)
         pthread_mutex_unlock(&st);
         return;
     }
-    int busy = dongles[deviceNumber].scanning, g = gen;
-    if (!busy) {
-        dongles[deviceNumber].scanning = 1;
-        dongles[deviceNumber].stop = 0;
-    }
+    int busy = dongles[deviceNumber].scan != 0, g = gen, id = ++scans;
+    if (!busy)
+        dongles[deviceNumber].scan = id;
     pthread_mutex_unlock(&st);
     if (busy) {
         notify(g, "Dongle already scanning", dongles[deviceNumber].id, ERROR_MSG);
@@ -287,6 +288,7 @@ void SY_runAScan(int typeScan, BSTR arg, uint32_t deviceNumber)
     s->dongle = (int)deviceNumber;
     s->ms = atoi(text) > 0 ? atoi(text) : 1000;
     s->gen = g;
+    s->id = id;
     spawn(scan_thread, (intptr_t)s);
 }
 
@@ -294,7 +296,7 @@ void SY_stopScan(uint32_t deviceNumber)
 {
     pthread_mutex_lock(&st);
     if (deviceNumber < (uint32_t)ndongles)
-        dongles[deviceNumber].stop = 1;
+        dongles[deviceNumber].scan = 0;
     pthread_mutex_unlock(&st);
 }
 
