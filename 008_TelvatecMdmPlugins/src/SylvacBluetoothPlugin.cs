@@ -219,7 +219,9 @@ namespace Telvatec.Mdm.Plugins
                                 new XAttribute("DeviceType", device.DeviceType ?? ""),
                                 new XAttribute("Request", measurementDevice == null),
                                 new XAttribute("ReactOutputID", measurementDevice == null ? "" : measurementDevice.ReactOutputId ?? ""),
-                                measurementDevice == null ? null :
+                                measurementDevice == null ?
+                                    from serialNumber in receiver.GetDeviceConfigParameter(device.SerialNumber, "RequestedDevices")
+                                    select new XElement("requestedDevice", serialNumber) :
                                     from output in measurementDevice.ConnectedOutputPlugins.Values
                                     select new XElement("outputID", output.Id)
                             )
@@ -264,6 +266,8 @@ namespace Telvatec.Mdm.Plugins
                                 if ((bool?)xDevice.Attribute("Request") ?? false)
                                 {
                                     device = new SylvacBluetoothRequestDevice(receiver, address, isActive);
+                                    device.SetParameter(new ParameterValueUpdate("RequestedDevices",
+                                        xDevice.Elements("requestedDevice").Select(x => (string)x).ToArray()));
                                 }
                                 else
                                 {
