@@ -1,7 +1,7 @@
 // Stand-in for the radio and the paired gauges of the 32feet.NET 3.x API (InTheHand.Net), written
 // from the calls of 001 only; it is not the real library.
 //
-// The radio exists while the environment variable BT_STANDIN_GAUGES is set (even empty). It lists
+// The radio exists while the environment variable BT_STANDIN_GAUGES is set (";" for none). It lists
 // the gauges in range, separated by ';', each as "name,address,port[,paired]":
 //   BT_STANDIN_GAUGES="TELVATEC12345,00A0B0C0D0E1,7001,paired;TELVATEC54321,00A0B0C0D0E2,7002"
 // address is 12 hex digits; port is the loopback TCP port (127.0.0.1) the gauge's serial link
