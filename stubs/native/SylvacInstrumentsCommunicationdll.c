@@ -8,7 +8,7 @@
  * callback (line, mac); SY_sendCmd writes the command and '\r' to the link. A scan lists the
  * dongle's unconnected instruments as found.
  * Strings cross as BSTR the way Mono passes them on Linux: malloc'ed, a 4-byte byte-length prefix,
- * UTF-16LE text, NUL; the pointer is to the text. Callbacks come from the library's own threads.
+ * UTF-16LE text, NUL; the pointer is to the text. Callbacks come from the library's own thread.
  */
 #include <arpa/inet.h>
 #include <netinet/in.h>
@@ -41,8 +41,8 @@ typedef struct {
     int found; int fd; int busy; int desired; uint16_t bond; uint16_t writeHandle;
 } instr_t;                                               /* busy: connecting or connected (fd >= 0) */
 
-static pthread_mutex_t st = PTHREAD_MUTEX_INITIALIZER;   /* guards the lists; never held in a callback */
-static pthread_mutex_t cbm;                              /* one callback at a time */
+static pthread_mutex_t st = PTHREAD_MUTEX_INITIALIZER;   /* guards the lists and the queue */
+static pthread_cond_t queued = PTHREAD_COND_INITIALIZER;
 static pthread_once_t once = PTHREAD_ONCE_INIT;
 static callback_t cb;
 static int gen;                                          /* a new one per SY_init; older threads fall silent */
@@ -76,24 +76,58 @@ static void narrow(char *out, size_t size, const uint16_t *b)
     out[i] = 0;
 }
 
+/* Callbacks go through a queue to one thread of their own, in order, so no caller of the library
+ * waits for a callback and no lock is held while one runs. */
+typedef struct message { struct message *next; int gen; int type; char *arg1, *arg2; } message_t;
+static message_t *head, *tail;
+
+static void *dispatch_thread(void *arg)
+{
+    for (;;) {
+        pthread_mutex_lock(&st);
+        while (!head)
+            pthread_cond_wait(&queued, &st);
+        message_t *m = head;
+        head = m->next;
+        if (!head)
+            tail = NULL;
+        callback_t call = m->gen == gen ? cb : NULL;
+        pthread_mutex_unlock(&st);
+        if (call) {
+            BSTR a = bstr(m->arg1), b = bstr(m->arg2);
+            call(a, b, m->type);
+            bstr_free(a);
+            bstr_free(b);
+        }
+        free(m->arg1);
+        free(m->arg2);
+        free(m);
+    }
+    return NULL;
+}
+
 static void init_once(void)
 {
-    pthread_mutexattr_t a;
-    pthread_mutexattr_init(&a);
-    pthread_mutexattr_settype(&a, PTHREAD_MUTEX_RECURSIVE);
-    pthread_mutex_init(&cbm, &a);
+    pthread_t t;
+    if (pthread_create(&t, NULL, dispatch_thread, NULL) == 0)
+        pthread_detach(t);
 }
 
 static void notify(int g, const char *arg1, const char *arg2, int type)
 {
-    pthread_mutex_lock(&cbm);
-    if (cb && g == gen) {
-        BSTR a = bstr(arg1), b = bstr(arg2);
-        cb(a, b, type);
-        bstr_free(a);
-        bstr_free(b);
-    }
-    pthread_mutex_unlock(&cbm);
+    message_t *m = calloc(1, sizeof *m);
+    m->gen = g;
+    m->type = type;
+    m->arg1 = strdup(arg1);
+    m->arg2 = strdup(arg2);
+    pthread_mutex_lock(&st);
+    if (tail)
+        tail->next = m;
+    else
+        head = m;
+    tail = m;
+    pthread_cond_signal(&queued);
+    pthread_mutex_unlock(&st);
 }
 
 static void spawn(void *(*fn)(void *), intptr_t arg)
@@ -125,16 +159,9 @@ static int nth(uint32_t dongle, int n, int which)
     return -1;
 }
 
-static void *init_thread(void *arg)
-{
-    notify((int)(intptr_t)arg, "Initialisation finished", "", END_INIT);
-    return NULL;
-}
-
 void SY_init(callback_t callback, int decimalSeparator)
 {
     pthread_once(&once, init_once);
-    pthread_mutex_lock(&cbm);
     pthread_mutex_lock(&st);
     for (int i = 0; i < ninstrs; i++)
         if (instrs[i].fd >= 0)
@@ -169,14 +196,11 @@ void SY_init(callback_t callback, int decimalSeparator)
     cb = callback;
     int g = ++gen;
     pthread_mutex_unlock(&st);
-    pthread_mutex_unlock(&cbm);
-    spawn(init_thread, g);
+    notify(g, "Initialisation finished", "", END_INIT);
 }
 
 void SY_quit(void)
 {
-    pthread_once(&once, init_once);
-    pthread_mutex_lock(&cbm);
     pthread_mutex_lock(&st);
     gen++;
     cb = NULL;
@@ -186,7 +210,6 @@ void SY_quit(void)
     for (int d = 0; d < ndongles; d++)
         dongles[d].scan = 0;
     pthread_mutex_unlock(&st);
-    pthread_mutex_unlock(&cbm);
 }
 
 BSTR SY_getDLLVersion(void)
