@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Telvatec.Mdm.Interface;
 using Telvatec.Mdm.Plugins;
 using Xunit;
@@ -53,10 +54,20 @@ namespace Telvatec.Mdm.Tests
         /// <summary>Joins the plug-in, waits for the library to start and hands it the dongle.</summary>
         private SylvacBluetoothReceiver Join()
         {
+            LoadOutsideTestContext();
             _host.JoinInputPlugin(_plugin);
             BluetoothClassicTests.Poll(() => ((SylvacBluetoothReceiver)_plugin.Inputs[InputId])._sylvacWrapper.IsInitialized);
             _plugin.AddDongle(new DeviceInfo { deviceNumber = 0, type = TypeDevice.DONGLE_DEVICE, uniqueId = "DONGLE01" });
             return (SylvacBluetoothReceiver)_plugin.Inputs[InputId];
+        }
+
+        /// <summary>
+        /// The plug-in's scan starter is a BackgroundWorker that runs until the plug-in unloads;
+        /// started under xunit's test context it would count as pending work the test waits for.
+        /// </summary>
+        private static void LoadOutsideTestContext()
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
         }
 
         /// <summary>Connects the instrument with this number (its place in SYLVAC_STANDIN); returns its link.</summary>
@@ -78,6 +89,7 @@ namespace Telvatec.Mdm.Tests
         public void PluginMakesTheReceiverOfTheDongle()
         {
             File.Delete(_settingsFile);
+            LoadOutsideTestContext();
             _host.JoinInputPlugin(_plugin);
             using (var config = MdmClients.Config())
             {
