@@ -156,7 +156,7 @@ namespace Telvatec.Mdm.Tests
                 var devices = config.Service.GetDeviceList(InputId, "stored").OrderBy(d => d.SerialNumber).ToList();
                 Assert.Equal(new[] { Gauge, Button }, devices.Select(d => d.SerialNumber));
                 Assert.Equal(new[] { false, true }, devices.Select(d => d.IsActive));
-                Assert.Equal(new[] { DeviceCatagoryEnum.MeasurementDevice, DeviceCatagoryEnum.RequestDevice }, devices.Select(d => d.DeviceCatagory));
+                Assert.Equal(new[] { "MeasurementDevice", "RequestDevice" }, devices.Select(d => d.DeviceCatagory.ToString()));
                 Assert.Equal(new[] { Gauge }, config.Service.GetDeviceConfigParameter(InputId, Button, "RequestedDevices"));
             }
         }
