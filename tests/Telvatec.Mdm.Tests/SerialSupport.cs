@@ -103,7 +103,8 @@ namespace Telvatec.Mdm.Tests
 
     /// <summary>
     /// The service hosted in the test process with ManualInput and MuxInput joined behind the
-    /// licence, each reading its own pty; a config and a measurement client are subscribed.
+    /// licence, each reading its own pty, then two recording inputs and the VirtualKeyboard output;
+    /// a config and a measurement client are subscribed.
     /// </summary>
     public sealed class SerialInputsFixture : IDisposable
     {
@@ -131,6 +132,19 @@ namespace Telvatec.Mdm.Tests
   </receiver>
 </receivers>";
 
+        public const string KeyboardSettings =
+@"<DataItem>
+  <valueFormat><value>&lt;M&gt;</value></valueFormat>
+  <serialFormat><value>&lt;S&gt;</value></serialFormat>
+  <formatString><value>&lt;M&gt;↲</value></formatString>
+  <trimValue><value>True</value></trimValue>
+  <decimalOption><value>Dot</value></decimalOption>
+  <showPlus><value>False</value></showPlus>
+  <keyboardDelay><value>10</value></keyboardDelay>
+  <isActive><value>True</value></isActive>
+  <AutoResponse><value>Send</value></AutoResponse>
+</DataItem>";
+
         public SerialInputsFixture()
         {
             // Under Mono each open net.tcp channel blocks a thread-pool thread; with the clients in the
@@ -145,6 +159,11 @@ namespace Telvatec.Mdm.Tests
                 MdmPaths.WritePluginSettings("MuxInputConfig.xml", MuxSettings);
                 Host.JoinInputPlugin(new ManualInputPlugin());
                 Host.JoinInputPlugin(new MuxInputPlugin());
+                Recording = new RecordingInputPlugin();
+                Host.JoinInputPlugin(Recording);
+                // Joined after the inputs, so no device is related to it as the preset output.
+                MdmPaths.WritePluginSettings("KeyboardPluginConfig.xml", KeyboardSettings);
+                Host.JoinOutputPlugin(new VirtualKeyboardPlugin("id"));
                 Config = MdmClients.Config();
                 Config.Service.SubscribeConfigCallback();
                 Measurement = MdmClients.Measurement();
@@ -166,6 +185,8 @@ namespace Telvatec.Mdm.Tests
 
         public string ManualSettingsFile { get; private set; }
 
+        public RecordingInputPlugin Recording { get; private set; }
+
         public MdmHostedService Host { get; private set; }
 
         public MdmClient<MdmWcfConfigInterface> Config { get; private set; }
@@ -174,23 +195,29 @@ namespace Telvatec.Mdm.Tests
 
         public void Dispose()
         {
-            // Mono's Close of a duplex client that got callbacks hangs in its receive loop; Abort ends it.
-            if (Measurement != null)
+            try
             {
-                ((ICommunicationObject)Measurement.Service).Abort();
+                // Mono's Close of a duplex client that got callbacks hangs in its receive loop; Abort ends it.
+                if (Measurement != null)
+                {
+                    ((ICommunicationObject)Measurement.Service).Abort();
+                }
+                if (Config != null)
+                {
+                    ((ICommunicationObject)Config.Service).Abort();
+                }
+                // Closes the ports: the plug-ins keep them open while active.
+                foreach (IInputBase input in Database.Instance.InputList.Values.ToList())
+                {
+                    input.SetInputConfigParameter("isActive", "False");
+                }
+                Host.Dispose();
             }
-            if (Config != null)
+            finally
             {
-                ((ICommunicationObject)Config.Service).Abort();
+                ManualLine?.Dispose();
+                MuxLine?.Dispose();
             }
-            // Closes the ports: the plug-ins keep them open while active.
-            foreach (IInputBase input in Database.Instance.InputList.Values.ToList())
-            {
-                input.SetInputConfigParameter("isActive", "False");
-            }
-            Host.Dispose();
-            ManualLine?.Dispose();
-            MuxLine?.Dispose();
         }
     }
 }

@@ -144,6 +144,17 @@ namespace Telvatec.Mdm.Tests
             Service = new MdmMainService();
             Invoke("OnStart", new object[] { new string[0] });
             MdmPaths.WaitForPorts(true);
+            // Its own hosts open last in the start task: another service on the ports answers too, and
+            // a plug-in joined before the task has loaded its plug-ins would be loaded twice.
+            Stopwatch watch = Stopwatch.StartNew();
+            while (Service.configServiceHost?.State != CommunicationState.Opened || Service.measurementServiceHost?.State != CommunicationState.Opened)
+            {
+                if (watch.Elapsed.TotalSeconds > 30)
+                {
+                    throw new TimeoutException("The hosted service's WCF hosts did not open");
+                }
+                Thread.Sleep(100);
+            }
         }
 
         public MdmMainService Service { get; private set; }
