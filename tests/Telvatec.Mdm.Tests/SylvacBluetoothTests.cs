@@ -125,7 +125,8 @@ namespace Telvatec.Mdm.Tests
                 Send(Connect(receiver, 0, Gauge, _gaugeLink), "SY289");
                 BluetoothClassicTests.Poll(() => config.Service.GetDeviceConfigParameter(InputId, Gauge, "DeviceType")[0] == "SY289");
                 Send(Connect(receiver, 1, Button, _buttonLink), "SY293");
-                BluetoothClassicTests.Poll(() => receiver.StoredDevices[Button] is SylvacBluetoothRequestDevice);
+                // The measurement device is removed before the request device is stored under the same key.
+                BluetoothClassicTests.Poll(() => receiver.StoredDevices.TryGetValue(Button, out DeviceBase device) && device is SylvacBluetoothRequestDevice);
                 Assert.Equal(DeviceCatagoryEnum.RequestDevice, config.Service.GetDeviceList(InputId, "stored").Single(d => d.SerialNumber == Button).DeviceCatagory);
                 Assert.Contains("Request=\"true\"", File.ReadAllText(_settingsFile));
             }
