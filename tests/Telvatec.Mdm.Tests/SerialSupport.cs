@@ -168,9 +168,10 @@ namespace Telvatec.Mdm.Tests
                 Config.Service.SubscribeConfigCallback();
                 Measurement = MdmClients.Measurement();
                 Measurement.Service.SubscribeMeasurementCallback("tests");
-                // The receivers open their ports on their 2-s reconnect timer.
+                // The receivers open their ports on their 2-s reconnect timer; a first start in a cold
+                // process can take longer.
                 Poll.Until(() => Config.Service.GetDeviceConfigParameter(Manual, ManualDevice, "Connected")[0] == "True"
-                    && Config.Service.GetDeviceConfigParameter(Mux, Mux + "_1", "Connected")[0] == "True", "ports open");
+                    && Config.Service.GetDeviceConfigParameter(Mux, Mux + "_1", "Connected")[0] == "True", "ports open", 40);
             }
             catch
             {
