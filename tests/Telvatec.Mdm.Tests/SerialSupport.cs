@@ -147,9 +147,6 @@ namespace Telvatec.Mdm.Tests
 
         public SerialInputsFixture()
         {
-            // Under Mono each open net.tcp channel blocks a thread-pool thread; with the clients in the
-            // same process the pool (one thread per core) has none left for the plug-ins' timers.
-            ThreadPool.SetMinThreads(16, 16);
             Host = new MdmHostedService();
             try
             {

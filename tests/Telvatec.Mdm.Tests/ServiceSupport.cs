@@ -101,7 +101,7 @@ namespace Telvatec.Mdm.Tests
         }
     }
 
-    /// <summary>The real service started as a user does: mono-service --no-daemon with MONO_IOMAP=all; Dispose sends SIGTERM.</summary>
+    /// <summary>The real service started as a user does: mono-service --no-daemon with MONO_IOMAP=all and MONO_THREADS_PER_CPU=16; Dispose sends SIGTERM.</summary>
     public sealed class MdmServiceProcess : IDisposable
     {
         private Process _process;
@@ -139,6 +139,7 @@ namespace Telvatec.Mdm.Tests
                 RedirectStandardError = true
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["MONO_THREADS_PER_CPU"] = "16";
             _process = Process.Start(info);
             _process.OutputDataReceived += (s, e) => { };
             _process.ErrorDataReceived += (s, e) => { };

@@ -79,8 +79,6 @@ namespace Telvatec.Mdm.Tests
 
         public ValtetraInputTests()
         {
-            // Under Mono each open net.tcp channel blocks a pool thread; the receiver's timers need more.
-            ThreadPool.SetMinThreads(16, 16);
             _gateway = new DcHiNetGateway("/tmp/ttyMdmValtetra", 3);
             try
             {
