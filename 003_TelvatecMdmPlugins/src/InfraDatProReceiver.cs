@@ -161,7 +161,6 @@ namespace Telvatec.Mdm.Plugins
             if (parameter.Equals("channel", StringComparison.OrdinalIgnoreCase))
             {
                 SetReceiverChannel(value[0]);
-                parameterList["channel"] = value;
                 return true;
             }
             return false;

@@ -273,6 +273,19 @@ namespace Telvatec.Mdm.Tests
         }
 
         [Fact]
+        public void RefusedChannelIsNotShown()
+        {
+            FtdiAdapter adapter = Use(new FtdiAdapter("IDP9", Transceiver));
+            var config = Use(MdmClients.Config());
+            Join();
+            PlayHandshake(adapter, "21");
+            WaitForInput(config, "InfraDatPro_IDP9");
+            FtdiAdapter.Poll(() => config.Service.GetInputConfigParameter("InfraDatPro_IDP9", "channel")[0] == "33", () => "channel 33 (FQ,21)");
+            config.Service.SetInputConfigParameter("InfraDatPro_IDP9", "channel", new[] { "75" });
+            Assert.Equal(new[] { "33" }, config.Service.GetInputConfigParameter("InfraDatPro_IDP9", "channel"));
+        }
+
+        [Fact]
         public void RequestsSendSerialAndMode()
         {
             StoreSensor("IDP5");
