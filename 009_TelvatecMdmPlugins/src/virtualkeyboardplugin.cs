@@ -261,9 +261,6 @@ namespace Telvatec.Mdm.Plugins
 
             if (parameter.Equals("decimalOption", StringComparison.OrdinalIgnoreCase))
             {
-                // Reset to the culture value first. SetDecimalSeperator does not change the
-                // separators for Disabled, so this value stays in effect in that mode.
-                _currentDecimalSeperator = System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.CurrencyDecimalSeparator;
                 try
                 {
                     _decimalOption = (DecimalMarkMode)Enum.Parse(typeof(DecimalMarkMode), value[0], true);
@@ -273,6 +270,10 @@ namespace Telvatec.Mdm.Plugins
                     _logger.ErrorException(e, "SetConfigParameter VirtualKeyboardPlugin InvalidValueException.(Parameter: {0}, Value: {1})", parameter, value);
                     throw new InvalidValueException(Id, parameter, value);
                 }
+
+                // Reset to the culture value first. SetDecimalSeperator does not change the
+                // separators for Disabled, so this value stays in effect in that mode.
+                _currentDecimalSeperator = System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.CurrencyDecimalSeparator;
 
                 parameterList["decimalOption"] = value;
 

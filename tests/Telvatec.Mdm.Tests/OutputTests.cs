@@ -167,10 +167,16 @@ namespace Telvatec.Mdm.Tests
         [Fact]
         public void UnparsableDecimalOptionIsRefusedAndKept()
         {
-            string reply = MdmClients.RawConfigCall("SetOutputConfigParameter", "<outputId>" + Keyboard + "</outputId><parameter>decimalOption</parameter>"
-                + "<value xmlns:a=\"http://schemas.microsoft.com/2003/10/Serialization/Arrays\"><a:string>Sideways</a:string></value>");
-            Assert.Matches("<InvalidValueDetail[^>]*>\\s*<Id>" + Keyboard + "</Id>\\s*<Parameter>decimalOption</Parameter>", reply);
-            Assert.Equal(new[] { "Dot" }, _f.Config.Service.GetOutputConfigParameter(Keyboard, "decimalOption"));
+            Related(() =>
+            {
+                Set("decimalOption", "Comma");
+                string reply = MdmClients.RawConfigCall("SetOutputConfigParameter", "<outputId>" + Keyboard + "</outputId><parameter>decimalOption</parameter>"
+                    + "<value xmlns:a=\"http://schemas.microsoft.com/2003/10/Serialization/Arrays\"><a:string>Sideways</a:string></value>");
+                Assert.Matches("<InvalidValueDetail[^>]*>\\s*<Id>" + Keyboard + "</Id>\\s*<Parameter>decimalOption</Parameter>", reply);
+                Assert.Equal(new[] { "Comma" }, _f.Config.Service.GetOutputConfigParameter(Keyboard, "decimalOption"));
+                _f.ManualLine.Write("01A+0034.560\r\n");
+                _f.Config.Callbacks.WaitFor("OnBaseUpdate", Keyboard, "writeOut", "34,560↲");
+            }, () => Set("decimalOption", "Dot"));
         }
 
         [Fact]
