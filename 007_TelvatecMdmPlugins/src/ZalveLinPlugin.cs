@@ -35,13 +35,13 @@ namespace Telvatec.Mdm.Plugins
         }
         
         /// <summary>
-        /// The timer has AutoReset off, so it is re-armed only after the scan finishes. A slow scan
-        /// therefore never overlaps the next one.
+        /// The timer has AutoReset off, so it is re-armed only after the scan finishes, and only
+        /// while the output is active. A slow scan therefore never overlaps the next one.
         /// </summary>
         private void FindValtetraFtdiTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             FindValtetraFTDI();
-            _findValtetraFtdiTimer.Enabled = true;
+            _findValtetraFtdiTimer.Enabled = IsActive;
         }
         
         #region overrides
@@ -65,6 +65,7 @@ namespace Telvatec.Mdm.Plugins
 
         public override void ShutDownOutput()
         {
+            _findValtetraFtdiTimer.Enabled = false;
             // InitializeOutput must have run first, because it creates _ftdiDevice.
             if (_ftdiDevice.IsOpen)
             {
@@ -140,11 +141,10 @@ namespace Telvatec.Mdm.Plugins
 
         public void ConnectValtetra()
         {
-            // Any earlier connection is closed first so the reopen starts from a fresh handle. Its
-            // worker loop sees IsOpen go false and exits.
+            // An adapter already open is kept: its worker still reads it.
             if (_ftdiDevice.IsOpen)
             {
-                _ftdiDevice.Close();
+                return;
             }
 
             // When the open fails, the method returns without starting a worker and waits for the

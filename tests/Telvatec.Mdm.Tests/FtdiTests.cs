@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using Ionic.Zip;
@@ -78,6 +79,13 @@ namespace Telvatec.Mdm.Tests
             return settings;
         }
 
+        /// <summary>The descriptors this process holds on the adapter's tty, as /proc/self/fd lists them.</summary>
+        public string[] Handles()
+        {
+            string tty = ReadLink(PortPath);
+            return Directory.GetFileSystemEntries("/proc/self/fd").Where(fd => ReadLink(fd) == tty).ToArray();
+        }
+
         public void Dispose()
         {
             lock (_plugged)
@@ -120,6 +128,16 @@ namespace Telvatec.Mdm.Tests
                     _received.Append(Encoding.ASCII.GetString(buffer, 0, count));
                 }
             }
+        }
+
+        [DllImport("libc")]
+        private static extern int readlink(string path, byte[] buffer, int size);
+
+        private static string ReadLink(string path)
+        {
+            byte[] buffer = new byte[256];
+            int length = readlink(path, buffer, buffer.Length);
+            return length < 0 ? null : Encoding.ASCII.GetString(buffer, 0, length);
         }
 
         private static void Publish()
@@ -379,6 +397,33 @@ namespace Telvatec.Mdm.Tests
                     {
                         InfraDatProTests.Leave(input);
                     }
+                    output.ShutDownOutput();
+                    Database.Instance.OutputList.Remove(output.Id);
+                }
+            }
+        }
+
+        [Fact]
+        public void SearchKeepsTheOpenAdapterAndStopsWithTheOutput()
+        {
+            using (FtdiAdapter valtetra = new FtdiAdapter("VT0002", "Valtetra Input blue-DAT"))
+            using (var config = MdmClients.Config())
+            {
+                ZalveLinPlugin output = new ZalveLinPlugin("id");
+                try
+                {
+                    _service.JoinOutputPlugin(output);
+                    FtdiAdapter.Poll(() => valtetra.Handles().Length == 1, () => "handle on the Valtetra adapter");
+                    string[] handles = valtetra.Handles();
+                    // The search runs every 3 s.
+                    Thread.Sleep(3500);
+                    Assert.Equal(handles, valtetra.Handles());
+                    config.Service.SetOutputConfigParameter(output.Id, "isActive", new[] { "False" });
+                    Thread.Sleep(3500);
+                    Assert.Empty(valtetra.Handles());
+                }
+                finally
+                {
                     output.ShutDownOutput();
                     Database.Instance.OutputList.Remove(output.Id);
                 }
