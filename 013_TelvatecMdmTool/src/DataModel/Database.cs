@@ -681,15 +681,15 @@ namespace Telvatec.Mdm.Tool.DataModel
         private bool _autoDisableDevices = false;
         private int  _autoDisableDevicesTimeout;
         /// <summary>
-        /// Getter reads the service and throws unless exactly one value comes back; the setter
-        /// skips a write only when the value equals the last one set here, so the first write after
-        /// start is always sent.
+        /// Getter reads the service, keeps the value and throws unless exactly one value comes back;
+        /// the setter skips a write only when the value equals the last one read or set here.
         /// </summary>
         public bool AutoDisableDevices
         {
             get
             {
-                return bool.Parse(GetParameter("AutoDisableDevices").Single());
+                _autoDisableDevices = bool.Parse(GetParameter("AutoDisableDevices").Single());
+                return _autoDisableDevices;
             }
             set
             {
@@ -702,7 +702,8 @@ namespace Telvatec.Mdm.Tool.DataModel
         {
             get
             {
-                return int.Parse(GetParameter("AutoDisableDevicesTimeout").Single());
+                _autoDisableDevicesTimeout = int.Parse(GetParameter("AutoDisableDevicesTimeout").Single());
+                return _autoDisableDevicesTimeout;
             }
             set 
             {
@@ -716,7 +717,8 @@ namespace Telvatec.Mdm.Tool.DataModel
         {
             get
             {
-                return bool.Parse(GetParameter("AutoDisableDevicesOnLogOff").Single());
+                _autoDisableDevicesOnLogOff = bool.Parse(GetParameter("AutoDisableDevicesOnLogOff").Single());
+                return _autoDisableDevicesOnLogOff;
             }
             set
             {
@@ -730,7 +732,8 @@ namespace Telvatec.Mdm.Tool.DataModel
         {
             get
             {
-                return bool.Parse(GetParameter("AutoDisableDevicesOnLock").Single());
+                _autoDisableDevicesOnLock = bool.Parse(GetParameter("AutoDisableDevicesOnLock").Single());
+                return _autoDisableDevicesOnLock;
             }
             set
             {

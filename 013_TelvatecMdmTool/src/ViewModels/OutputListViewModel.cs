@@ -237,7 +237,7 @@ namespace Telvatec.Mdm.Tool.ViewModels
             {
                 if (_setPresetOutput == null)
                 {
-                    _setPresetOutput = new RelayCommand(param => SetPresetOutput(), param => true);
+                    _setPresetOutput = new RelayCommand(param => SetPresetOutput(), param => SelectedOutput != null);
                 }
                 return _setPresetOutput;
             }
