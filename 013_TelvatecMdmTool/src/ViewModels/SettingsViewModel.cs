@@ -1,7 +1,10 @@
+using System;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Input;
+using Telvatec.Mdm.Tool.DataModel;
 using Telvatec.Mdm.Tool.DataModels;
+using Telvatec.Mdm.Tool.EventArguments;
 using Telvatec.Mdm.Tool.Properties;
 using Telvatec.Mdm.Tool.Views;
 using WPFLocalizeExtension.Engine;
@@ -10,10 +13,15 @@ namespace Telvatec.Mdm.Tool.ViewModels
 {
     /// <summary>
     /// The settings menu: language, sound on new value, unlocking and locking the password
-    /// protection, which functions it protects, and the auto-disable settings of the service.
+    /// protection, which functions it protects, and the auto-disable settings of the service;
+    /// importing a settings archive into the service and showing the licence. The window answers
+    /// FileDialog and LicenseDialog.
     /// </summary>
     public class SettingsViewModel : ViewModelBase
     {
+        public event EventHandler<GetFileEventArgs> FileDialog;
+        public event EventHandler<LicenseEventArgs> LicenseDialog;
+
         public bool PlaySoundOnNewValue
         {
             get { return Settings.Default.PlaySoundOnNewValue; }
@@ -41,6 +49,15 @@ namespace Telvatec.Mdm.Tool.ViewModels
             param => !FunctionPasswordProtection.Instance.IsProtected);
 
         public ICommand AutoDisableSettingsCommand => new RelayCommand(param => ShowDialog(new AutoDisableSettingsViewModel()));
+
+        /// <summary>
+        /// The chosen archive's path goes to the service, which unpacks it and reloads the inputs.
+        /// </summary>
+        public ICommand ImportSettingsCommand => new RelayCommand(param => FileDialog?.Invoke(this, new GetFileEventArgs { Filter = "Settings archive (*.zip)|*.zip", Callback = Database.Instance.ReloadConfigs }),
+            param => IsAllowed(FunctionPasswordProtection.FunctionName.ImportSettingsCommand));
+
+        public ICommand LicenseCommand => new RelayCommand(param => LicenseDialog?.Invoke(this, new LicenseEventArgs { LicenseVM = new LicenseViewModel() }),
+            param => IsAllowed(FunctionPasswordProtection.FunctionName.ShowLicense));
 
         private static bool IsAllowed(FunctionPasswordProtection.FunctionName function)
         {

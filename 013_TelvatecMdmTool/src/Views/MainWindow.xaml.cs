@@ -7,7 +7,8 @@ namespace Telvatec.Mdm.Tool.Views
     /// <summary>
     /// The configuration window over MainViewModel: input tree, output list, latest value, menus.
     /// The tool stays in the tray: closing the window only hides it, and the tray icon's menu shows
-    /// it again or closes the application.
+    /// it again or closes the application. It shows the file and licence dialogs the settings menu
+    /// asks for.
     /// </summary>
     public partial class MainWindow : Window
     {
@@ -17,6 +18,7 @@ namespace Telvatec.Mdm.Tool.Views
         {
             InitializeComponent();
             DataContextChanged += (s, e) => CreateTrayMenu((MainViewModel)DataContext);
+            DataContextChanged += (s, e) => JoinSettingsDialogs(((MainViewModel)DataContext).SettingsVM);
             // Application.Shutdown closes the window regardless of this cancel.
             Closing += (s, e) =>
             {
@@ -24,6 +26,19 @@ namespace Telvatec.Mdm.Tool.Views
                 ((MainViewModel)DataContext).ConfigWindowVisible = false;
             };
             Closed += (s, e) => _notifyIcon.Dispose();
+        }
+
+        private void JoinSettingsDialogs(SettingsViewModel settings)
+        {
+            settings.FileDialog += (s, e) =>
+            {
+                var dialog = new Microsoft.Win32.OpenFileDialog { Filter = e.Filter };
+                if (dialog.ShowDialog(this) == true)
+                {
+                    e.Callback(dialog.FileName);
+                }
+            };
+            settings.LicenseDialog += (s, e) => new DialogWindow { DataContext = e.LicenseVM, Content = e.LicenseVM, Owner = this }.ShowDialog();
         }
 
         private void CreateTrayMenu(MainViewModel main)
