@@ -381,12 +381,13 @@ namespace Telvatec.Mdm.Tool.DataModels
             Tool.Properties.Settings.Default.Save();
         }
         /// <summary>
-        /// Has no effect beyond keeping ProtectedChanged non-null. Removing it makes the raise in
-        /// the constructor throw.
+        /// Stores every new state, so the tool starts as locked or unlocked as it was left. It also
+        /// keeps ProtectedChanged non-null: removing it makes the raise in the constructor throw.
         /// </summary>
         private void OnProtectedChanged(bool newStatus)
         {
-            
+            Tool.Properties.Settings.Default.PasswordProtectionOn = newStatus;
+            Tool.Properties.Settings.Default.Save();
         }
         /// <summary>
         /// Returns false and changes nothing while protection is active. When unlocked, the value
