@@ -86,6 +86,22 @@ namespace Telvatec.Mdm.Service
         /// <param name="parameter"></param>
         public void SendManualInput(string[] inputs, string parameter)
         {
+            _logger.Trace("MdmWcfMeasurementService SendManualInput(Inputs: {0}, Parameter: {1})", inputs, parameter);
+
+            try
+            {
+                foreach (string input in inputs)
+                {
+                    ((InputBase)Database.Instance.InputList[input]).SendManualInput(parameter);
+                }
+            }
+            catch (Exception e)
+            {
+                _logger.ErrorException(e, "MdmWcfMeasurementService SendManualInput failed to SendManualInput in Database(Inputs: {0}, Parameter: {1})", inputs, parameter);
+                // An unknown input id fails as in RequestMeasurements: a FaultException with the
+                // message text; the inputs named before it have had the text.
+                throw new FaultException(e.Message);
+            }
         }
 
         /// <summary>

@@ -93,6 +93,13 @@ namespace Telvatec.Mdm.Tests
         }
 
         [Fact]
+        public void ManualInputOfMeasurementClientComesBackAsValue()
+        {
+            _f.Measurement.Service.SendManualInput(new[] { Manual }, "8,125");
+            _f.Measurement.Callbacks.WaitFor("OnNewMeasure", Manual, Device, "8.125");
+        }
+
+        [Fact]
         public void RelatedOutputGetsEachValue()
         {
             RecordingOutput output = new RecordingOutput();
