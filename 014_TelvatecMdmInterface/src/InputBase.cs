@@ -261,6 +261,7 @@ namespace Telvatec.Mdm.Interface
                 if (device != null)
                 {
                     StoredDevices[serialNumber] = device;
+                    (device as MeasurementDevice)?.RestartAutoDisableTimer();
                 }
             }
             AddedDevice(serialNumber);
@@ -270,11 +271,13 @@ namespace Telvatec.Mdm.Interface
         }
 
         /// <summary>
-        /// Stores a device as it is: no set-up by the subclass, no save.
+        /// Stores a device as it is: no set-up by the subclass, no save; a measurement device's
+        /// auto-disable countdown starts.
         /// </summary>
         public void AddDeviceToStored(DeviceBase device)
         {
             StoredDevices[device.SerialNumber] = device;
+            (device as MeasurementDevice)?.RestartAutoDisableTimer();
         }
 
         protected void RemoveDevice(DeviceBase device)

@@ -187,6 +187,29 @@ namespace Telvatec.Mdm.Tests
             }
         }
 
+        [Fact]
+        public void ChannelAddedWhileAutoDisableIsOnSwitchesOffWhenSilent()
+        {
+            string[] timeout = Database.Instance.ParameterList["AutoDisableDevicesTimeout"];
+            // As if read from MainSettings.xml at start: set in the hosted service's settings, so no
+            // present device's timer is started.
+            Database.Instance.ParameterList["AutoDisableDevices"] = new[] { "True" };
+            Database.Instance.ParameterList["AutoDisableDevicesTimeout"] = new[] { "1" };
+            try
+            {
+                _f.Config.Service.SetInputConfigParameter(Mux, "NumberOfChannels", new[] { "4" });
+                // The timeout is given in whole minutes: one is the shortest.
+                _f.Config.Callbacks.WaitFor(TimeSpan.FromSeconds(80), "OnDeviceUpdate", Mux, Mux + "_4", "isActive", "False");
+            }
+            finally
+            {
+                // Through the config service, which stops the timers again.
+                _f.Config.Service.SetMainConfigParameter("AutoDisableDevicesTimeout", timeout);
+                _f.Config.Service.SetMainConfigParameter("AutoDisableDevices", new[] { "False" });
+                _f.Config.Service.SetInputConfigParameter(Mux, "NumberOfChannels", new[] { "3" });
+            }
+        }
+
         private string[] StoredChannels()
         {
             return _f.Config.Service.GetDeviceList(Mux, "stored").Select(d => d.SerialNumber.Substring(Mux.Length + 1)).OrderBy(s => s).ToArray();
