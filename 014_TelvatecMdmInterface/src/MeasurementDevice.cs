@@ -10,7 +10,8 @@ namespace Telvatec.Mdm.Interface
     /// A device that delivers measured values. Each value goes to the outputs in
     /// ConnectedOutputPlugins; a new device starts linked to the preset output. With
     /// AutoDisableDevices on, the device switches itself off after AutoDisableDevicesTimeout
-    /// minutes without a value.
+    /// minutes without a value. It keeps the parser protocol ("None") and its active values, which
+    /// the configuration tool reads and sets; no protocol is built in, so none is offered.
     /// </summary>
     public abstract class MeasurementDevice : DeviceBase
     {
@@ -33,6 +34,8 @@ namespace Telvatec.Mdm.Interface
                 ReactOutputId = output.Id;
             }
             _autoDisableTimer.Elapsed += AutoDisableTimer_Elapsed;
+            parameterList["ParserProtocol"] = new string[] { "None" };
+            parameterList["ActiveProtocolValues"] = new string[0];
         }
 
         public Dictionary<string, OutputBase> ConnectedOutputPlugins { get; private set; }
@@ -89,6 +92,11 @@ namespace Telvatec.Mdm.Interface
             if (parameter.Equals("ReactPlugin", StringComparison.OrdinalIgnoreCase))
             {
                 return new string[] { ReactOutputId };
+            }
+            if (parameter.Equals("AvailableParserProtocols", StringComparison.OrdinalIgnoreCase)
+                || parameter.StartsWith("AvailableProtocolValues For ", StringComparison.OrdinalIgnoreCase))
+            {
+                return new string[0];
             }
             return base.GetOwnParameter(parameter);
         }

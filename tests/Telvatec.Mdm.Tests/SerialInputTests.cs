@@ -100,6 +100,28 @@ namespace Telvatec.Mdm.Tests
         }
 
         [Fact]
+        public void ProtocolParametersAreReadAndKept()
+        {
+            // The configuration tool reads these of each measurement device while it loads.
+            Assert.Equal(new[] { "None" }, _f.Config.Service.GetDeviceConfigParameter(Manual, Device, "ParserProtocol"));
+            Assert.Empty(_f.Config.Service.GetDeviceConfigParameter(Manual, Device, "ActiveProtocolValues"));
+            Assert.Empty(_f.Config.Service.GetDeviceConfigParameter(Manual, Device, "AvailableParserProtocols"));
+            Assert.Empty(_f.Config.Service.GetDeviceConfigParameter(Manual, Device, "AvailableProtocolValues For None"));
+            try
+            {
+                _f.Config.Service.SetDeviceConfigParameter(Manual, Device, "ParserProtocol", new[] { "P1" });
+                _f.Config.Service.SetDeviceConfigParameter(Manual, Device, "ActiveProtocolValues", new[] { "A", "B" });
+                Assert.Equal(new[] { "P1" }, _f.Config.Service.GetDeviceConfigParameter(Manual, Device, "ParserProtocol"));
+                Assert.Equal(new[] { "A", "B" }, _f.Config.Service.GetDeviceConfigParameter(Manual, Device, "ActiveProtocolValues"));
+            }
+            finally
+            {
+                _f.Config.Service.SetDeviceConfigParameter(Manual, Device, "ParserProtocol", new[] { "None" });
+                _f.Config.Service.SetDeviceConfigParameter(Manual, Device, "ActiveProtocolValues", new string[0]);
+            }
+        }
+
+        [Fact]
         public void RelatedOutputGetsEachValue()
         {
             RecordingOutput output = new RecordingOutput();
