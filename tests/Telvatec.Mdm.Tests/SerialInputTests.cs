@@ -93,6 +93,35 @@ namespace Telvatec.Mdm.Tests
         }
 
         [Fact]
+        public void ManualInputOfMeasurementClientComesBackAsValue()
+        {
+            _f.Measurement.Service.SendManualInput(new[] { Manual }, "8,125");
+            _f.Measurement.Callbacks.WaitFor("OnNewMeasure", Manual, Device, "8.125");
+        }
+
+        [Fact]
+        public void ProtocolParametersAreReadAndKept()
+        {
+            // The configuration tool reads these of each measurement device while it loads.
+            Assert.Equal(new[] { "None" }, _f.Config.Service.GetDeviceConfigParameter(Manual, Device, "ParserProtocol"));
+            Assert.Empty(_f.Config.Service.GetDeviceConfigParameter(Manual, Device, "ActiveProtocolValues"));
+            Assert.Empty(_f.Config.Service.GetDeviceConfigParameter(Manual, Device, "AvailableParserProtocols"));
+            Assert.Empty(_f.Config.Service.GetDeviceConfigParameter(Manual, Device, "AvailableProtocolValues For None"));
+            try
+            {
+                _f.Config.Service.SetDeviceConfigParameter(Manual, Device, "ParserProtocol", new[] { "P1" });
+                _f.Config.Service.SetDeviceConfigParameter(Manual, Device, "ActiveProtocolValues", new[] { "A", "B" });
+                Assert.Equal(new[] { "P1" }, _f.Config.Service.GetDeviceConfigParameter(Manual, Device, "ParserProtocol"));
+                Assert.Equal(new[] { "A", "B" }, _f.Config.Service.GetDeviceConfigParameter(Manual, Device, "ActiveProtocolValues"));
+            }
+            finally
+            {
+                _f.Config.Service.SetDeviceConfigParameter(Manual, Device, "ParserProtocol", new[] { "None" });
+                _f.Config.Service.SetDeviceConfigParameter(Manual, Device, "ActiveProtocolValues", new string[0]);
+            }
+        }
+
+        [Fact]
         public void RelatedOutputGetsEachValue()
         {
             RecordingOutput output = new RecordingOutput();
@@ -176,6 +205,29 @@ namespace Telvatec.Mdm.Tests
             }
             finally
             {
+                _f.Config.Service.SetInputConfigParameter(Mux, "NumberOfChannels", new[] { "3" });
+            }
+        }
+
+        [Fact]
+        public void ChannelAddedWhileAutoDisableIsOnSwitchesOffWhenSilent()
+        {
+            string[] timeout = Database.Instance.ParameterList["AutoDisableDevicesTimeout"];
+            // As if read from MainSettings.xml at start: set in the hosted service's settings, so no
+            // present device's timer is started.
+            Database.Instance.ParameterList["AutoDisableDevices"] = new[] { "True" };
+            Database.Instance.ParameterList["AutoDisableDevicesTimeout"] = new[] { "1" };
+            try
+            {
+                _f.Config.Service.SetInputConfigParameter(Mux, "NumberOfChannels", new[] { "4" });
+                // The timeout is given in whole minutes: one is the shortest.
+                _f.Config.Callbacks.WaitFor(TimeSpan.FromSeconds(80), "OnDeviceUpdate", Mux, Mux + "_4", "isActive", "False");
+            }
+            finally
+            {
+                // Through the config service, which stops the timers again.
+                _f.Config.Service.SetMainConfigParameter("AutoDisableDevicesTimeout", timeout);
+                _f.Config.Service.SetMainConfigParameter("AutoDisableDevices", new[] { "False" });
                 _f.Config.Service.SetInputConfigParameter(Mux, "NumberOfChannels", new[] { "3" });
             }
         }
