@@ -122,7 +122,13 @@ namespace Telvatec.Mdm
         /// </summary>
         public void ReloadAllInClient()
         {
+            string[] preset = ParameterList["PresetOutput"];
             LoadSettings();
+            // An import that names no preset output keeps the one there is.
+            if (string.IsNullOrEmpty(ParameterList["PresetOutput"].FirstOrDefault()))
+            {
+                ParameterList["PresetOutput"] = preset;
+            }
             UpdatedConfig?.Invoke(this, new EventUpdatedConfig("Main", "all", new string[] { "" }));
         }
 
