@@ -314,6 +314,9 @@ namespace Telvatec.Mdm.Plugins
                     device.ReactOutputId = "";
                 }
 
+                // The constructor has linked the preset output already; cleared first, so the
+                // stored relations are replayed onto an empty list.
+                device.ConnectedOutputPlugins.Clear();
                 foreach (XElement outputId in deviceElement.Descendants("outputID"))
                 {
                     if (outputId != null)

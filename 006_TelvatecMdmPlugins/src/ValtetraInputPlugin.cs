@@ -256,7 +256,9 @@ namespace Telvatec.Mdm.Plugins
               
                           
                 #region Output XML-Datei
-                // Each outputID restores one output link through the "toggleRelation" parameter.
+                // Each outputID restores one output link through the "toggleRelation" parameter,
+                // onto a list cleared of the preset output the constructor linked.
+                device.ConnectedOutputPlugins.Clear();
                 foreach (var outputElement in deviceElement.Descendants("outputID"))
                 {
                     if (outputElement != null)

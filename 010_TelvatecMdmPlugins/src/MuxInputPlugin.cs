@@ -287,6 +287,9 @@ namespace Telvatec.Mdm.Plugins
                     device.ReactOutputId = "";
                 }
 
+                // The constructor has linked the preset output already; cleared first, so the
+                // stored relations are replayed onto an empty list.
+                device.ConnectedOutputPlugins.Clear();
                 // Descendants finds outputID elements at any depth below the device element.
                 foreach (XElement outputElement in deviceElement.Descendants("outputID"))
                 {

@@ -1,7 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Xml.Linq;
+using Ionic.Zip;
 using Telvatec.Mdm.Interface;
+using Telvatec.Mdm.Service;
 using Xunit;
 
 namespace Telvatec.Mdm.Tests
@@ -9,6 +13,32 @@ namespace Telvatec.Mdm.Tests
     [CollectionDefinition("SerialInputs")]
     public class SerialInputsCollection : ICollectionFixture<SerialInputsFixture>
     {
+    }
+
+    /// <summary>A settings import as the tool makes it: an archive handed to "ReloadConfigs".</summary>
+    public static class SettingsImport
+    {
+        /// <summary>Imports the files given as name, then content.</summary>
+        public static void Reload(MdmWcfConfigInterface config, params string[] files)
+        {
+            string zipPath = Path.Combine(Path.GetTempPath(), "mdm-serial-import.zip");
+            using (ZipFile zip = new ZipFile())
+            {
+                for (int i = 0; i < files.Length; i += 2)
+                {
+                    zip.AddEntry(files[i], files[i + 1], Encoding.UTF8);
+                }
+                zip.Save(zipPath);
+            }
+            try
+            {
+                config.SetMainConfigParameter("ReloadConfigs", new[] { zipPath });
+            }
+            finally
+            {
+                File.Delete(zipPath);
+            }
+        }
     }
 
     /// <summary>
@@ -177,6 +207,36 @@ namespace Telvatec.Mdm.Tests
             finally
             {
                 _f.Config.Service.SetInputConfigParameter(Mux, "NumberOfChannels", new[] { "3" });
+            }
+        }
+
+        [Fact]
+        public void ImportKeepsStoredRelationsAndThePresetOutput()
+        {
+            RecordingOutput output = new RecordingOutput();
+            string[] preset = Database.Instance.ParameterList["PresetOutput"];
+            _f.Host.JoinOutputPlugin(output);
+            // The preset output, as the service's start makes its output: new devices start related to it.
+            Database.Instance.ParameterList["PresetOutput"] = new[] { output.Id };
+            try
+            {
+                XDocument mux = XDocument.Parse(SerialInputsFixture.MuxSettings);
+                mux.Descendants("MUX-Input-Device").First().Add(new XElement("outputID", output.Id));
+                // Channel 1 related to the preset output, the others and the ManualInput device to nothing;
+                // main settings that name no preset output.
+                SettingsImport.Reload(_f.Config.Service, "MuxInputConfig.xml", mux.ToString(), "ManualInputConfig.xml", SerialInputsFixture.ManualSettings,
+                    "MainSettings.xml", "<MainSettings />");
+                Assert.Equal(new[] { output.Id }, _f.Config.Service.GetDeviceConfigParameter(Mux, Mux + "_1", "Relations"));
+                Assert.Empty(_f.Config.Service.GetDeviceConfigParameter(Mux, Mux + "_2", "Relations"));
+                Assert.Empty(_f.Config.Service.GetDeviceConfigParameter(SerialInputsFixture.Manual, SerialInputsFixture.ManualDevice, "Relations"));
+                _f.Config.Service.SetInputConfigParameter(Mux, "NumberOfChannels", new[] { "4" });
+                Assert.Equal(new[] { output.Id }, _f.Config.Service.GetDeviceConfigParameter(Mux, Mux + "_4", "Relations"));
+            }
+            finally
+            {
+                _f.Config.Service.SetInputConfigParameter(Mux, "NumberOfChannels", new[] { "3" });
+                Database.Instance.OutputList.Remove(output.Id);
+                Database.Instance.ParameterList["PresetOutput"] = preset;
             }
         }
 

@@ -67,7 +67,8 @@ namespace Telvatec.Mdm.Tests
 
     /// <summary>
     /// Valtetra input (006) joined behind the licence to the hosted service, its gateway on
-    /// /tmp/ttyMdmValtetra with three channels (ValtetraInput.xml names one device).
+    /// /tmp/ttyMdmValtetra with three channels (ValtetraInput.xml names two devices, the first
+    /// related to a RecordingOutput).
     /// </summary>
     public class ValtetraInputTests : IDisposable
     {
@@ -194,19 +195,34 @@ namespace Telvatec.Mdm.Tests
                 zip.AddFile(SettingsXml, "");
                 zip.Save(zipPath);
             }
+            string[] preset = Database.Instance.ParameterList["PresetOutput"];
             using (var config = MdmClients.Config())
             using (var measurement = MdmClients.Measurement())
             {
-                Assert.True(measurement.Service.SubscribeMeasurementCallback("CAQ"));
-                config.Service.SetMainConfigParameter("ReloadConfigs", new[] { zipPath });
-                Assert.Equal(2, _gateway.Inits);
-                Assert.Equal(new[] { Id + "_1", Id + "_2", Id + "_3" }, Devices(config));
-                Assert.Equal(new[] { "/tmp/ttyMdmValtetra" }, config.Service.GetInputConfigParameter(Id, "ComPort"));
-                // Only the reloaded receiver polls the gateway: every triggered value arrives.
-                for (int i = 1; i <= 3; i++)
+                // The preset output, as the service's start makes its output: new devices start related to it.
+                RecordingOutput output = new RecordingOutput();
+                _service.JoinOutputPlugin(output);
+                Database.Instance.ParameterList["PresetOutput"] = new[] { output.Id };
+                try
                 {
-                    _gateway.Send(i + " " + i + ".5 T");
-                    measurement.Callbacks.WaitFor("OnNewMeasure", Id, Id + "_" + i, (i + 0.5).ToString());
+                    Assert.True(measurement.Service.SubscribeMeasurementCallback("CAQ"));
+                    config.Service.SetMainConfigParameter("ReloadConfigs", new[] { zipPath });
+                    Assert.Equal(2, _gateway.Inits);
+                    Assert.Equal(new[] { Id + "_1", Id + "_2", Id + "_3" }, Devices(config));
+                    Assert.Equal(new[] { "/tmp/ttyMdmValtetra" }, config.Service.GetInputConfigParameter(Id, "ComPort"));
+                    Assert.Equal(new[] { output.Id }, config.Service.GetDeviceConfigParameter(Id, Id + "_1", "Relations"));
+                    Assert.Empty(config.Service.GetDeviceConfigParameter(Id, Id + "_2", "Relations"));
+                    // Only the reloaded receiver polls the gateway: every triggered value arrives once.
+                    for (int i = 1; i <= 3; i++)
+                    {
+                        _gateway.Send(i + " " + i + ".5 T");
+                        measurement.Callbacks.WaitFor("OnNewMeasure", Id, Id + "_" + i, (i + 0.5).ToString());
+                    }
+                    Assert.All(new[] { 1, 2, 3 }, i => Assert.Equal(1, Count(measurement.Callbacks, Id + "_" + i, i + 0.5)));
+                }
+                finally
+                {
+                    Database.Instance.ParameterList["PresetOutput"] = preset;
                 }
             }
         }
