@@ -363,7 +363,13 @@ namespace Telvatec.Mdm.Plugins
         /// </summary>
         public void UnloadPlugin()
         {
-
+            _logger.Trace("ManualInputPlugin UnloadPlugin.");
+            // Switching the receivers off closes their ports, so the receivers loaded next read
+            // alone.
+            foreach (IInputBase receiver in _inputs.Values)
+            {
+                receiver.IsActive = false;
+            }
         }
     }
 }

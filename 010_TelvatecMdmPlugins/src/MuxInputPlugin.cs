@@ -322,7 +322,13 @@ namespace Telvatec.Mdm.Plugins
 
         public void UnloadPlugin()
         {
-
+            _logger.Trace("MuxInputPlugin UnloadPlugin.");
+            // Switching the receivers off closes their ports, so the receivers loaded next read
+            // alone.
+            foreach (IInputBase receiver in _inputs.Values)
+            {
+                receiver.IsActive = false;
+            }
         }
         public event EventHandler UpdatedInputs;
 

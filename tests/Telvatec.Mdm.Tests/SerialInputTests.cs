@@ -144,6 +144,22 @@ namespace Telvatec.Mdm.Tests
                 }
             }
         }
+
+        [Fact]
+        public void ValuesAfterAnImportArriveOnce()
+        {
+            SettingsImport.Reload(_f.Config.Service, "ManualInputConfig.xml", SerialInputsFixture.ManualSettings, "MuxInputConfig.xml", SerialInputsFixture.MuxSettings);
+            // A receiver left reading beside the new one takes values away from it.
+            string[] values = { "+71.1", "+71.2", "+71.3", "+71.4" };
+            foreach (string value in values)
+            {
+                _f.ManualLine.Write("01A" + value + "\r\n");
+                _f.MuxLine.Write("02X" + value + "\r\n");
+                _f.Measurement.Callbacks.WaitFor("OnNewMeasure", Manual, Device, value);
+                _f.Measurement.Callbacks.WaitFor("OnNewMeasure", SerialInputsFixture.Mux, SerialInputsFixture.Mux + "_2", value);
+            }
+            Assert.Equal(2 * values.Length, _f.Measurement.Callbacks.Calls.Count(c => c[0] == "OnNewMeasure" && values.Contains(c[3])));
+        }
     }
 
     /// <summary>
