@@ -31,7 +31,8 @@ namespace Telvatec.Mdm.Plugins
         /// </summary>
         private System.Timers.Timer _comPortBufferTimeoutTimer = null;
         /// <summary>
-        /// The test timer checks or reopens the port every 2 s while the device is active.
+        /// The test timer reads waiting bytes, checks or reopens the port every 2 s while the device
+        /// is active.
         /// </summary>
         private System.Timers.Timer _comPortTestTimer = null;
 
@@ -110,11 +111,14 @@ namespace Telvatec.Mdm.Plugins
                             {
                                 try
                                 {
-                                    // A zero-byte read transfers nothing. It only throws when the
-                                    // port can no longer be used, and closing it then sends the
-                                    // next tick to the reopen branch.
-                                    Byte[] bytes = new Byte[0];
-                                    _comPort.Read(bytes, 0, 0);
+                                    // Mono raises no DataReceived, so waiting bytes are handed to
+                                    // it here. BytesToRead only throws when the port can no longer
+                                    // be used, and closing it then sends the next tick to the
+                                    // reopen branch.
+                                    if (_comPort.BytesToRead > 0)
+                                    {
+                                        DataReceived(_comPort, null);
+                                    }
                                 }
                                 catch (Exception ex)
                                 {
@@ -520,8 +524,8 @@ namespace Telvatec.Mdm.Plugins
         }
 
         /// <summary>
-        /// This runs on a SerialPort worker thread. The lock serializes it with writes, the port
-        /// test and the buffer clearing.
+        /// This runs on a SerialPort worker thread or, for bytes the port test finds waiting, on the
+        /// test timer's. The lock serializes it with writes, the port test and the buffer clearing.
         /// </summary>
         public void DataReceived(object sender, SerialDataReceivedEventArgs e)
         {

@@ -74,30 +74,19 @@ namespace Telvatec.Mdm.Tests
         }
 
         /// <summary>
-        /// The instrument sends text on pair N. Mono's SerialPort raises no DataReceived, so once the
-        /// bytes are pending on the device's open port the test does that part of the framework: it
-        /// calls the device's public DataReceived handler itself.
+        /// The instrument sends text on pair N, once the device has opened that port.
         /// </summary>
         public void Deliver(int pair, string text)
         {
-            byte[] bytes = Encoding.ASCII.GetBytes(text);
-            _sims[pair].Write(bytes, 0, bytes.Length);
-            _sims[pair].Flush();
             FieldInfo portField = typeof(ComPortInputDevice).GetField("_comPort", BindingFlags.NonPublic | BindingFlags.Instance);
             WaitUntil(() =>
             {
                 SerialPort port = (SerialPort)portField.GetValue(Device);
-                try
-                {
-                    return port != null && port.IsOpen && port.PortName == PortName(pair) && port.BytesToRead >= bytes.Length;
-                }
-                catch (Exception)
-                {
-                    // The device's keep-alive may close the port meanwhile.
-                    return false;
-                }
+                return port != null && port.IsOpen && port.PortName == PortName(pair);
             });
-            Device.DataReceived(null, null);
+            byte[] bytes = Encoding.ASCII.GetBytes(text);
+            _sims[pair].Write(bytes, 0, bytes.Length);
+            _sims[pair].Flush();
         }
 
         /// <summary>Takes what the instrument on pair N has received so far.</summary>
@@ -238,15 +227,11 @@ namespace Telvatec.Mdm.Tests
         [Fact]
         public void RequestFromMeasurementClientWritesPToThePty()
         {
+            ComPortFixture.WaitUntil(() => _config.GetDeviceConfigParameter(InputId, Serial, "Connected")[0] == "True");
             _fixture.TakeReceived(0);
-            // On Mono the device's keep-alive read times out on an idle line and closes the port
-            // until its next 2 s tick; a request in that gap is dropped, so the client asks again.
-            ComPortFixture.WaitUntil(() =>
-            {
-                _fixture.Measurement.Service.RequestMeasurement(Serial, LedStatusEnum.NONE);
-                Thread.Sleep(1500);
-                return _fixture.TakeReceived(0).Contains("P\r");
-            });
+            // The port stays open on an idle line, so one request is written.
+            _fixture.Measurement.Service.RequestMeasurement(Serial, LedStatusEnum.NONE);
+            ComPortFixture.WaitUntil(() => _fixture.TakeReceived(0).Contains("P\r"));
         }
 
         [Fact]
