@@ -62,7 +62,9 @@ namespace Telvatec.Mdm.Plugins
         public void UnloadPlugin()
         {
             _logger.Trace("ComPortPlugin UnloadPlugin.");
-            _receiver.ShutDownInput();
+            // Switched off through IsActive, so that LoadReceivers' IsActive = true starts the
+            // devices again.
+            _receiver.IsActive = false;
         }
 
         public void SavePluginSettings()

@@ -278,6 +278,10 @@ namespace Telvatec.Mdm.Tests
                 _fixture.Config.Callbacks.WaitFor("OnBaseUpdate", "Main", "all");
                 Assert.Equal(Serial + ", Scale 2, True", list());
                 Assert.Equal(new[] { ComPortFixture.PortName(0) }, _config.GetDeviceConfigParameter(InputId, Serial, "PortName"));
+                // The port opens again and is read once.
+                _fixture.Deliver(0, "77.7\r\n");
+                _measured.WaitFor("OnNewMeasure", InputId, Serial, "77.7");
+                Assert.Single(_measured.Calls, c => c[0] == "OnNewMeasure" && c[3] == "77.7");
             }
             finally
             {
