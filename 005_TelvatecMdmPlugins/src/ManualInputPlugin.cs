@@ -314,6 +314,9 @@ namespace Telvatec.Mdm.Plugins
                     device.ReactOutputId = "";
                 }
 
+                // The constructor has linked the preset output already; cleared first, so the
+                // stored relations are replayed onto an empty list.
+                device.ConnectedOutputPlugins.Clear();
                 foreach (XElement outputId in deviceElement.Descendants("outputID"))
                 {
                     if (outputId != null)
@@ -360,7 +363,13 @@ namespace Telvatec.Mdm.Plugins
         /// </summary>
         public void UnloadPlugin()
         {
-
+            _logger.Trace("ManualInputPlugin UnloadPlugin.");
+            // Switching the receivers off closes their ports, so the receivers loaded next read
+            // alone.
+            foreach (IInputBase receiver in _inputs.Values)
+            {
+                receiver.IsActive = false;
+            }
         }
     }
 }

@@ -287,6 +287,9 @@ namespace Telvatec.Mdm.Plugins
                     device.ReactOutputId = "";
                 }
 
+                // The constructor has linked the preset output already; cleared first, so the
+                // stored relations are replayed onto an empty list.
+                device.ConnectedOutputPlugins.Clear();
                 // Descendants finds outputID elements at any depth below the device element.
                 foreach (XElement outputElement in deviceElement.Descendants("outputID"))
                 {
@@ -319,7 +322,13 @@ namespace Telvatec.Mdm.Plugins
 
         public void UnloadPlugin()
         {
-
+            _logger.Trace("MuxInputPlugin UnloadPlugin.");
+            // Switching the receivers off closes their ports, so the receivers loaded next read
+            // alone.
+            foreach (IInputBase receiver in _inputs.Values)
+            {
+                receiver.IsActive = false;
+            }
         }
         public event EventHandler UpdatedInputs;
 
