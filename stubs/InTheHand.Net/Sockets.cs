@@ -180,6 +180,8 @@ namespace InTheHand.Net.Sockets
                     Links.Remove(_address);
                 _linkDown = true;
             }
+            if (_stream != null)
+                _stream.Close();
             if (_socket != null)
                 _socket.Close();
         }

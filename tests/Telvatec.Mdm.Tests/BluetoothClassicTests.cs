@@ -147,5 +147,53 @@ namespace Telvatec.Mdm.Tests
                 listener.Stop();
             }
         }
+
+        [Fact]
+        public void SwitchingASendingGaugeOffLetsAnotherSend()
+        {
+            TcpListener first = new TcpListener(IPAddress.Loopback, 47131);
+            TcpListener second = new TcpListener(IPAddress.Loopback, 47132);
+            first.Start();
+            second.Start();
+            try
+            {
+                using (var config = Join("TELVATEC12345,00A0B0C0D031,47131,paired;TELVATEC54321,00A0B0C0D032,47132,paired"))
+                using (var measurement = MdmClients.Measurement())
+                {
+                    Assert.True(measurement.Service.SubscribeMeasurementCallback("CAQ"));
+                    config.Service.SetDeviceConfigParameter(InputId, "12345", "isActive", new[] { "True" });
+                    using (TcpClient gauge = Accept(first))
+                    {
+                        NetworkStream link = gauge.GetStream();
+                        byte[] line = Encoding.ASCII.GetBytes("12345678 +0012.345\r");
+                        link.Write(line, 0, line.Length);
+                        measurement.Callbacks.WaitFor("OnNewMeasure", InputId, "12345", "+0012.345");
+
+                        config.Service.SetDeviceConfigParameter(InputId, "12345", "isActive", new[] { "False" });
+                        // The plug-in hangs up the link of the gauge switched off.
+                        link.ReadTimeout = 10000;
+                        Assert.Equal(0, link.Read(new byte[64], 0, 64));
+                        // The receiver skips EndRead of the read pending on the closed link only
+                        // when its stream no longer reads; else EndRead throws on a pool thread,
+                        // which ends the service. The test host runs with
+                        // legacyUnhandledExceptionPolicy and drops that exception unseen, so the
+                        // stream is checked here.
+                        Assert.False(((BluetoothClassicDevice)_plugin.Inputs[InputId].StoredDevices["12345"]).NetStream.CanRead);
+                    }
+                    config.Service.SetDeviceConfigParameter(InputId, "54321", "isActive", new[] { "True" });
+                    using (TcpClient gauge = Accept(second))
+                    {
+                        byte[] line = Encoding.ASCII.GetBytes("54321678 +0054.321\r");
+                        gauge.GetStream().Write(line, 0, line.Length);
+                        measurement.Callbacks.WaitFor("OnNewMeasure", InputId, "54321", "+0054.321");
+                    }
+                }
+            }
+            finally
+            {
+                first.Stop();
+                second.Stop();
+            }
+        }
     }
 }
