@@ -251,7 +251,7 @@ namespace Telvatec.Mdm.Plugins
                                 var instrumentTmp = receiver.Instrument;
                                 instrumentTmp.name = data;
 
-                                AddDeviceToStored(new SylvacBluetoothRequestDevice(this, instrumentTmp));
+                                AddDeviceToStored(new SylvacBluetoothRequestDevice(this, instrumentTmp) { Connected = receiver.Connected });
                                 FireupdatedConfigDataEvent("deviceList");
                                 SaveSettings();
                             }

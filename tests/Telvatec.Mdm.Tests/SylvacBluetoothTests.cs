@@ -133,6 +133,19 @@ namespace Telvatec.Mdm.Tests
         }
 
         [Fact]
+        public void RequestDeviceFromAnIdentificationReplyStaysConnected()
+        {
+            MdmPaths.WritePluginSettings("SylvacBluetoothConfig.xml", Settings.Replace("Request=\"true\"", "Request=\"false\""));
+            SylvacBluetoothReceiver receiver = Join();
+            using (var config = MdmClients.Config())
+            {
+                Send(Connect(receiver, 1, Button, _buttonLink), "SY293");
+                BluetoothClassicTests.Poll(() => receiver.StoredDevices.TryGetValue(Button, out DeviceBase device) && device is SylvacBluetoothRequestDevice);
+                Assert.Equal(new[] { "True" }, config.Service.GetDeviceConfigParameter(InputId, Button, "connected"));
+            }
+        }
+
+        [Fact]
         public void PressOnARequestDeviceAsksForAMeasurement()
         {
             SylvacBluetoothReceiver receiver = Join();
