@@ -234,6 +234,7 @@ namespace Telvatec.Mdm.Plugins
                                         {
                                             comPortInputDevice.ReactOutputId = "";
                                         }
+                                        comPortInputDevice.LoadProtocolAttributes(item);
 
                                         // Output links are added by toggling, so the list is
                                         // cleared first; otherwise a link already present would be
@@ -332,6 +333,7 @@ namespace Telvatec.Mdm.Plugins
                                 new XAttribute("isActive", device.IsActive),
                                 new XAttribute("DeviceType", device.DeviceType),
                                 new XAttribute("ReactOutputID", device.ReactOutputId),
+                                device.ProtocolAttributes(),
                                 new XAttribute("InstanceName", ((ComPortInputDevice)device).InstanceName),
                                 new XAttribute("BaudRate", ((ComPortInputDevice)device).BaudRate),
                                 new XAttribute("Databits", ((ComPortInputDevice)device).Databits),

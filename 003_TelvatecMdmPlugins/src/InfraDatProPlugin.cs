@@ -102,6 +102,7 @@ namespace Telvatec.Mdm.Plugins
                                         new XAttribute("isActive", device.IsActive),
                                         new XAttribute("DeviceType", device.DeviceType),
                                         new XAttribute("ReactOutputID", device.ReactOutputId),
+                                        device.ProtocolAttributes(),
                                         from output in device.ConnectedOutputPlugins.Values
                                         select new XElement("outputID", output.Id)
 
@@ -195,6 +196,7 @@ namespace Telvatec.Mdm.Plugins
                                     {
                                         device.ReactOutputId = "";
                                     }
+                                    device.LoadProtocolAttributes(xDevice);
                                     // Output links are rebuilt through the "toggleRelation"
                                     // parameter; clearing first keeps the toggle from undoing a
                                     // link that already exists.

@@ -98,6 +98,7 @@ namespace Telvatec.Mdm.Plugins
                                 new XAttribute("Name", device.Name),
                                 new XAttribute("isActive", device.IsActive),
                                 new XAttribute("ReactOutputID", device.ReactOutputId),
+                                device.ProtocolAttributes(),
                                 new XAttribute("DeviceNumber", ((MahrIntegratedWirelessDevice)device).DeviceNumber),
                                 new XAttribute("MahrType", (int)((MahrIntegratedWirelessDevice)device).MahrType),
                                 new XAttribute("EcoMode", ((MahrIntegratedWirelessDevice)device).EcoMode),
@@ -182,6 +183,7 @@ namespace Telvatec.Mdm.Plugins
                                     {
                                         newDevice.ReactOutputId = "";
                                     }
+                                    newDevice.LoadProtocolAttributes(device);
 
                                     newDevice.ConnectedOutputPlugins.Clear();
                                     foreach (XElement outputConfig in device.Descendants("outputID"))

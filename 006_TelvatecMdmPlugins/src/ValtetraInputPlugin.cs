@@ -60,6 +60,7 @@ namespace Telvatec.Mdm.Plugins
                         select
                       new XElement("MUX-Input-Device", new XAttribute("Serialnumber", device.SerialNumber), new XAttribute("Name", device.Name), 
                           new XAttribute("isActive", device.IsActive), new XAttribute("DeviceType", device.DeviceType), new XAttribute("ReactOutputID", device.ReactOutputId),
+                          device.ProtocolAttributes(),
                         from output in device.ConnectedOutputPlugins.Values
                             select
                                 new XElement("outputID", output.Id)
@@ -253,6 +254,7 @@ namespace Telvatec.Mdm.Plugins
                 {
                     device.ReactOutputId = "";
                 }
+                device.LoadProtocolAttributes(deviceElement);
               
                           
                 #region Output XML-Datei

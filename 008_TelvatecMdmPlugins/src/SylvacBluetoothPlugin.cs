@@ -219,6 +219,7 @@ namespace Telvatec.Mdm.Plugins
                                 new XAttribute("DeviceType", device.DeviceType ?? ""),
                                 new XAttribute("Request", measurementDevice == null),
                                 new XAttribute("ReactOutputID", measurementDevice == null ? "" : measurementDevice.ReactOutputId ?? ""),
+                                measurementDevice?.ProtocolAttributes(),
                                 measurementDevice == null ?
                                     from serialNumber in receiver.GetDeviceConfigParameter(device.SerialNumber, "RequestedDevices")
                                     select new XElement("requestedDevice", serialNumber) :
@@ -273,6 +274,7 @@ namespace Telvatec.Mdm.Plugins
                                 {
                                     var measurementDevice = new SylvacBluetoothMeasurementDevice(receiver, address, isActive);
                                     measurementDevice.ReactOutputId = (string)xDevice.Attribute("ReactOutputID") ?? "";
+                                    measurementDevice.LoadProtocolAttributes(xDevice);
                                     // Output links are rebuilt through "toggleRelation"; clearing
                                     // first keeps the toggle from undoing a link.
                                     measurementDevice.ConnectedOutputPlugins.Clear();

@@ -109,6 +109,7 @@ namespace Telvatec.Mdm.Plugins
                                 new XAttribute("isActive", device.IsActive),
                                 new XAttribute("DeviceType", device.DeviceType),
                                 new XAttribute("ReactOutputID", device.ReactOutputId),
+                                device.ProtocolAttributes(),
                                     from output in device.ConnectedOutputPlugins.Values
                                     select new XElement("outputID", 
                                         output.Id)
@@ -286,6 +287,7 @@ namespace Telvatec.Mdm.Plugins
                 {
                     device.ReactOutputId = "";
                 }
+                device.LoadProtocolAttributes(deviceElement);
 
                 // The constructor has linked the preset output already; cleared first, so the
                 // stored relations are replayed onto an empty list.

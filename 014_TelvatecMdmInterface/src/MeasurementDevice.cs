@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Timers;
+using System.Xml.Linq;
 using Telvatec.Common.Logging;
 
 namespace Telvatec.Mdm.Interface
@@ -58,6 +59,35 @@ namespace Telvatec.Mdm.Interface
             {
                 _autoDisableTimer.Interval = minutes * 60000.0;
                 _autoDisableTimer.Start();
+            }
+        }
+
+        /// <summary>
+        /// The parser protocol and its active values (';'-separated), saved by the plug-ins with the
+        /// device's other attributes.
+        /// </summary>
+        public XAttribute[] ProtocolAttributes()
+        {
+            return new XAttribute[]
+            {
+                new XAttribute("ParserProtocol", parameterList["ParserProtocol"].FirstOrDefault() ?? "None"),
+                new XAttribute("ActiveProtocolValues", string.Join(";", parameterList["ActiveProtocolValues"]))
+            };
+        }
+
+        /// <summary>
+        /// Takes the parser protocol and its active values from a saved device; a device saved
+        /// without them keeps "None" and no values.
+        /// </summary>
+        public void LoadProtocolAttributes(XElement device)
+        {
+            if (device.Attribute("ParserProtocol") != null)
+            {
+                parameterList["ParserProtocol"] = new string[] { (string)device.Attribute("ParserProtocol") };
+            }
+            if (device.Attribute("ActiveProtocolValues") != null)
+            {
+                parameterList["ActiveProtocolValues"] = ((string)device.Attribute("ActiveProtocolValues")).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             }
         }
 

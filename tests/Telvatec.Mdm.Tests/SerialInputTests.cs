@@ -141,6 +141,8 @@ namespace Telvatec.Mdm.Tests
             {
                 _f.Config.Service.SetDeviceConfigParameter(Manual, Device, "ParserProtocol", new[] { "P1" });
                 _f.Config.Service.SetDeviceConfigParameter(Manual, Device, "ActiveProtocolValues", new[] { "A", "B" });
+                // Saved with the device: an import of the saved settings brings them back.
+                SettingsImport.Reload(_f.Config.Service, "ManualInputConfig.xml", File.ReadAllText(_f.ManualSettingsFile));
                 Assert.Equal(new[] { "P1" }, _f.Config.Service.GetDeviceConfigParameter(Manual, Device, "ParserProtocol"));
                 Assert.Equal(new[] { "A", "B" }, _f.Config.Service.GetDeviceConfigParameter(Manual, Device, "ActiveProtocolValues"));
             }
