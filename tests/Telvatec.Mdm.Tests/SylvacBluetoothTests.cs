@@ -128,7 +128,8 @@ namespace Telvatec.Mdm.Tests
                 // The measurement device is removed before the request device is stored under the same key.
                 BluetoothClassicTests.Poll(() => receiver.StoredDevices.TryGetValue(Button, out DeviceBase device) && device is SylvacBluetoothRequestDevice);
                 Assert.Equal(DeviceCatagoryEnum.RequestDevice, config.Service.GetDeviceList(InputId, "stored").Single(d => d.SerialNumber == Button).DeviceCatagory);
-                Assert.Contains("Request=\"true\"", File.ReadAllText(_settingsFile));
+                // The settings are saved after the device is stored.
+                BluetoothClassicTests.Poll(() => File.ReadAllText(_settingsFile).Contains("Request=\"true\""));
             }
         }
 
