@@ -288,7 +288,7 @@ namespace Telvatec.Mdm.Tests
         {
             Callbacks = new MdmCallbacks();
             _factory = new DuplexChannelFactory<T>(new InstanceContext(Callbacks), MdmClients.Binding(), address);
-            Service = _factory.CreateChannel();
+            Service = MdmClients.Open(() => _factory.CreateChannel());
         }
 
         public T Service { get; private set; }
@@ -327,8 +327,7 @@ namespace Telvatec.Mdm.Tests
             factory.Open();
             try
             {
-                IDuplexSessionChannel channel = factory.CreateChannel(new EndpointAddress(address));
-                channel.Open();
+                IDuplexSessionChannel channel = Open(() => factory.CreateChannel(new EndpointAddress(address)));
                 string body = "<" + operation + " xmlns=\"http://Telvatec.Mdm\">" + parametersXml + "</" + operation + ">";
                 Message request = Message.CreateMessage(binding.MessageVersion, "http://Telvatec.Mdm/MdmWcfConfigInterface/" + operation, XmlReader.Create(new StringReader(body)));
                 request.Headers.MessageId = new UniqueId();
@@ -340,6 +339,30 @@ namespace Telvatec.Mdm.Tests
             finally
             {
                 factory.Abort();
+            }
+        }
+
+        /// <summary>
+        /// Creates and opens a client channel. Mono's listener (TcpChannelListener.AcceptTcpClient) leaves
+        /// a new connection unserved when it comes from the client port of a session it still holds, as
+        /// happens when the port of a client just aborted is used again, and Mono's client waits for the
+        /// answer to its preamble without a timeout; such a connection is left after 10 s (its factory
+        /// closes it) and made again, from another port.
+        /// </summary>
+        public static TChannel Open<TChannel>(Func<TChannel> create)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                TChannel channel = create();
+                System.Threading.Tasks.Task open = System.Threading.Tasks.Task.Run(() => ((ICommunicationObject)channel).Open());
+                if (open.Wait(TimeSpan.FromSeconds(10)))
+                {
+                    return channel;
+                }
+                if (attempt == 3)
+                {
+                    throw new TimeoutException("The service answered none of three connections");
+                }
             }
         }
 
