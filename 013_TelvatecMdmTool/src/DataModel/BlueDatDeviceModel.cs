@@ -65,12 +65,11 @@ namespace Telvatec.Mdm.Tool.DataModel
 		public BlueDatDeviceModel(DeviceWcfBase deviceBase, MdmWcfConfigInterfaceClient configClient)
             : base(deviceBase, configClient)
 		{
-			// The value is read at index 1, not 0 as the base classes do, so a one-element reply
-			// falls back to 0.
+			// A value that cannot be read or parsed falls back to 0.
 			try
 			{
 				var switchOffTimeString = GetParameter("SwitchOffTime");
-				_switchOffTime = Int32.Parse(switchOffTimeString[1]);
+				_switchOffTime = Int32.Parse(switchOffTimeString[0]);
 			}
 			catch (Exception)
 			{
@@ -81,7 +80,7 @@ namespace Telvatec.Mdm.Tool.DataModel
 			{
 				var dataFormatString = GetParameter("DataFormat");
 				// Enum.Parse takes either a name or a number; any failure gives Unknown.
-				_dataFormat = (DataFormatEnum)Enum.Parse(typeof(DataFormatEnum), dataFormatString[1]);
+				_dataFormat = (DataFormatEnum)Enum.Parse(typeof(DataFormatEnum), dataFormatString[0]);
 			}
 			catch (Exception)
 			{
