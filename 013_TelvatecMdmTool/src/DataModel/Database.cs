@@ -41,8 +41,8 @@ namespace Telvatec.Mdm.Tool.DataModel
         /// </summary>
         private static readonly Object _padlock = new Object();
         /// <summary>
-        /// Held while the input or output list is rebuilt; ClearDatabase and UpdateAllRelations do
-        /// not take it.
+        /// Held while the input or output list is rebuilt or cleared; UpdateAllRelations does not
+        /// take it.
         /// </summary>
         private static readonly Object _modelListLock = new Object();
         /// <summary>
@@ -120,6 +120,8 @@ namespace Telvatec.Mdm.Tool.DataModel
         /// </summary>
         private void ClearDatabase()
         {
+            lock(_modelListLock)
+            {
                 OutputModelList.Clear();
                 if(OutputListUpdated != null) OutputListUpdated(this, new EventArgs());
                 foreach (var input in InputModelList.Values)
@@ -129,6 +131,7 @@ namespace Telvatec.Mdm.Tool.DataModel
                 }
                 InputModelList.Clear();
                 if (InputListUpdated != null) InputListUpdated(this, new EventArgs());
+            }
         }
 
         /// <summary>
