@@ -173,7 +173,7 @@ namespace Telvatec.Mdm.Tool.DataModel {
                         }
                     }
 
-                    foreach (String key in _devices.Where(pair => !foundDevices.Contains(pair.Key)).Select(pair => pair.Key).ToList()) {
+                    foreach (String key in _devices.Where(pair => !foundDevices.Contains(pair.Key, StringComparer.OrdinalIgnoreCase)).Select(pair => pair.Key).ToList()) {
                         _devices.Remove(key);
                     }
 

@@ -21,7 +21,7 @@ namespace Telvatec.Mdm.Tool.DataModel
 		private string _manualFormat;
 		private string[] _manualFormats;
 
-		private string _comPort;
+		private string _comPort = "";
 		private string _baudRate;
 
 		private string[] _baudRates;
@@ -221,7 +221,6 @@ namespace Telvatec.Mdm.Tool.DataModel
 			bool currentComPortExists = false;
 			for (int i = 0; (i < comPorts.Length) && (!currentComPortExists); ++i)
 			{
-				// Throws if _comPort is still null because reading "ComPort" failed.
 				if (_comPort.Equals(comPorts[i].PortName))
 				{
 					_comPort = comPorts[i].PortName;

@@ -21,7 +21,7 @@ namespace Telvatec.Mdm.Tool.DataModel
 		private string _muxFormat;
 		private string[] _muxFormats;
 
-		private string _comPort;
+		private string _comPort = "";
 		private string _baudRate;
 
 		private string[] _baudRates;
@@ -219,7 +219,6 @@ namespace Telvatec.Mdm.Tool.DataModel
             bool currentComPortExists = false;
             for (int i = 0; (i < comPorts.Length) && (!currentComPortExists); ++i)
             {
-                // Throws if _comPort is null because reading "ComPort" failed in the constructor.
                 if (_comPort.Equals(comPorts[i].PortName))
                 {
                     _comPort = comPorts[i].PortName;
