@@ -105,7 +105,7 @@ namespace Telvatec.Mdm.Tool.ViewModels
                 _newStatusReceived = false;
                 if (FunctionPasswordProtection.Instance.IsProtected)
                 {
-                    _canConfigExpand = false;
+                    _canConfigExpand = FunctionPasswordProtection.Instance.GetFunctionProtectionState(FunctionPasswordProtection.FunctionName.OpenOutputConfigEnabled)? false : true;
                 }
                 else
                 {

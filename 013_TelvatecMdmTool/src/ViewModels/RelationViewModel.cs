@@ -39,6 +39,10 @@ namespace Telvatec.Mdm.Tool.ViewModels
                 _sourceOffset = _inputItem.TreeOffset;
                 OnPropertyChanged("SourceY");
             }
+            else if (e.PropertyName == "IsSelected")
+            {
+                OnPropertyChanged("Visible");
+            }
         }
 
         private void Instance_MeasurementClientUpdate(object sender, EventArgs e)

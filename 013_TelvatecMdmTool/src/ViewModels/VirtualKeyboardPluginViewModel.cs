@@ -266,7 +266,7 @@ namespace Telvatec.Mdm.Tool.ViewModels
 
         /// <summary>
         /// A preset can only be recognized when decimal mode follows language settings and trim and
-        /// hide plus are both on; otherwise FormatOptions keeps its last value.
+        /// hide plus are both on; any other setting is Extended.
         /// </summary>
         private void SetFormatOption()
         {
@@ -284,6 +284,10 @@ namespace Telvatec.Mdm.Tool.ViewModels
                 {
                     FormatOptions = FormatOptionsEnum.Extended;
                 }
+            }
+            else
+            {
+                FormatOptions = FormatOptionsEnum.Extended;
             }
         }
 
