@@ -194,6 +194,7 @@ namespace Telvatec.Mdm.Tool.DataModel
             else if(parameter.Equals("BatteryLevel", StringComparison.OrdinalIgnoreCase))
             {
                 _batteryLevel = int.Parse(value[1]);                
+                HasBatteryLevel = true;
             }
             else if (parameter.Equals("CanRequestMeasurement", StringComparison.OrdinalIgnoreCase))
             {

@@ -202,11 +202,12 @@ namespace Telvatec.Mdm.Tool.ViewModels
         private void ManualInputChanged()
         {
             System.Collections.ObjectModel.ObservableCollection<InputViewModel> Inputs = this.InputTree.AllInputPlugins;
+            string text = TextManualInput;
             for (int i = 0; i < Inputs.Count; i++)
             {
                 if (Inputs[i].InputName == "ManualInput")
                 {
-                    Inputs[i].Model.SendParameter("ManualInput", TextManualInput);
+                    Inputs[i].Model.SendParameter("ManualInput", text);
 
                     TextManualInput = "";
                     OnPropertyChanged("TextManualInput");

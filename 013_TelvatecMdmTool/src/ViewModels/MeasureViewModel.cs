@@ -39,11 +39,12 @@ namespace Telvatec.Mdm.Tool.ViewModels
 
             try
             {
-                // If the input or serial number is not found, DeviceName keeps its previous value.
+                // If the input or serial number is not found, DeviceName is emptied.
                 this.DeviceName = Database.Instance.InputModelList[Plugin].Devices[SerialNumber].Name;
             }
             catch
             {
+                this.DeviceName = "";
             }
           
             PlaySound();

@@ -21,8 +21,13 @@ namespace Telvatec.Mdm.Tool.Views
 
         void InputTreeView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            // Each DataContext change subscribes to RemoveDialog on the new view model. The old
-            // view model keeps its handler.
+            // Each DataContext change moves the RemoveDialog handler from the old view model to the
+            // new one.
+            var oldViewModel = e.OldValue as ComPortDeviceViewModel;
+            if (oldViewModel != null)
+            {
+                oldViewModel.RemoveDialog -= _deviceViewModel_RemoveDialog;
+            }
             _deviceViewModel = DataContext as ComPortDeviceViewModel;
             if (_deviceViewModel != null)
             {

@@ -23,6 +23,11 @@ namespace Telvatec.Mdm.Tool.Views
 
         private void InputTreeView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
+            var oldViewModel = e.OldValue as MeasurementDeviceViewModel;
+            if (oldViewModel != null)
+            {
+                oldViewModel.RemoveDialog -= _deviceViewModel_RemoveDialog;
+            }
             _deviceViewModel = DataContext as MeasurementDeviceViewModel;
 
             if (_deviceViewModel != null)

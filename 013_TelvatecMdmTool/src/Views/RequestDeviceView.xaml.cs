@@ -22,6 +22,11 @@ namespace Telvatec.Mdm.Tool.Views
 
         private void InputTreeView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
+            var oldViewModel = e.OldValue as RequestDeviceViewModel;
+            if (oldViewModel != null)
+            {
+                oldViewModel.RemoveDialog -= _deviceViewModel_RemoveDialog;
+            }
             _deviceViewModel = DataContext as RequestDeviceViewModel;
 
             if (_deviceViewModel != null)
