@@ -335,6 +335,9 @@ namespace Telvatec.Mdm.Tool.DataModel
         /// </summary>
         public void ReconnectService()
         {
+            // _modelListLock first, as a failing list rebuild holds it when it gets here and
+            // ClearDatabase takes it.
+            lock(_modelListLock)
             lock(_lockServiceConnected)
             {
                 if(ServiceConnected)
