@@ -1,7 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.ServiceProcess;
 using System.Text;
+using System.Threading;
 using Ionic.Zip;
+using Telvatec.Mdm.Interface;
+using Telvatec.Mdm.Service;
 using Xunit;
 
 namespace Telvatec.Mdm.Tests
@@ -106,6 +112,67 @@ namespace Telvatec.Mdm.Tests
                 File.Delete(pluginFile);
                 File.Delete(zipPath);
             }
+        }
+
+        [Fact]
+        public void StopOrSuspendRightAfterStartEndsItAndResumeStartsAgain()
+        {
+            // Suspend and resume reach only a service in this process (mono-service sends no power events).
+            _service.Stop();
+            MdmMainService main = new MdmMainService();
+            try
+            {
+                Call(main, "OnStart", new string[0]);
+                Call(main, "OnPowerEvent", PowerBroadcastStatus.Suspend);
+                // The start's task (about a second here) opens no host after the suspend.
+                Thread.Sleep(3000);
+                Assert.False(MdmPaths.PortAnswers(MdmPaths.ConfigPort));
+                Call(main, "OnPowerEvent", PowerBroadcastStatus.ResumeSuspend);
+                MdmPaths.WaitForPorts(true);
+                Call(main, "OnStop");
+                MdmPaths.WaitForPorts(false);
+                // A plug-in whose unload fails is logged; nothing leaves the stop's thread unhandled,
+                // which ends a service process (the test host only reports it).
+                Exception unhandled = null;
+                UnhandledExceptionEventHandler report = (sender, e) => unhandled = (Exception)e.ExceptionObject;
+                AppDomain.CurrentDomain.UnhandledException += report;
+                FailingUnloadPlugin failing = new FailingUnloadPlugin();
+                using (MdmHostedService host = new MdmHostedService())
+                {
+                    host.JoinInputPlugin(failing);
+                }
+                AppDomain.CurrentDomain.UnhandledException -= report;
+                Database.Instance.InputPlugins.Remove(failing);
+                Assert.Null(unhandled);
+            }
+            finally
+            {
+                main.configServiceHost?.Abort();
+                main.measurementServiceHost?.Abort();
+                _service.Start();
+            }
+        }
+
+        private static void Call(MdmMainService service, string method, object argument = null)
+        {
+            typeof(MdmMainService).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, argument == null ? new object[0] : new[] { argument });
+        }
+
+        private class FailingUnloadPlugin : IInputPlugin
+        {
+            public IDictionary<string, IInputBase> Inputs { get; } = new Dictionary<string, IInputBase>();
+
+            public string PluginName { get { return "FailingUnload"; } }
+
+            public event EventHandler UpdatedInputs { add { } remove { } }
+
+            public void LoadPlugin() { }
+
+            public void UnloadPlugin() { throw new IOException("The port is gone"); }
+
+            public void SavePluginSettings() { }
+
+            public void LoadPluginSettings() { }
         }
     }
 }
