@@ -76,7 +76,7 @@ namespace Telvatec.Mdm.Service
 
             _logger.Debug("NewMeasureDataConfigService: {0} , {1} , {2}", input, serialnumber, data);
 
-            lock (this)
+            lock (MdmWcfConfigService.configSubscribers)
             {
                 // Walks backwards because ConfigCallbackLost removes entries from the same list
                 // during the loop.
@@ -132,7 +132,7 @@ namespace Telvatec.Mdm.Service
             // mark and ',' as thousand separator.
             data = CorrectDecimal(data);
 
-            lock (this)
+            lock (MdmWcfMeasurementService.measurementSubscribers)
             {
                 // Backwards for the same reason as the config loop: lost callbacks are removed
                 // while iterating.
@@ -216,9 +216,14 @@ namespace Telvatec.Mdm.Service
             _semaphore.Wait();
             try
             {
+                MdmWcfConfigCallback[] subscribers;
+                lock (MdmWcfConfigService.configSubscribers)
+                {
+                    subscribers = MdmWcfConfigService.configSubscribers.ToArray();
+                }
                 {
                     Parallel.ForEach(
-                        MdmWcfConfigService.configSubscribers.ToArray(),
+                        subscribers,
                         callback =>
                             {
                                 if (((ICommunicationObject)callback).State == CommunicationState.Opened)
@@ -267,7 +272,7 @@ namespace Telvatec.Mdm.Service
                 _logger.Debug("UpdatedDeviceConfigData: {0} , {1} , {2} , {3}", input, serialNumber, parameter, v);
             }
 
-            lock (this)
+            lock (MdmWcfConfigService.configSubscribers)
             {
                 // Backwards because ConfigCallbackLost removes entries from the list being walked.
                 for (var i = MdmWcfConfigService.configSubscribers.Count - 1; i >= 0; i--)
@@ -304,9 +309,10 @@ namespace Telvatec.Mdm.Service
 
             try
             {
-                // One lock covers both lists; the lost handlers remove entries, so both loops run
-                // backwards.
-                lock (this)
+                // Each list is walked under its own lock, the one the lost handlers take to remove
+                // entries, so both loops run backwards; the config list is let go before the
+                // measurement one is taken, since a lost measurement client tells config clients.
+                lock (MdmWcfConfigService.configSubscribers)
                 {
                     for (var i = MdmWcfConfigService.configSubscribers.Count - 1; i >= 0; i--)
                     {
@@ -333,7 +339,9 @@ namespace Telvatec.Mdm.Service
                             ConfigCallbackLost(callback);
                         }
                     }
-
+                }
+                lock (MdmWcfMeasurementService.measurementSubscribers)
+                {
                     for (var i = MdmWcfMeasurementService.measurementSubscribers.Count - 1; i >= 0; i--)
                     {
                         MdmWcfMeasurementCallback callback = MdmWcfMeasurementService.measurementSubscribers[i];
@@ -370,20 +378,24 @@ namespace Telvatec.Mdm.Service
         {
             _logger.Error("> Config Session lost");
 
-            // The IndexOf result is discarded; only the Remove changes the list.
-            MdmWcfConfigService.configSubscribers.IndexOf(callback);
-            MdmWcfConfigService.configSubscribers.Remove(callback);
-            // When no config client is left, every input and output is told that no config client
-            // is connected.
-            if (MdmWcfConfigService.configSubscribers.Count == 0)
+            // Callbacks fail on their own tasks, so the list is changed under the lock its loops take.
+            lock (MdmWcfConfigService.configSubscribers)
             {
-                foreach (IInputBase input in Database.Instance.InputList.Values)
+                // The IndexOf result is discarded; only the Remove changes the list.
+                MdmWcfConfigService.configSubscribers.IndexOf(callback);
+                MdmWcfConfigService.configSubscribers.Remove(callback);
+                // When no config client is left, every input and output is told that no config client
+                // is connected.
+                if (MdmWcfConfigService.configSubscribers.Count == 0)
                 {
-                    ((InputBase)input).ConfigClientConnected = false;
-                }
-                foreach (OutputBase output in Database.Instance.OutputList.Values)
-                {
-                    output.ConfigClientConnected = false;
+                    foreach (IInputBase input in Database.Instance.InputList.Values)
+                    {
+                        ((InputBase)input).ConfigClientConnected = false;
+                    }
+                    foreach (OutputBase output in Database.Instance.OutputList.Values)
+                    {
+                        output.ConfigClientConnected = false;
+                    }
                 }
             }
         }
@@ -392,14 +404,17 @@ namespace Telvatec.Mdm.Service
         {
             _logger.Error("> Measurement Session lost");
 
-            MdmWcfMeasurementService.measurementSubscribers.IndexOf(callback);
-            MdmWcfMeasurementService.measurementSubscribers.Remove(callback);
-            // Clears the measurement connection state only after the last subscriber is gone,
-            // matching UnsubscribeMeasurementCallback.
-            if (MdmWcfMeasurementService.measurementSubscribers.Count == 0)
+            lock (MdmWcfMeasurementService.measurementSubscribers)
             {
-                Database.Instance.WcfMeasurementClientConnected = false;
-                Database.Instance.WcfClientName = "";
+                MdmWcfMeasurementService.measurementSubscribers.IndexOf(callback);
+                MdmWcfMeasurementService.measurementSubscribers.Remove(callback);
+                // Clears the measurement connection state only after the last subscriber is gone,
+                // matching UnsubscribeMeasurementCallback.
+                if (MdmWcfMeasurementService.measurementSubscribers.Count == 0)
+                {
+                    Database.Instance.WcfMeasurementClientConnected = false;
+                    Database.Instance.WcfClientName = "";
+                }
             }
         }
     }

@@ -37,20 +37,24 @@ namespace Telvatec.Mdm.Service {
                 // The callback channel identifies the client session, so the same session always
                 // yields the same entry in the list.
                 MdmWcfConfigCallback callback = MdmWcfCallbackChannel.Get<MdmWcfConfigCallback>();
-                if(!configSubscribers.Contains(callback)) {
-                    configSubscribers.Add(callback);
-                    // Only the first subscriber flips the flags. Later subscribers find them
-                    // already set.
-                    if(configSubscribers.Count == 1) {
-                        _logger.Debug("> Config Session opened");
-                        foreach(IInputBase input in Database.Instance.InputList.Values) {
-                            ((InputBase)input).ConfigClientConnected = true;
+                // PerCall serves clients at the same time; the list's own lock is the one the
+                // event handler takes to walk it.
+                lock(configSubscribers) {
+                    if(!configSubscribers.Contains(callback)) {
+                        configSubscribers.Add(callback);
+                        // Only the first subscriber flips the flags. Later subscribers find them
+                        // already set.
+                        if(configSubscribers.Count == 1) {
+                            _logger.Debug("> Config Session opened");
+                            foreach(IInputBase input in Database.Instance.InputList.Values) {
+                                ((InputBase)input).ConfigClientConnected = true;
+                            }
+                            foreach(OutputBase output in Database.Instance.OutputList.Values) {
+                                output.ConfigClientConnected = true;
+                            }
                         }
-                        foreach(OutputBase output in Database.Instance.OutputList.Values) {
-                            output.ConfigClientConnected = true;
-                        }
+                        return true;
                     }
-                    return true;
                 }
                 return false;
             }
@@ -67,16 +71,18 @@ namespace Telvatec.Mdm.Service {
         public void UnsubscribeConfigCallback() {
             _logger.Trace("MdmWcfConfigService UnsubscribeConfigCallback");
             MdmWcfConfigCallback callback = MdmWcfCallbackChannel.Get<MdmWcfConfigCallback>();
-            configSubscribers.Remove(callback);
-            _logger.Debug("> Config Session closed");
-            // Flags are cleared only when the last subscriber leaves. This mirrors the
-            // first-subscriber rule in SubscribeConfigCallback.
-            if(configSubscribers.Count == 0) {
-                foreach(IInputBase input in Database.Instance.InputList.Values) {
-                    ((InputBase)input).ConfigClientConnected = false;
-                }
-                foreach(OutputBase output in Database.Instance.OutputList.Values) {
-                    output.ConfigClientConnected = false;
+            lock(configSubscribers) {
+                configSubscribers.Remove(callback);
+                _logger.Debug("> Config Session closed");
+                // Flags are cleared only when the last subscriber leaves. This mirrors the
+                // first-subscriber rule in SubscribeConfigCallback.
+                if(configSubscribers.Count == 0) {
+                    foreach(IInputBase input in Database.Instance.InputList.Values) {
+                        ((InputBase)input).ConfigClientConnected = false;
+                    }
+                    foreach(OutputBase output in Database.Instance.OutputList.Values) {
+                        output.ConfigClientConnected = false;
+                    }
                 }
             }
         }

@@ -127,19 +127,23 @@ namespace Telvatec.Mdm.Service
                 // Add for Callback
                 var callback = MdmWcfCallbackChannel.Get<MdmWcfMeasurementCallback>();
                 // The callback channel is per client session, so a repeated subscribe from the
-                // same session returns false and is not added twice.
-                if (!measurementSubscribers.Contains(callback))
+                // same session returns false and is not added twice. Sessions are served at the
+                // same time; the list's own lock is the one the event handler takes to walk it.
+                lock (measurementSubscribers)
                 {
-                    measurementSubscribers.Add(callback);
-                    // Only the first subscriber sets the client name and connected flag; later
-                    // subscribers do not overwrite the stored name.
-                    if (measurementSubscribers.Count == 1)
+                    if (!measurementSubscribers.Contains(callback))
                     {
-                        _logger.Debug("> Measurement Session opened");
-                        Database.Instance.WcfClientName = clientName;
-                        Database.Instance.WcfMeasurementClientConnected = true;
+                        measurementSubscribers.Add(callback);
+                        // Only the first subscriber sets the client name and connected flag; later
+                        // subscribers do not overwrite the stored name.
+                        if (measurementSubscribers.Count == 1)
+                        {
+                            _logger.Debug("> Measurement Session opened");
+                            Database.Instance.WcfClientName = clientName;
+                            Database.Instance.WcfMeasurementClientConnected = true;
+                        }
+                        return true;
                     }
-                    return true;
                 }
                 return false;
             }
@@ -160,13 +164,16 @@ namespace Telvatec.Mdm.Service
             var callback = MdmWcfCallbackChannel.Get<MdmWcfMeasurementCallback>();
             // Remove on a callback that never subscribed does nothing, yet the closed message is
             // still logged.
-            measurementSubscribers.Remove(callback);
-            _logger.Debug("> Measurement Session closed");
-            // The connected flag and name are cleared only when the last subscriber leaves.
-            if (measurementSubscribers.Count == 0)
+            lock (measurementSubscribers)
             {
-                Database.Instance.WcfMeasurementClientConnected = false;
-                Database.Instance.WcfClientName = "";
+                measurementSubscribers.Remove(callback);
+                _logger.Debug("> Measurement Session closed");
+                // The connected flag and name are cleared only when the last subscriber leaves.
+                if (measurementSubscribers.Count == 0)
+                {
+                    Database.Instance.WcfMeasurementClientConnected = false;
+                    Database.Instance.WcfClientName = "";
+                }
             }
         }
 
