@@ -46,17 +46,20 @@ namespace Telvatec.Mdm.Service
 
             // The scanner derives from MarshalByRefObject, so this returns a proxy and
             // ScanInternal runs inside the new domain; only the list of file names crosses back.
-            var scanResult = appDomain.CreateInstanceAndUnwrap(
-                Assembly.GetExecutingAssembly().FullName,
-                "Telvatec.Mdm.Service.MdmPlugInScanner") as MdmPlugInScanner;
+            try
+            {
+                var scanResult = appDomain.CreateInstanceAndUnwrap(
+                    Assembly.GetExecutingAssembly().FullName,
+                    "Telvatec.Mdm.Service.MdmPlugInScanner") as MdmPlugInScanner;
 
-            var result = scanResult.ScanInternal(strPath, pluginType);
-
-            // Unloading releases every assembly loaded during the scan; it is skipped if
-            // ScanInternal throws.
-            AppDomain.Unload(appDomain);
-
-            return result;
+                return scanResult.ScanInternal(strPath, pluginType);
+            }
+            finally
+            {
+                // Unloading releases every assembly loaded during the scan, also when
+                // ScanInternal throws.
+                AppDomain.Unload(appDomain);
+            }
         }
 
         /// <summary>
@@ -88,12 +91,12 @@ namespace Telvatec.Mdm.Service
 
                     foreach (var type in types)
                     {
-                        // A file is added once per matching licensed type, so an assembly with
-                        // several plug-in types appears several times; pluginType must not be
-                        // null.
+                        // A file is added once, for its first matching licensed type;
+                        // pluginType must not be null.
                         if (pluginType.IsAssignableFrom(type) && Database.Instance.LicenseChecker.IsLicensed(assembly))
                         {
                             assemblies.Add(file);
+                            break;
                         }
                     }
                 }
