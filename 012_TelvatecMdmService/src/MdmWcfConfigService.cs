@@ -378,7 +378,7 @@ namespace Telvatec.Mdm.Service {
                     bool restartTimer = false;
                     if(parameter.Equals("AutoDisableDevices", StringComparison.OrdinalIgnoreCase)
                         || parameter.Equals("AutoDisableDevicesTimeout", StringComparison.OrdinalIgnoreCase)) {
-                        if(Database.Instance.ParameterList[parameter] != value) {
+                        if(!Database.Instance.ParameterList[parameter].SequenceEqual(value)) {
                             restartTimer = true;
                         }
                     }
