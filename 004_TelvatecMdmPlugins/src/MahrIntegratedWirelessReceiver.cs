@@ -238,9 +238,9 @@ namespace Telvatec.Mdm.Plugins
                                 break;
                             case 1:
                                 _logger.Debug("Mwl Message Callback Device Connected");
-                                // Slots left null for undefined enum values would throw here, so
-                                // this assumes every slot is filled.
-                                var foundDevice = _searchedDevices.FirstOrDefault(d => d.DeviceId == deviceId);
+                                // Slots are null for undefined enum values and until pairing has
+                                // filled them.
+                                var foundDevice = _searchedDevices.FirstOrDefault(d => d != null && d.DeviceId == deviceId);
                                 // A device already in NewDevices is skipped, so repeated connect
                                 // messages raise the event only once.
                                 if(foundDevice != null && !NewDevices.ContainsKey(foundDevice.SerialNumber))
@@ -293,9 +293,9 @@ namespace Telvatec.Mdm.Plugins
                 // CloseAllConnections takes no lock.
                 foreach (MahrIntegratedWirelessDevice iDevice in StoredDevices.Values)
                 {
-                    // At most 8 devices are opened per call, whatever the stick count; devices
-                    // with an id of 0 or above are already open.
-                    if (iDevice.IsActive && countOpenedDevices < 8 &&iDevice.DeviceId < 0)
+                    // At most 8 devices per stick are opened per call; devices with an id of 0
+                    // or above are already open.
+                    if (iDevice.IsActive && countOpenedDevices < 8 * _usbStickCount &&iDevice.DeviceId < 0)
                     {
                         iDevice.OpenConnection();
                         countOpenedDevices++;

@@ -144,6 +144,28 @@ namespace Telvatec.Mdm.Tests
         }
 
         [Fact]
+        public void NineGaugesOnTwoSticksAreOpenedAndClosedForSearch()
+        {
+            Environment.SetEnvironmentVariable("MWL_STICKS", "2");
+            MdmPaths.WritePluginSettings(SettingsName, "<receivers><receiver ID=\"" + InputId + "\" Name=\"Mahr i-Stick\" isActive=\"true\"><Devices>" +
+                string.Concat(Enumerable.Range(1, 9).Select(i => "<MahrIntWireless-Device Serialnumber=\"" + i + "\" Name=\"" + i + "\" isActive=\"true\" ReactOutputID=\"\" DeviceNumber=\"" + i + "\" MahrType=\"2\" EcoMode=\"false\" FreqId=\"0\" />")) +
+                "</Devices></receiver></receivers>");
+            _service.JoinInputPlugin(_plugin);
+            // Two sticks give sixteen channels.
+            WaitUntil(() => TraceLines().Count(l => l.StartsWith("MwlOpen")) == 9);
+            using (var config = MdmClients.Config())
+            {
+                var search = System.Threading.Tasks.Task.Run(() => config.Service.SetInputConfigParameter(InputId, "searchMode", new[] { "True" }));
+                // While the stored gauges are closed for the search, no gauge to pair is opened yet;
+                // a connect message then, as Mwl.dll sends it, finds none.
+                WaitUntil(() => TraceLines().Any(l => l.StartsWith("MwlClose")));
+                ((MahrIntegratedWirelessReceiver)_plugin.Inputs[InputId]).MessageCallback((int)MwlMessageIdEnum.WM_MarWL_DeviceConnected, 15, 1);
+                search.Wait();
+                Assert.Equal(9, TraceLines().Count(l => l.StartsWith("MwlClose")));
+            }
+        }
+
+        [Fact]
         public void GaugesSurviveReload()
         {
             string zipPath = Path.Combine(Path.GetTempPath(), "mdm-mahr-reload.zip");
