@@ -112,7 +112,7 @@ namespace Telvatec.Mdm.Plugins
             );
             // The declaration is changed to the UTF-8 encoding name before saving, replacing the
             // ISO-8859-1 given above.
-            saveData.Declaration.Encoding = System.Text.Encoding.UTF8.EncodingName;
+            saveData.Declaration.Encoding = System.Text.Encoding.UTF8.HeaderName;
             try
             {
                 saveData.Save(_settingsFile);

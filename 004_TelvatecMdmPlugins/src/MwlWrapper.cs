@@ -7,7 +7,7 @@ namespace Telvatec.Mdm.Plugins
         [DllImport(@"Mwl.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true, CharSet = CharSet.Auto)]
         private static extern int MwlInitializeLibrary();
         [DllImport(@"Mwl.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true, CharSet = CharSet.Auto)]
-        public static extern int MwlInitializeLibraryForWinForms();
+        private static extern int MwlInitializeLibraryForWinForms();
 
         [DllImport(@"Mwl.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true, CharSet = CharSet.Auto)]
         private static extern int MwlFreeLibrary();
@@ -55,12 +55,13 @@ namespace Telvatec.Mdm.Plugins
         /// <summary>
         /// Safe to call repeatedly: once initialized, later calls return MCI_SUCCESS without
         /// calling the library again. On failure the flag stays false, so the next call retries.
+        /// A forms application passes forWinForms to use the library's entry point for forms.
         /// </summary>
-        public static MwlReturnCodes InitializeLibrary()
+        public static MwlReturnCodes InitializeLibrary(bool forWinForms = false)
         {
             if (!IsInitialized)
             {
-                var result = MwlInitializeLibrary();
+                var result = forWinForms ? MwlInitializeLibraryForWinForms() : MwlInitializeLibrary();
                 if (result == (int)MwlReturnCodes.MCI_SUCCESS) { IsInitialized = true; }
                 else { return (MwlReturnCodes)result; }
             }
@@ -196,11 +197,10 @@ namespace Telvatec.Mdm.Plugins
     public delegate void MwlMsgCallbackDelegate(Int32 messageId, Int32 deviceId, Int32 parameter);
 
     /// <summary>
-    /// The arrays arrive without a SizeParamIndex, so the marshaller cannot use numDevices to size
-    /// them.
+    /// The arrays are sized by numDevices (SizeParamIndex 0), so each holds an entry per device.
     /// </summary>
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-    public delegate void MwlDataCallbackDelegate(Int32 numDevices, Int32[] deviceIds, double[] data, IntPtr context);
+    public delegate void MwlDataCallbackDelegate(Int32 numDevices, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 0)] Int32[] deviceIds, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 0)] double[] data, IntPtr context);
 
     public enum MwlMessageIdEnum
     {
