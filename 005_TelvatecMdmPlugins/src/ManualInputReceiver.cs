@@ -317,14 +317,15 @@ namespace Telvatec.Mdm.Plugins
         private void parseMeasurementDataManual10()
         {
             // Groups: 1 type digit, 2 channel digit, 3 one non-blank coding character, 4 value up
-            // to CRLF. Only type "0" is passed on; other matches are removed but ignored.
+            // to CRLF. Types "0" and "1" (current value) are passed on; other matches are removed
+            // but ignored.
             string pattern = @"(\d)(\d)(\S)([+-]?\S*)\r\n";
             int removedLength = 0;
 
             for (Match match = Regex.Match(_globalBuffer, pattern); match.Success; match = match.NextMatch())
             {
                 //Wert holen
-                if (match.Groups[1].Value.Equals("0"))
+                if (match.Groups[1].Value.Equals("0") || match.Groups[1].Value.Equals("1"))
                 {
                     string newMeasurement = match.Groups[4].Value;
                     string channel = match.Groups[2].Value;
@@ -492,13 +493,13 @@ namespace Telvatec.Mdm.Plugins
                 try
                 {
                     this.ManualFormat = value[0];
+                    // ChangeManualFormat only logs an unknown format and keeps the old one.
+                    if (this.ManualFormat != value[0]) throw new InvalidValueException(base.Id, parameter, value);
                     success = true;
                 }
                 catch (System.Exception ex)
                 {
                     _logger.ErrorException(ex);
-                    // Rethrown as InvalidValueException, but an unknown format does not throw in
-                    // ChangeManualFormat; it is only logged, so success is still true.
                     throw new InvalidValueException(base.Id, parameter, value);
                 }
             }

@@ -59,9 +59,12 @@ namespace Telvatec.Mdm.Tests
         [Fact]
         public void Manual10ValueReachesMeasurementAndConfigClients()
         {
-            // Type 1 is not a value to pass on; it goes first, so it would have arrived before the value.
-            _f.ManualLine.Write("11A+99.9\r\n");
+            // Type 2 (maximum) is not a value to pass on; it goes first, so it would have arrived before the values.
+            _f.ManualLine.Write("21A+99.9\r\n");
+            // Type 1 is the current value, as the format gives it.
+            _f.ManualLine.Write("11A+11.345\r\n");
             _f.ManualLine.Write("01A+12.345\r\n");
+            _f.Measurement.Callbacks.WaitFor("OnNewMeasure", Manual, Device, "+11.345");
             _f.Measurement.Callbacks.WaitFor("OnNewMeasure", Manual, Device, "+12.345");
             _f.Config.Callbacks.WaitFor("OnNewMeasure", Manual, Device, "+12.345");
             Assert.DoesNotContain(_f.Measurement.Callbacks.Calls.Concat(_f.Config.Callbacks.Calls), c => c.Contains("+99.9"));
