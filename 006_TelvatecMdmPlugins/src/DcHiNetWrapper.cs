@@ -44,9 +44,8 @@ namespace Telvatec.Mdm.Plugins
 
         public static string GetVersion()
         {
-            // The buffer is created with default capacity; the native call writes the version text
-            // into it.
-            var curVersion = new StringBuilder();
+            // The buffer is made large enough for the version text the native call writes into it.
+            var curVersion = new StringBuilder(256);
             HINET_Version(curVersion);
             return curVersion.ToString();
         }
@@ -75,8 +74,8 @@ namespace Telvatec.Mdm.Plugins
 
         public static double[] GetMeasurement(MeasurementTypes measurementType, int channel)
         {
-            // Fixed 2000-slot buffer the native call fills; index i-1 holds the value of channel
-            // i.
+            // Fixed 2000-slot buffer the native call fills: for channel 0 index i-1 holds the value
+            // of channel i, for one channel index 0 holds its value.
             var measurements = new double[2000];
             var result = HINET_Get((int)measurementType, channel, measurements, 0);
             // Zero from the native call means an error or an interrupted wait, and is turned into
@@ -112,7 +111,7 @@ namespace Telvatec.Mdm.Plugins
         public static bool isConnected()
         {
             // Any non-zero return from SINGLE_Version is read as an open connection.
-            return Convert.ToBoolean(SINGLE_Version(new StringBuilder()));
+            return Convert.ToBoolean(SINGLE_Version(new StringBuilder(256)));
         }
     }
 

@@ -167,9 +167,10 @@ namespace Telvatec.Mdm.Plugins
                     }
                 }
             }
-            // Restarts the poll on every tick, even while the port is closed, so polling goes on
-            // until DisconnectComPort stops the timer.
-            _pollingTimer.Start();
+            // Restarted only while the port is open, so a tick running during DisconnectComPort
+            // does not start polling again; ConnectComPort starts it on the next connect.
+            if (_portIsOpen)
+                _pollingTimer.Start();
         }
 
 
