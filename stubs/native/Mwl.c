@@ -11,8 +11,8 @@
  *   MWL_TRACE    file to which each open, close and data request is appended as a line
  * Messages reach the message callback from threads of the stand-in, as the stick's messages come
  * after the call that caused them: the device messages (opened, then connected) after a short delay.
- * The data callback is kept but never called: Mono cannot marshal its unsized arrays to managed code,
- * so values are handed to the device's public DataCallback instead (see the 004 tests).
+ * The data callback is kept but never called: values are handed to the device's public DataCallback
+ * instead (see the 004 tests).
  */
 #include <pthread.h>
 #include <stdio.h>

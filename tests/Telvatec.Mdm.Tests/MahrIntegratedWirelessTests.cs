@@ -85,9 +85,8 @@ namespace Telvatec.Mdm.Tests
             using (var measurement = MdmClients.Measurement())
             {
                 Assert.True(measurement.Service.SubscribeMeasurementCallback("CAQ"));
-                // Mono cannot call the data callback from native code (its arrays have no size), so
-                // the test hands the values to it as Mwl.dll would: one of another gauge, then one
-                // of this gauge.
+                // The stand-in never calls the data callback, so the test hands the values to it as
+                // Mwl.dll would: one of another gauge, then one of this gauge.
                 device.DataCallback(1, new[] { device.DeviceId + 1 }, new[] { 9.5 }, IntPtr.Zero);
                 device.DataCallback(1, new[] { device.DeviceId }, new[] { 12.345 }, IntPtr.Zero);
                 measurement.Callbacks.WaitFor("OnNewMeasure", InputId, "4711", 12.345.ToString());
