@@ -85,9 +85,8 @@ namespace Telvatec.Mdm.Tests
             using (var measurement = MdmClients.Measurement())
             {
                 Assert.True(measurement.Service.SubscribeMeasurementCallback("CAQ"));
-                // Mono cannot call the data callback from native code (its arrays have no size), so
-                // the test hands the values to it as Mwl.dll would: one of another gauge, then one
-                // of this gauge.
+                // The stand-in never calls the data callback, so the test hands the values to it as
+                // Mwl.dll would: one of another gauge, then one of this gauge.
                 device.DataCallback(1, new[] { device.DeviceId + 1 }, new[] { 9.5 }, IntPtr.Zero);
                 device.DataCallback(1, new[] { device.DeviceId }, new[] { 12.345 }, IntPtr.Zero);
                 measurement.Callbacks.WaitFor("OnNewMeasure", InputId, "4711", 12.345.ToString());
@@ -140,6 +139,28 @@ namespace Telvatec.Mdm.Tests
                 Assert.Equal("MarCator1087BRi", found.DeviceType);
                 // The stored gauge was closed for the search.
                 Assert.Contains("MwlClose 0 4711", TraceLines());
+            }
+        }
+
+        [Fact]
+        public void NineGaugesOnTwoSticksAreOpenedAndClosedForSearch()
+        {
+            Environment.SetEnvironmentVariable("MWL_STICKS", "2");
+            MdmPaths.WritePluginSettings(SettingsName, "<receivers><receiver ID=\"" + InputId + "\" Name=\"Mahr i-Stick\" isActive=\"true\"><Devices>" +
+                string.Concat(Enumerable.Range(1, 9).Select(i => "<MahrIntWireless-Device Serialnumber=\"" + i + "\" Name=\"" + i + "\" isActive=\"true\" ReactOutputID=\"\" DeviceNumber=\"" + i + "\" MahrType=\"2\" EcoMode=\"false\" FreqId=\"0\" />")) +
+                "</Devices></receiver></receivers>");
+            _service.JoinInputPlugin(_plugin);
+            // Two sticks give sixteen channels.
+            WaitUntil(() => TraceLines().Count(l => l.StartsWith("MwlOpen")) == 9);
+            using (var config = MdmClients.Config())
+            {
+                var search = System.Threading.Tasks.Task.Run(() => config.Service.SetInputConfigParameter(InputId, "searchMode", new[] { "True" }));
+                // While the stored gauges are closed for the search, no gauge to pair is opened yet;
+                // a connect message then, as Mwl.dll sends it, finds none.
+                WaitUntil(() => TraceLines().Any(l => l.StartsWith("MwlClose")));
+                ((MahrIntegratedWirelessReceiver)_plugin.Inputs[InputId]).MessageCallback((int)MwlMessageIdEnum.WM_MarWL_DeviceConnected, 15, 1);
+                search.Wait();
+                Assert.Equal(9, TraceLines().Count(l => l.StartsWith("MwlClose")));
             }
         }
 
