@@ -17,6 +17,7 @@ namespace Telvatec.Mdm.Plugins
         private static object _writeFTDILock = new object();
         private ManualResetEvent _eventHandle;
         private BackgroundWorker _worker;
+        private bool _searching;
 
         private static Logger _logger = LogManager.GetLogger();
 
@@ -36,12 +37,19 @@ namespace Telvatec.Mdm.Plugins
         
         /// <summary>
         /// The timer has AutoReset off, so it is re-armed only after the scan finishes, and only
-        /// while the output is active. A slow scan therefore never overlaps the next one.
+        /// until the output is shut down. A slow scan therefore never overlaps the next one, and
+        /// ShutDownOutput waits for a running scan, so none opens the device after it.
         /// </summary>
         private void FindValtetraFtdiTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            FindValtetraFTDI();
-            _findValtetraFtdiTimer.Enabled = IsActive;
+            lock (_findValtetraFtdiTimer)
+            {
+                if (_searching)
+                {
+                    FindValtetraFTDI();
+                    _findValtetraFtdiTimer.Enabled = IsActive;
+                }
+            }
         }
         
         #region overrides
@@ -65,6 +73,10 @@ namespace Telvatec.Mdm.Plugins
 
         public override void ShutDownOutput()
         {
+            lock (_findValtetraFtdiTimer)
+            {
+                _searching = false;
+            }
             _findValtetraFtdiTimer.Enabled = false;
             // InitializeOutput must have run first, because it creates _ftdiDevice.
             if (_ftdiDevice.IsOpen)
@@ -75,6 +87,7 @@ namespace Telvatec.Mdm.Plugins
 
         public override void InitializeOutput()
         {
+            _searching = true;
             _ftdiDevice = new FTDI();
             FindValtetraFTDI();
             _findValtetraFtdiTimer.Enabled = true;
@@ -164,7 +177,7 @@ namespace Telvatec.Mdm.Plugins
             _ftdiDevice.SetEventNotification(1, _eventHandle);
             _worker = new BackgroundWorker();
             _worker.DoWork += Worker_DoWork;
-            _worker.RunWorkerAsync();
+            _worker.RunWorkerAsync(_eventHandle);
             _logger.Debug("Valtetra connected");
         }
 
@@ -210,16 +223,19 @@ namespace Telvatec.Mdm.Plugins
             uint ftdiBytesAvail = 0;
             uint bytesRead = 0;
             string data = "";
+            // Each connection has its own event, so a worker whose device was closed and opened
+            // again by a later connection stops and leaves the reading to that connection's worker.
+            ManualResetEvent eventHandle = (ManualResetEvent)e.Argument;
             //Rx Stuff
-            while (_ftdiDevice.IsOpen)
+            while (_ftdiDevice.IsOpen && eventHandle == _eventHandle)
             {
                 // The 200 ms timeout lets the loop re-check IsOpen, so the worker stops soon after
                 // the device is closed elsewhere.
-                if (_eventHandle.WaitOne(200))
+                if (eventHandle.WaitOne(200))
                 {
                     // The event is manual-reset and must be cleared by hand before draining, or
                     // WaitOne would return at once forever.
-                    _eventHandle.Reset();
+                    eventHandle.Reset();
                     // The buffer is drained until the driver reports zero bytes, since one
                     // notification can cover several arrivals.
                     while (_ftdiDevice.GetRxBytesAvailable(ref ftdiBytesAvail) == FTDI.FT_STATUS.FT_OK)

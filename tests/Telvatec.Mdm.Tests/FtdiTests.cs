@@ -429,5 +429,30 @@ namespace Telvatec.Mdm.Tests
                 }
             }
         }
+
+        [Fact]
+        public void ShutDownOutputKeepsTheAdapterClosed()
+        {
+            using (FtdiAdapter valtetra = new FtdiAdapter("VT0003", "Valtetra Input blue-DAT"))
+            {
+                ZalveLinPlugin output = new ZalveLinPlugin("id");
+                try
+                {
+                    _service.JoinOutputPlugin(output);
+                    FtdiAdapter.Poll(() => valtetra.Handles().Length == 1, () => "handle on the Valtetra adapter");
+                    // As the service's stop does: shut down, still active. A value still on its
+                    // way then fails to be written, which restarts the search.
+                    output.ShutDownOutput();
+                    output.ReceiveMeasureData(new EventMeasureData("+1.000", null));
+                    Thread.Sleep(3500);
+                    Assert.Empty(valtetra.Handles());
+                }
+                finally
+                {
+                    output.ShutDownOutput();
+                    Database.Instance.OutputList.Remove(output.Id);
+                }
+            }
+        }
     }
 }
