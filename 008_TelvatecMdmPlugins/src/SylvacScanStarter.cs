@@ -32,10 +32,14 @@ namespace Telvatec.Mdm.Plugins
         public void StartScan(SylvacBluetoothReceiver receiver)
         {
             // A receiver already waiting is not queued twice, but one that is scanning right now
-            // can be queued again.
-            if (!FifoBuffer.Contains(receiver))
+            // can be queued again. Receivers queue from their own threads while the worker
+            // dequeues, so the queue is only touched under its lock.
+            lock (FifoBuffer)
             {
-                FifoBuffer.Enqueue(receiver);
+                if (!FifoBuffer.Contains(receiver))
+                {
+                    FifoBuffer.Enqueue(receiver);
+                }
             }
         }
 
@@ -49,7 +53,11 @@ namespace Telvatec.Mdm.Plugins
                 {
                     if (FifoBuffer.Count > 0)
                     {
-                        var receiver = FifoBuffer.Dequeue();
+                        SylvacBluetoothReceiver receiver;
+                        lock (FifoBuffer)
+                        {
+                            receiver = FifoBuffer.Dequeue();
+                        }
                         // A faulty or inactive receiver is dropped from the queue here and is not
                         // queued again.
                         if (!receiver.HasError && receiver.IsActive)
@@ -58,7 +66,17 @@ namespace Telvatec.Mdm.Plugins
                             _logger.Debug("Scan on Receiver {0}",receiver.Id);
                             currentReceiver = receiver;
                             receiver.ScanFinished += ScanFinished;
-                            receiver.StartScan();
+                            try
+                            {
+                                receiver.StartScan();
+                            }
+                            catch (Exception ex)
+                            {
+                                // A scan that cannot start is finished at once, so the loop goes
+                                // on with the next receiver.
+                                _logger.WarningException(ex, "Cannot scan on Receiver {0}", receiver.Id);
+                                ScanFinished(receiver);
+                            }
                         }
                     }
                 }

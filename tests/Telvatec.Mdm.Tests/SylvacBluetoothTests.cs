@@ -160,6 +160,18 @@ namespace Telvatec.Mdm.Tests
         }
 
         [Fact]
+        public void ScansGoOnAfterAReceiverFailsToStartOne()
+        {
+            SylvacBluetoothReceiver receiver = Join();
+            int scans = 0;
+            receiver._sylvacWrapper.ScanStop += (sender, e) => Interlocked.Increment(ref scans);
+            // The library of this receiver is not started, so its scan throws.
+            _plugin.ScanStarter.StartScan(new SylvacBluetoothReceiver(_plugin, "SylvacBluetooth_DONGLE02", new SylvacDllWrapper(), new DeviceInfo { uniqueId = "DONGLE02" }));
+            // The scan running or waiting now, then one after the failed one.
+            BluetoothClassicTests.Poll(() => scans >= 2);
+        }
+
+        [Fact]
         public void InstrumentsSurviveAReload()
         {
             Join();
