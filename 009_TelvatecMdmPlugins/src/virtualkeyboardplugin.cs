@@ -271,9 +271,10 @@ namespace Telvatec.Mdm.Plugins
                     throw new InvalidValueException(Id, parameter, value);
                 }
 
-                // Reset to the culture value first. SetDecimalSeperator does not change the
-                // separators for Disabled, so this value stays in effect in that mode.
+                // Reset to the culture values first. SetDecimalSeperator does not change the
+                // separators for Disabled, so these values stay in effect in that mode.
                 _currentDecimalSeperator = System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.CurrencyDecimalSeparator;
+                _currentGroupSeperator = System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.CurrencyGroupSeparator;
 
                 parameterList["decimalOption"] = value;
 
@@ -457,10 +458,10 @@ namespace Telvatec.Mdm.Plugins
                    if (opValue.Equals(String.Empty)) opValue="0";
 
                     // Collapses a group separator that is directly followed by zeros, together
-                    // with those zeros. With Dot mode, ",005" becomes "5", and ",0" becomes an
-                    // empty string, so the next test indexes past the end. The same happens if the
-                    // remainder is a single group separator, because opValue[1] is then read.
-                    while (opValue[0].Equals(_currentGroupSeperator.ToCharArray()[0]) && opValue[1].Equals("0".ToCharArray()[0]))
+                    // with those zeros. With Dot mode, ",005.1" becomes "5.1". In Disabled mode
+                    // the marks are the device's own and were not swapped, so a leading mark is
+                    // its decimal mark: nothing is collapsed, and the mark gets its zero back.
+                    while (_decimalOption != DecimalMarkMode.Disabled && opValue[0].Equals(_currentGroupSeperator.ToCharArray()[0]) && opValue[1].Equals("0".ToCharArray()[0]))
                     {
                         opValue = opValue.Substring(1).TrimStart('0');
                         
@@ -468,7 +469,7 @@ namespace Telvatec.Mdm.Plugins
 
                     // Restores a leading zero in front of a bare decimal mark, so "+.5" becomes
                     // "+0.5".
-                    if(opValue[0].Equals(_currentDecimalSeperator.ToCharArray()[0]))
+                    if(opValue[0].Equals(_currentDecimalSeperator.ToCharArray()[0]) || _decimalOption == DecimalMarkMode.Disabled && opValue[0].Equals(_currentGroupSeperator.ToCharArray()[0]))
                     {
                         opValue = "0" + opValue;
                     }
@@ -494,13 +495,13 @@ namespace Telvatec.Mdm.Plugins
                    value = value.TrimStart(' ', '0');
                    if (value.Equals(String.Empty)) return "0";
 
-                   while(value[0].Equals(_currentGroupSeperator.ToCharArray()[0]) && value[1].Equals("0".ToCharArray()[0]))
+                   while(_decimalOption != DecimalMarkMode.Disabled && value[0].Equals(_currentGroupSeperator.ToCharArray()[0]) && value[1].Equals("0".ToCharArray()[0]))
                    {
                      value = value.Substring(1).TrimStart('0');
 
                    }
 
-                   if (value[0].Equals(_currentDecimalSeperator.ToCharArray()[0]))
+                   if (value[0].Equals(_currentDecimalSeperator.ToCharArray()[0]) || _decimalOption == DecimalMarkMode.Disabled && value[0].Equals(_currentGroupSeperator.ToCharArray()[0]))
                    {
                        value = "0" + value;
                    }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Telvatec.Mdm.Interface;
 using Telvatec.Mdm.Plugins;
 using Telvatec.Mdm.Service;
@@ -156,6 +158,10 @@ namespace Telvatec.Mdm.Tests
                 Set("decimalOption", "Comma");
                 _f.ManualLine.Write("01A1,234.5\r\n");
                 _f.Config.Callbacks.WaitFor("OnBaseUpdate", Keyboard, "writeOut", "1.234,5↲");
+                // Without a decimal option the device's mark stays, and keeps its zero.
+                Set("decimalOption", "Disabled");
+                _f.ManualLine.Write("01A+0000,050\r\n");
+                _f.Config.Callbacks.WaitFor("OnBaseUpdate", Keyboard, "writeOut", "0,050↲");
             }, () =>
             {
                 Set("showPlus", "False");
@@ -177,6 +183,25 @@ namespace Telvatec.Mdm.Tests
                 _f.ManualLine.Write("01A+0034.560\r\n");
                 _f.Config.Callbacks.WaitFor("OnBaseUpdate", Keyboard, "writeOut", "34,560↲");
             }, () => Set("decimalOption", "Dot"));
+        }
+
+        [Fact]
+        public void DisabledModeKeepsTheDecimalPartOnACultureWithDotGroupMark()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            VirtualKeyboardPlugin keyboard = new VirtualKeyboardPlugin("id");
+            string[] kept = keyboard.GetOutputConfigParameter("decimalOption");
+            try
+            {
+                keyboard.SetOutputConfigParameter("decimalOption", new[] { "Disabled" });
+                Assert.Equal(new[] { "0.000", "0.000", "0.05" }, new[] { "+0.000", "0.000", "0.05" }.Select(keyboard.FormatValue));
+            }
+            finally
+            {
+                keyboard.SetOutputConfigParameter("decimalOption", kept);
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
