@@ -417,6 +417,12 @@ namespace Telvatec.Mdm.Plugins
                 try
                 {
                     MuxFormat = value[0];
+                    // ChangeMuxFormat only logs a format other than MUX10 and MUX50 and keeps the
+                    // old one, so that format is refused here.
+                    if (MuxFormat != value[0])
+                    {
+                        throw new ArgumentException(value[0]);
+                    }
                     isParameterSet = true;
                 }
                 catch (Exception ex)
