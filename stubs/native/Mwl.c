@@ -8,11 +8,12 @@
  *   MWL_GAUGES   comma list of device numbers of gauges in range; opening one of them connects it
  *   MWL_PAIRING  comma list of gauge type ids (MwlDeviceEnum) now in pairing mode; a pairing open
  *                of that type connects, and its device number then counts as in range
+ *   MWL_VALUES   comma list deviceNo=value; a data request of that gauge is answered with the value
+ *                (a gauge without one sends nothing)
  *   MWL_TRACE    file to which each open, close and data request is appended as a line
  * Messages reach the message callback from threads of the stand-in, as the stick's messages come
  * after the call that caused them: the device messages (opened, then connected) after a short delay.
- * The data callback is kept but never called: values are handed to the device's public DataCallback
- * instead (see the 004 tests).
+ * The answer to a data request reaches the data callback registered for its channel the same way.
  */
 #include <pthread.h>
 #include <stdio.h>
@@ -30,6 +31,8 @@
 #define WM_MarWL_UsbStickCountChanged 0x7ea
 #define WM_MarWL_DeviceOpened 0x7eb
 #define WM_MarWL_DeviceConnected 0x7ec
+/* No message of the stick: posted for a data request, it goes to the channel's data callback. */
+#define DATA_VALUE 0
 
 #define CHANNELS_PER_STICK 8
 #define MAX_CHANNELS 64
@@ -77,6 +80,26 @@ static int listed(const char *name, int value)
         long v = strtol(s, &end, 10);
         if (end != s && v == value)
             return 1;
+        s = strchr(s, ',');
+        if (s)
+            s++;
+    }
+    return 0;
+}
+
+/* The value MWL_VALUES gives the gauge deviceNo; 0 if it gives none. */
+static int gaugeValue(int deviceNo, double *value)
+{
+    const char *s = getenv("MWL_VALUES");
+    while (s && *s)
+    {
+        char *end;
+        long v = strtol(s, &end, 10);
+        if (end != s && *end == '=' && v == deviceNo)
+        {
+            *value = strtod(end + 1, NULL);
+            return 1;
+        }
         s = strchr(s, ',');
         if (s)
             s++;
@@ -135,11 +158,21 @@ static void *deliver(void *arg)
     usleep(m.delayMs * 1000);
     pthread_mutex_lock(&lock);
     MsgCallback cb = initialized && m.generation == generation ? msgCallback : NULL;
-    /* A device message is dropped when its channel was closed (or reused) in the meantime. */
+    DataCallback data = initialized && m.generation == generation ? channels[m.deviceId].data : NULL;
+    void *context = channels[m.deviceId].context;
+    double value;
+    /* A device message or value is dropped when its channel was closed (or reused) in the meantime. */
     if (m.seq && !(channels[m.deviceId].open && channels[m.deviceId].seq == m.seq))
+    {
         cb = NULL;
+        data = NULL;
+    }
+    if (m.messageId != DATA_VALUE || !gaugeValue(channels[m.deviceId].deviceNo, &value))
+        data = NULL;
     pthread_mutex_unlock(&lock);
-    if (cb)
+    if (data)
+        data(1, &m.deviceId, &value, context);
+    else if (cb && m.messageId != DATA_VALUE)
         cb(m.messageId, m.deviceId, m.parameter);
     return NULL;
 }
@@ -269,7 +302,10 @@ int MwlRequestData(int deviceId)
     pthread_mutex_lock(&lock);
     int result = validId(deviceId) ? MCI_SUCCESS : MCI_INVALID_DEVID;
     if (result == MCI_SUCCESS)
+    {
         trace("MwlRequestData", deviceId, channels[deviceId].deviceNo);
+        post(DATA_VALUE, deviceId, 0, 20);
+    }
     pthread_mutex_unlock(&lock);
     return result;
 }

@@ -16,7 +16,7 @@ namespace Telvatec.Mdm.Tests
     /// The Mahr i-Stick input (004) joined behind the licence to the service hosted in the test
     /// process, on the Mwl.dll stand-in (stubs/native/Mwl.c). The stand-in's stick and gauges are
     /// set through its MWL_* environment variables; it writes each open, close and data request
-    /// to the MWL_TRACE file.
+    /// to the MWL_TRACE file, and answers a data request with the gauge's value from MWL_VALUES.
     /// </summary>
     public class MahrIntegratedWirelessTests : IDisposable
     {
@@ -35,6 +35,7 @@ namespace Telvatec.Mdm.Tests
             Environment.SetEnvironmentVariable("MWL_STICKS", "1");
             Environment.SetEnvironmentVariable("MWL_GAUGES", "4711,4712");
             Environment.SetEnvironmentVariable("MWL_PAIRING", null);
+            Environment.SetEnvironmentVariable("MWL_VALUES", null);
             Environment.SetEnvironmentVariable("MWL_TRACE", _trace);
         }
 
@@ -79,18 +80,24 @@ namespace Telvatec.Mdm.Tests
         [Fact]
         public void ValueOfGaugeReachesMeasurementClient()
         {
+            // Each gauge answers the data request with a value of its own.
+            Environment.SetEnvironmentVariable("MWL_VALUES", "4711=12.345,4712=9.5");
             _service.JoinInputPlugin(_plugin);
-            MahrIntegratedWirelessDevice device = Device("4711");
-            WaitUntil(() => device.Connected);
+            using (var config = MdmClients.Config())
             using (var measurement = MdmClients.Measurement())
             {
+                WaitUntil(() => Connected(config, "4711"));
                 Assert.True(measurement.Service.SubscribeMeasurementCallback("CAQ"));
-                // The stand-in never calls the data callback, so the test hands the values to it as
-                // Mwl.dll would: one of another gauge, then one of this gauge.
-                device.DataCallback(1, new[] { device.DeviceId + 1 }, new[] { 9.5 }, IntPtr.Zero);
-                device.DataCallback(1, new[] { device.DeviceId }, new[] { 12.345 }, IntPtr.Zero);
+                // 4712 joins after the first value: under Mono's WCF, two first callbacks to a client
+                // at the same moment fail, and the service drops the client.
+                measurement.Service.RequestMeasurements(new[] { InputId }, LedStatusEnum.NONE);
                 measurement.Callbacks.WaitFor("OnNewMeasure", InputId, "4711", 12.345.ToString());
-                Assert.Single(measurement.Callbacks.Calls, c => c[0] == "OnNewMeasure");
+                config.Service.SetDeviceConfigParameter(InputId, "4712", "isActive", new[] { "True" });
+                WaitUntil(() => Connected(config, "4712"));
+                measurement.Service.RequestMeasurements(new[] { InputId }, LedStatusEnum.NONE);
+                WaitUntil(() => measurement.Callbacks.Calls.Count(c => c[0] == "OnNewMeasure") == 3);
+                Assert.Equal(new[] { "4711 " + 12.345, "4711 " + 12.345, "4712 " + 9.5 },
+                    measurement.Callbacks.Calls.Where(c => c[0] == "OnNewMeasure").Select(c => c[2] + " " + c[3]).OrderBy(s => s));
             }
         }
 
@@ -195,11 +202,6 @@ namespace Telvatec.Mdm.Tests
                 File.Delete(zipPath);
                 File.Delete(Path.Combine(MdmPaths.PluginFolder, "MahrReloadTest.txt"));
             }
-        }
-
-        private MahrIntegratedWirelessDevice Device(string serialNumber)
-        {
-            return (MahrIntegratedWirelessDevice)_plugin.Inputs[InputId].StoredDevices[serialNumber];
         }
 
         private static bool Connected(MdmClient<MdmWcfConfigInterface> config, string serialNumber)
