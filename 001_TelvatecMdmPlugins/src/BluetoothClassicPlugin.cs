@@ -4,6 +4,7 @@ using System.Timers;
 using Telvatec.Mdm.Interface;
 using InTheHand.Net.Bluetooth;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using Telvatec.Common.Logging;
 
 namespace Telvatec.Mdm.Plugins
@@ -34,6 +35,8 @@ namespace Telvatec.Mdm.Plugins
             CheckDongle();
         }
 
+        // Synchronized: LoadPlugin runs a check on the caller's thread while the timer's may run.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void CheckDongle()
         {
             var radioHardware = BluetoothRadio.PrimaryRadio;
@@ -112,6 +115,11 @@ namespace Telvatec.Mdm.Plugins
         /// </summary>
         public void UnloadPlugin()
         {
+            // The poll stops until LoadPlugin's check starts it again; the receiver is switched off
+            // and marked in error, so the next check that finds the adapter adds and starts it.
+            _checkDongleTimer.Stop();
+            _receiver.IsActive = false;
+            _receiver.HasError = true;
         }
         public void SavePluginSettings()
         {
@@ -123,8 +131,8 @@ namespace Telvatec.Mdm.Plugins
         public void LoadPluginSettings()
         {
             UnloadPlugin();
-            // Clearing inputs then calling LoadPlugin relies on the receiver's HasError to decide
-            // whether it is added again.
+            // UnloadPlugin has set the receiver's HasError, so LoadPlugin adds it again while the
+            // adapter is present.
             _inputs.Clear();
             if (UpdatedInputs != null)
                 UpdatedInputs(this, new EventArgs());

@@ -426,6 +426,12 @@ namespace Telvatec.Mdm.Plugins
                         }
 
                     }
+                    catch (Exception ex)
+                    {
+                        // A read that failed on a lost or closed link must not escape this pool
+                        // thread; the finally below ends the session or reads again.
+                        _logger.InfoException(ex, "Error while reading from {0}", btDevice.SerialNumber);
+                    }
                     finally
                     {
                         try
@@ -583,9 +589,10 @@ namespace Telvatec.Mdm.Plugins
                 }
             }
 
-            // ShutDownInput assumes InitializeInput created the component; InitializeInput builds
-            // a new one.
-            _btComponent.Dispose();
+            // There is no component when InitializeInput found no supported radio or an earlier
+            // shutdown released it; InitializeInput builds a new one.
+            if (_btComponent != null)
+                _btComponent.Dispose();
             _btComponent = null;
         }
 

@@ -91,6 +91,19 @@ namespace Telvatec.Mdm.Tests
         }
 
         [Fact]
+        public void ReceiverIsAddedAgainBySettingsReloadWithTheRadio()
+        {
+            using (var config = Join("TELVATEC12345,00A0B0C0D041,47141,paired"))
+            {
+                _plugin.LoadPluginSettings();
+                Assert.Contains(InputId, config.Service.GetMainConfigParameter("Inputs"));
+                // It starts again: its first search lists the stored gauge once more.
+                Poll(() => config.Callbacks.Calls.Count(c => c.SequenceEqual(new[] { "OnBaseUpdate", InputId, "deviceList", "" })) >= 2);
+                Assert.Equal("12345", config.Service.GetDeviceList(InputId, "stored").Single().SerialNumber);
+            }
+        }
+
+        [Fact]
         public void RememberedGaugeIsStoredUnderTheDigitsOfItsName()
         {
             using (var config = Join("TELVATEC12345,00A0B0C0D001,47101,paired;TELVATEC1234,00A0B0C0D002,47102,paired;"
