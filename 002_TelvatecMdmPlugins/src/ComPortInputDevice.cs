@@ -607,6 +607,9 @@ namespace Telvatec.Mdm.Plugins
             
             if (IsActive == true)
             {
+                // The timer lock is taken first, in the test tick's order, since a failed write
+                // restarts the timer.
+                lock (_comPortTestTimer)
                 lock (_lockComPort)
                 {
                     try

@@ -129,7 +129,7 @@ namespace Telvatec.Mdm.Plugins
                                 {
                                     try
                                     {
-                                        string portname = (string)item.Attribute("PortName");
+                                        string portname = (string)item.Attribute("PortName") ?? "";
                                         string serial = (string)item.Attribute("Serialnumber");
                                         ComPortInputDevice comPortInputDevice = new ComPortInputDevice(_receiver, serial, portname);
 
@@ -189,16 +189,21 @@ namespace Telvatec.Mdm.Plugins
                                         System.IO.Ports.StopBits temp_Stopbits = System.IO.Ports.StopBits.One;
                                         try
                                         {
-                                            Enum.TryParse<System.IO.Ports.StopBits>(item.Attribute("Stopbits").Value, out temp_Stopbits);
+                                            // Text that does not parse keeps One, not the zero
+                                            // value None, which a port refuses.
+                                            if (!Enum.TryParse<System.IO.Ports.StopBits>(item.Attribute("Stopbits").Value, out temp_Stopbits))
+                                            {
+                                                temp_Stopbits = System.IO.Ports.StopBits.One;
+                                            }
                                         }
                                         catch
                                         {
 
                                         }
                                         comPortInputDevice.Stopbits = temp_Stopbits;
-                                        // A missing InstanceName stays null, since the string cast
-                                        // of a null attribute gives null.
-                                        comPortInputDevice.InstanceName = (string)item.Attribute("InstanceName");
+                                        // The string cast of a missing attribute gives null, which
+                                        // could not be saved again, so the defaults apply then.
+                                        comPortInputDevice.InstanceName = (string)item.Attribute("InstanceName") ?? "";
                                         string name = "";
                                         try
                                         {
@@ -216,10 +221,7 @@ namespace Telvatec.Mdm.Plugins
 
                                         try
                                         {
-                                            // A missing attribute sets null rather than "ComPort",
-                                            // because the cast does not throw; the catch only
-                                            // guards against unexpected failures.
-                                            comPortInputDevice.DeviceType = (string)item.Attribute("DeviceType");
+                                            comPortInputDevice.DeviceType = (string)item.Attribute("DeviceType") ?? "ComPort";
                                         }
                                         catch
                                         {
@@ -228,7 +230,7 @@ namespace Telvatec.Mdm.Plugins
 
                                         try
                                         {
-                                            comPortInputDevice.ReactOutputId = (string)item.Attribute("ReactOutputID");
+                                            comPortInputDevice.ReactOutputId = (string)item.Attribute("ReactOutputID") ?? "";
                                         }
                                         catch
                                         {
@@ -270,8 +272,8 @@ namespace Telvatec.Mdm.Plugins
                                         _logger.WarningException(e3, "Cannot load ComPortInput Config");
                                     }
                                 }
-                                // The receiver is put back into the inputs only when at least one
-                                // device loaded; otherwise it is not re-added.
+                                // The receiver is put back into the inputs whether or not a device
+                                // loaded.
                                 if (_receiver.StoredDevices.Count > 0)
                                 {
                                     _inputs.Add(_receiver.Id, _receiver);
@@ -282,6 +284,7 @@ namespace Telvatec.Mdm.Plugins
                                 }
                                 else
                                 {
+                                    _inputs.Add(_receiver.Id, _receiver);
                                     _receiver.IsActive = true;
                                 }
                             }
@@ -359,10 +362,13 @@ namespace Telvatec.Mdm.Plugins
 
             try
             {
-                // Save failures are swallowed; the settings on disk then stay as they were.
+                // Save failures are logged; the settings on disk then stay as they were.
                 settings.Save(_settingsFile);
             }
-            catch (Exception) { }
+            catch (Exception e)
+            {
+                _logger.WarningException(e, "ComPort failed to save settingsFile: {0}", this._settingsFile);
+            }
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
 using System.Management;
+using System.Runtime.CompilerServices;
 using System.Timers;
 using Telvatec.Common.Logging;
 using Telvatec.Mdm.Interface;
@@ -31,10 +32,13 @@ namespace Telvatec.Mdm.Plugins
         } 
        
 
+        // Synchronized: a slow WMI query can outlast the next tick, and a search mode change calls
+        // this on the caller's thread, so scans would otherwise overlap on NewDevices.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void SearchNewDevices(object sender, EventArgs e)
         {
-            // The timer is stopped first so a slow WMI query cannot overlap the next tick; it only
-            // restarts while search mode is on, so leaving search mode ends the polling.
+            // The timer only restarts while search mode is on, so leaving search mode ends the
+            // polling.
             _searchForNewDevices.Stop();
             _logger.Trace("ComPortReceiver SearchNewDevices.");
             if (IsInSearchMode)

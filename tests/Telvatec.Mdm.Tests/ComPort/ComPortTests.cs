@@ -8,6 +8,7 @@ using System.Reflection;
 using System.ServiceModel;
 using System.Text;
 using System.Threading;
+using System.Xml.Linq;
 using Ionic.Zip;
 using Telvatec.Mdm.Plugins;
 using Telvatec.Mdm.Service;
@@ -256,6 +257,50 @@ namespace Telvatec.Mdm.Tests
             {
                 _config.SetDeviceConfigParameter(InputId, Serial, "portName", new[] { ComPortFixture.PortName(0) });
                 _config.SetDeviceConfigParameter(InputId, Serial, "BaudRate", new[] { "19200" });
+            }
+        }
+
+        /// <summary>
+        /// A plug-in of its own loads a receiver holding this device entry and saves; the fixture's
+        /// settings file is put back.
+        /// </summary>
+        private static XDocument LoadAndSave(string device, out ComPortInputPlugin plugin)
+        {
+            string file = Path.Combine(MdmPaths.PluginFolder, "ComPortInputConfig.xml");
+            string kept = File.ReadAllText(file);
+            try
+            {
+                File.WriteAllText(file, "<receivers><receiver ID=\"" + InputId + "\" isActive=\"true\"><Devices>" + device + "</Devices></receiver></receivers>");
+                plugin = new ComPortInputPlugin();
+                plugin.LoadPlugin();
+                plugin.SavePluginSettings();
+                return XDocument.Load(file);
+            }
+            finally
+            {
+                File.WriteAllText(file, kept);
+            }
+        }
+
+        [Fact]
+        public void ReceiverWhoseDevicesAllFailToLoadIsListed()
+        {
+            ComPortInputPlugin plugin;
+            // No baud rate: the device is not loaded.
+            LoadAndSave("<comPort-Device Serialnumber=\"NoBaud\" PortName=\"/tmp/mdmComPort1\" />", out plugin);
+            Assert.Equal(new[] { InputId }, plugin.Inputs.Keys);
+        }
+
+        [Fact]
+        public void DeviceLackingAttributesIsSavedWithDefaults()
+        {
+            ComPortInputPlugin plugin;
+            XElement saved = LoadAndSave("<comPort-Device Serialnumber=\"Bare\" BaudRate=\"9600\" />", out plugin).Descendants("comPort-Device").Single();
+            Assert.Equal("Bare", (string)saved.Attribute("Serialnumber"));
+            Assert.Equal("ComPort", (string)saved.Attribute("DeviceType"));
+            foreach (string name in new[] { "InstanceName", "ReactOutputID", "PortName" })
+            {
+                Assert.Equal("", (string)saved.Attribute(name));
             }
         }
 
