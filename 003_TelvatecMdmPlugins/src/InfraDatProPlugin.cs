@@ -170,11 +170,11 @@ namespace Telvatec.Mdm.Plugins
                                         device.IsActive = false;
                                     }
                                     // Casting a missing attribute to string yields null, not an
-                                    // exception, so the fallback name and type below apply only to
-                                    // a thrown error.
+                                    // exception, so the fallbacks are also given for null, which
+                                    // could not be saved again.
                                     try
                                     {
-                                        device.Name = (string)xDevice.Attribute("Name");
+                                        device.Name = (string)xDevice.Attribute("Name") ?? "infra-DAT " + device.SerialNumber;
                                     }
                                     catch
                                     {
@@ -182,7 +182,7 @@ namespace Telvatec.Mdm.Plugins
                                     }
                                     try
                                     {
-                                        device.DeviceType = (string)xDevice.Attribute("DeviceType");
+                                        device.DeviceType = (string)xDevice.Attribute("DeviceType") ?? "infra-DAT";
                                     }
                                     catch
                                     {
@@ -190,7 +190,7 @@ namespace Telvatec.Mdm.Plugins
                                     }
                                     try
                                     {
-                                        device.ReactOutputId = (string)xDevice.Attribute("ReactOutputID");
+                                        device.ReactOutputId = (string)xDevice.Attribute("ReactOutputID") ?? "";
                                     }
                                     catch
                                     {
@@ -228,9 +228,9 @@ namespace Telvatec.Mdm.Plugins
                                 receiver.IsActive = isActive;
                             }
                         }
-                        catch
+                        catch (Exception exr)
                         {
-                        
+                            _logger.WarningException(exr, "Failed to load infra-DAT receiver");
                         }
                     }
                     UpdateInputs();
@@ -303,7 +303,7 @@ namespace Telvatec.Mdm.Plugins
                         receiverIds.Add(id);
                         if (_inputs.ContainsKey(id))
                         {
-                            _logger.Debug("InfraDatPro old Device found:", device.FTDISerialNumber);
+                            _logger.Debug("InfraDatPro old Device found: {0}", device.FTDISerialNumber);
                             //alt Geräte wieder einbinden
                             if (_inputs[id].HasError)
                             {
@@ -313,7 +313,7 @@ namespace Telvatec.Mdm.Plugins
                         }
                         else
                         {
-                            _logger.Debug("InfraDatPro new Device found:", device.FTDISerialNumber);
+                            _logger.Debug("InfraDatPro new Device found: {0}", device.FTDISerialNumber);
                             //neue Geräte einbinden
                             InfraDatProReceiver receiver = new InfraDatProReceiver(this, id, device);
                             // HasError starts true in the constructor; clearing it here lets

@@ -464,11 +464,12 @@ namespace Telvatec.Mdm.Plugins
 
         private void SetReceiverChannel(string sChannel)
         {
+            // Waits up to 3 seconds for any running handshake to finish, outside the lock, which
+            // the reader needs to end it; if it does not, the change is dropped and logged.
+            _inMeasurement.WaitOne(3000);
             lock (_lockReceiver) 
             {
-                // Waits up to 3 seconds for any running handshake to finish; if it does not, the
-                // change is dropped and logged.
-                if (_inMeasurement.WaitOne(3000))
+                if (_inMeasurement.WaitOne(0))
                 {
                     int channel = int.Parse(sChannel);
                     // Only channels 1 to 69 are accepted; the non-numeric text makes int.Parse
@@ -498,9 +499,11 @@ namespace Telvatec.Mdm.Plugins
 
         private void SetSenderChannel()
         {
+            // Waits outside the lock, which the reader needs to end a running handshake.
+            _inMeasurement.WaitOne(3000);
             lock (_lockReceiver) 
             {
-                if (_inMeasurement.WaitOne(3000))
+                if (_inMeasurement.WaitOne(0))
                 {
                     _inMeasurement.Reset();
                     _logger.Debug("Block all other Requests to Receiver");

@@ -6,6 +6,8 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Xml.Linq;
 using Ionic.Zip;
 using Telvatec.Mdm.Interface;
 using Telvatec.Mdm.Plugins;
@@ -288,6 +290,53 @@ namespace Telvatec.Mdm.Tests
             Assert.Equal(new[] { "20" }, config.Service.GetInputConfigParameter("InfraDatPro_IDP4", "channel"));
             // Sensors stay on the old channel, so they are dropped.
             Assert.Empty(config.Service.GetDeviceList("InfraDatPro_IDP4", "stored"));
+        }
+
+        [Fact]
+        public async Task ChannelAndSearchAskedDuringAHandshakeFollowIt()
+        {
+            FtdiAdapter adapter = Use(new FtdiAdapter("IDPA", Transceiver));
+            var config = Use(MdmClients.Config());
+            Join();
+            adapter.Expect("KE\r");
+            adapter.Send("OK\r");
+            adapter.Expect("GET\r");
+            adapter.Send("FQ,36\rID,TX-4711\rRM\r");
+            adapter.Expect("EKO\r");
+            WaitForInput(config, "InfraDatPro_IDPA");
+            // Each is asked while a handshake runs, which its end (EK3) lets through.
+            Task channel = Task.Run(() => config.Service.SetInputConfigParameter("InfraDatPro_IDPA", "channel", new[] { "20" }));
+            Thread.Sleep(1000);
+            adapter.Send("EK3\r");
+            adapter.Expect("KE\r");
+            adapter.Send("OK\r");
+            adapter.Expect("SFQ,14\r");
+            adapter.Send("FQ\r");
+            adapter.Expect("EKO\r");
+            await channel;
+            Task search = Task.Run(() => config.Service.SetInputConfigParameter("InfraDatPro_IDPA", "searchAndConfigure", new string[0]));
+            Thread.Sleep(1000);
+            adapter.Send("EK3\r");
+            adapter.Expect("KE\r");
+            adapter.Send("OK\r");
+            adapter.Expect("SFQ,36\r");
+            await search;
+        }
+
+        [Fact]
+        public void SensorLackingNameAndTypeIsSavedWithDefaults()
+        {
+            MdmPaths.WritePluginSettings("infra-DAT-Config.xml",
+                "<receivers><receiver ID=\"InfraDatPro_IDPB\" isActive=\"true\"><Devices><infra-DAT-Device Serialnumber=\"12345678\" isActive=\"true\" /></Devices></receiver></receivers>");
+            var config = Use(MdmClients.Config());
+            Join();
+            WaitForInput(config, "InfraDatPro_IDPB");
+            config.Service.SetDeviceConfigParameter("InfraDatPro_IDPB", "12345678", "isActive", new[] { "False" });
+            XElement sensor = XDocument.Load(SettingsFile).Descendants("infra-DAT-Device").Single();
+            Assert.False((bool)sensor.Attribute("isActive"));
+            Assert.Equal("infra-DAT 12345678", (string)sensor.Attribute("Name"));
+            Assert.Equal("infra-DAT", (string)sensor.Attribute("DeviceType"));
+            Assert.Equal("", (string)sensor.Attribute("ReactOutputID"));
         }
 
         [Fact]
