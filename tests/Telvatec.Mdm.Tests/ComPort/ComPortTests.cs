@@ -215,6 +215,8 @@ namespace Telvatec.Mdm.Tests
         public void TwoLinesInOneReadGiveEachValueOnce()
         {
             _fixture.Deliver(0, "1.5\r\n2.5\r\n");
+            _measured.WaitFor("OnNewMeasure", InputId, Serial, "2.5");
+            // Read on its own, after both lines were taken from the buffer.
             _fixture.Deliver(0, "3.5\r\n");
             string[] values = { "1.5", "2.5", "3.5" };
             foreach (string value in values)
