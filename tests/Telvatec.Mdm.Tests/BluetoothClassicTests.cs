@@ -26,8 +26,9 @@ namespace Telvatec.Mdm.Tests
 
         public void Dispose()
         {
-            // Without the radio the plug-in shuts its receiver down. Its UnloadPlugin does nothing
-            // and its radio poll would bring it back into the next test's service, so the poll's
+            // Without the radio the plug-in shuts its receiver down. The host's stop unloads it,
+            // which stops its radio poll, but a check running just then starts the poll again, and
+            // the poll would bring the receiver back into the next test's service; so the poll's
             // timer is disposed.
             Environment.SetEnvironmentVariable(Gauges, null);
             Poll(() => !_plugin.Inputs.ContainsKey(InputId) || _plugin.Inputs[InputId].HasError);
