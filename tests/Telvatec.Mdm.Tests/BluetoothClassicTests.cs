@@ -26,8 +26,9 @@ namespace Telvatec.Mdm.Tests
 
         public void Dispose()
         {
-            // Without the radio the plug-in shuts its receiver down. Its UnloadPlugin does nothing
-            // and its radio poll would bring it back into the next test's service, so the poll's
+            // Without the radio the plug-in shuts its receiver down. The host's stop unloads it,
+            // which stops its radio poll, but a check running just then starts the poll again, and
+            // the poll would bring the receiver back into the next test's service; so the poll's
             // timer is disposed.
             Environment.SetEnvironmentVariable(Gauges, null);
             Poll(() => !_plugin.Inputs.ContainsKey(InputId) || _plugin.Inputs[InputId].HasError);
@@ -87,6 +88,19 @@ namespace Telvatec.Mdm.Tests
                 Environment.SetEnvironmentVariable(Gauges, ";");
                 Poll(() => config.Service.GetMainConfigParameter("Inputs").Contains(InputId));
                 Assert.Equal(new[] { "infra-DAT BTS" }, config.Service.GetInputConfigParameter(InputId, "Name"));
+            }
+        }
+
+        [Fact]
+        public void ReceiverIsAddedAgainBySettingsReloadWithTheRadio()
+        {
+            using (var config = Join("TELVATEC12345,00A0B0C0D041,47141,paired"))
+            {
+                _plugin.LoadPluginSettings();
+                Assert.Contains(InputId, config.Service.GetMainConfigParameter("Inputs"));
+                // It starts again: its first search lists the stored gauge once more.
+                Poll(() => config.Callbacks.Calls.Count(c => c.SequenceEqual(new[] { "OnBaseUpdate", InputId, "deviceList", "" })) >= 2);
+                Assert.Equal("12345", config.Service.GetDeviceList(InputId, "stored").Single().SerialNumber);
             }
         }
 
