@@ -129,6 +129,20 @@ namespace Telvatec.Mdm.Tests
                 Assert.False(MdmPaths.PortAnswers(MdmPaths.ConfigPort));
                 Call(main, "OnPowerEvent", PowerBroadcastStatus.ResumeSuspend);
                 MdmPaths.WaitForPorts(true);
+                // Only the resume's event handler is left to tell config clients of a change.
+                using (var config = MdmClients.Config())
+                {
+                    Assert.True(config.Service.SubscribeConfigCallback());
+                    using (var measurement = MdmClients.Measurement())
+                    {
+                        Assert.True(measurement.Service.SubscribeMeasurementCallback("CAQ"));
+                        config.Callbacks.WaitFor("OnBaseUpdate", "Main", "WcfMeasureClientConnected", "True;CAQ");
+                        measurement.Service.UnsubscribeMeasurementCallback();
+                    }
+                    config.Callbacks.WaitFor("OnBaseUpdate", "Main", "WcfMeasureClientConnected", "False;");
+                    Thread.Sleep(1000);
+                    Assert.Single(config.Callbacks.Calls, c => c[0] == "OnBaseUpdate" && c[3] == "False;");
+                }
                 Call(main, "OnStop");
                 MdmPaths.WaitForPorts(false);
                 // A plug-in whose unload fails is logged; nothing leaves the stop's thread unhandled,
