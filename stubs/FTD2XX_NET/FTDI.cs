@@ -1,5 +1,5 @@
 // Stand-in for FTDI's managed driver wrapper FTD2XX_NET (served by no registry): only the members
-// 003 and 007 and Telvatec.Common.Serial.FtdiReceiver call, written from those callers.
+// InfraDatPro and ZalveLin and Telvatec.Common.Serial.FtdiReceiver call, written from those callers.
 // It stands for USB serial adapters. Which adapters exist comes from the environment variable
 // FTDI_STANDIN_DEVICES = "SERIAL|Description|/path/of/tty;SERIAL2|Description2|/path2" (e.g. socat pty
 // links); an adapter counts as plugged in while its path exists. An open adapter reads its tty in a

@@ -1,5 +1,5 @@
 // Stand-in for the radio and the paired gauges of the 32feet.NET 3.x API (InTheHand.Net), written
-// from the calls of 001 only; it is not the real library.
+// from the calls of BluetoothClassic only; it is not the real library.
 //
 // The radio exists while the environment variable BT_STANDIN_GAUGES is set (";" for none). It lists
 // the gauges in range, separated by ';', each as "name,address,port[,paired]":

@@ -1,5 +1,5 @@
 // Stand-in for the outside library SerialPortTester.SerialPortFixer, which no package registry serves.
-// Written from its only caller (002 ComPortInputDevice.OpenComPort), which calls Execute(portName)
+// Written from its only caller (ComPortInputDevice.OpenComPort), which calls Execute(portName)
 // right before SerialPort.Open(). The real one sets a flag of the Windows serial driver for the port;
 // there is no such flag for a Linux tty or pty, so this stand-in leaves the port as it is.
 

@@ -1,5 +1,5 @@
 // Stand-in for WPFLocalizeExtension's LocExtension (the library is served by no registry): only the
-// static lookup the configuration tool (013) calls, written from its callers.
+// static lookup the configuration tool calls, written from its callers.
 using System;
 using System.Collections.Generic;
 using System.Linq;

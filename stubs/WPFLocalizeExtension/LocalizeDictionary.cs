@@ -1,5 +1,5 @@
 // Stand-in for WPFLocalizeExtension's LocalizeDictionary (the library is served by no registry):
-// only the members the configuration tool (013) calls, written from its callers.
+// only the members the configuration tool calls, written from its callers.
 using System.ComponentModel;
 using System.Globalization;
 using System.Threading;

@@ -1,6 +1,6 @@
 /*
  * Stand-in for Mwl.dll, the vendor DLL of the Mahr i-Stick (USB radio stick for integrated-wireless
- * gauges), used by 004 through MwlWrapper.cs. Built as bin/libMwl.so; Mono finds DllImport("Mwl.dll")
+ * gauges), used by MahrIntegratedWireless through MwlWrapper.cs. Built as bin/libMwl.so; Mono finds DllImport("Mwl.dll")
  * as libMwl.so. It is no radio: it plays the stick and the gauges in range from these settings,
  * read from the environment when the library is used:
  *   MWL_STICKS   number of i-Sticks plugged in (default 1); watched while a message callback is

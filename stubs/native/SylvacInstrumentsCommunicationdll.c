@@ -1,5 +1,5 @@
 /* Stand-in for SylvacInstrumentsCommunicationdll.dll, the vendor DLL of the Bluetooth dongle that
- * plug-in 008 drives; it is not the real library. It stands for the dongles and the instruments in
+ * plug-in SylvacBluetooth drives; it is not the real library. It stands for the dongles and the instruments in
  * their range, which come from the environment variable SYLVAC_STANDIN, read by SY_init: entries
  * separated by ';', each "dongleId" or "dongleId/mac/name/port", e.g.
  *   SYLVAC_STANDIN="DONGLE01/00:11:22:33:44:55/SY289/7101;DONGLE01/00:11:22:33:44:66/SY293/7102"

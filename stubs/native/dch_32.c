@@ -1,5 +1,5 @@
 /*
- * Stand-in for dch_32.dll, the vendor DLL of the DC-Hi-Net gateway (used by 006, DcHiNetWrapper).
+ * Stand-in for dch_32.dll, the vendor DLL of the DC-Hi-Net gateway (used by ValtetraInput, DcHiNetWrapper).
  * It is not the vendor's library: it talks to a "gateway" on a serial line (e.g. a socat pty) in
  * this plain line format of its own:
  *   stand-in -> gateway:  "?\n"                   asks for the number of channels (HINET_Init2)

@@ -14,7 +14,7 @@ using Xunit;
 namespace Telvatec.Mdm.Tests
 {
     /// <summary>
-    /// Plug-in 001 behind the licence. The InTheHand.Net stand-in is the radio: BT_STANDIN_GAUGES
+    /// Plug-in BluetoothClassic behind the licence. The InTheHand.Net stand-in is the radio: BT_STANDIN_GAUGES
     /// lists the gauges in range, and each gauge's serial link is a TcpListener here.
     /// </summary>
     public class BluetoothClassicTests : IDisposable

@@ -149,7 +149,7 @@ namespace Telvatec.Mdm.Tests
     }
 
     /// <summary>
-    /// InfraDatPro (003): infra-DAT Pro transceivers on FTDI adapters, joined to the service behind
+    /// InfraDatPro: infra-DAT Pro transceivers on FTDI adapters, joined to the service behind
     /// the licence and used through its config and measurement services.
     /// </summary>
     public class InfraDatProTests : IClassFixture<MdmHostedService>, IDisposable
@@ -409,7 +409,7 @@ namespace Telvatec.Mdm.Tests
         }
     }
 
-    /// <summary>ZalveLin output (007): values of related devices go to a "Valtetra Input blue-DAT" FTDI adapter.</summary>
+    /// <summary>ZalveLin output: values of related devices go to a "Valtetra Input blue-DAT" FTDI adapter.</summary>
     public class ZalveLinTests : IClassFixture<MdmHostedService>
     {
         private readonly MdmHostedService _service;

@@ -13,7 +13,7 @@ using Xunit;
 namespace Telvatec.Mdm.Tests
 {
     /// <summary>
-    /// The Mahr i-Stick input (004) joined behind the licence to the service hosted in the test
+    /// The Mahr i-Stick input joined behind the licence to the service hosted in the test
     /// process, on the Mwl.dll stand-in (stubs/native/Mwl.c). The stand-in's stick and gauges are
     /// set through its MWL_* environment variables; it writes each open, close and data request
     /// to the MWL_TRACE file, and answers a data request with the gauge's value from MWL_VALUES.

@@ -104,7 +104,7 @@ namespace Telvatec.Mdm.Tests
     }
 
     /// <summary>
-    /// VirtualKeyboard (009) joined to the service; values of a related ManualInput device on the pty.
+    /// VirtualKeyboard joined to the service; values of a related ManualInput device on the pty.
     /// </summary>
     [Collection("SerialInputs")]
     public class VirtualKeyboardTests

@@ -42,7 +42,7 @@ namespace Telvatec.Mdm.Tests
     }
 
     /// <summary>
-    /// ManualInput (005) on a pty, through the service as its clients see it.
+    /// ManualInput on a pty, through the service as its clients see it.
     /// </summary>
     [Collection("SerialInputs")]
     public class ManualInputTests
@@ -197,7 +197,7 @@ namespace Telvatec.Mdm.Tests
     }
 
     /// <summary>
-    /// MuxInput (010) with three channels on a pty.
+    /// MuxInput with three channels on a pty.
     /// </summary>
     [Collection("SerialInputs")]
     public class MuxInputTests

@@ -111,7 +111,7 @@ namespace Telvatec.Mdm.Tests
             Start();
         }
 
-        /// <summary>MdmService.exe as built by 012 in the same configuration as the tests.</summary>
+        /// <summary>MdmService.exe as built by Telvatec.Mdm.Service in the same configuration as the tests.</summary>
         public static string ExePath
         {
             get
@@ -122,7 +122,7 @@ namespace Telvatec.Mdm.Tests
                 {
                     root = root.Parent;
                 }
-                return Path.Combine(root.FullName, "012_TelvatecMdmService", "bin", bin.Parent.Name, bin.Name, "MdmService.exe");
+                return Path.Combine(root.FullName, "Telvatec.Mdm.Service", "bin", bin.Parent.Name, bin.Name, "MdmService.exe");
             }
         }
 
@@ -279,7 +279,7 @@ namespace Telvatec.Mdm.Tests
         }
     }
 
-    /// <summary>A duplex client of one of the service's contracts (012's own interfaces); Dispose closes it.</summary>
+    /// <summary>A duplex client of one of the service's contracts (the service's own interfaces); Dispose closes it.</summary>
     public sealed class MdmClient<T> : IDisposable
     {
         private readonly DuplexChannelFactory<T> _factory;

@@ -12,7 +12,7 @@ using Xunit;
 namespace Telvatec.Mdm.Tests
 {
     /// <summary>
-    /// Plug-in 008 behind the licence, with the dongle DLL's stand-in: SYLVAC_STANDIN names the
+    /// Plug-in SylvacBluetooth behind the licence, with the dongle DLL's stand-in: SYLVAC_STANDIN names the
     /// dongle and its instruments, and each instrument's link is a TcpListener here. Mono cannot
     /// marshal the library's records back (ref structs with BSTR fields), so two steps are driven
     /// through the plug-in's own code: the dongle is handed to SylvacBluetoothPlugin.AddDongle (what

@@ -66,7 +66,7 @@ namespace Telvatec.Mdm.Tests
     }
 
     /// <summary>
-    /// Valtetra input (006) joined behind the licence to the hosted service, its gateway on
+    /// Valtetra input joined behind the licence to the hosted service, its gateway on
     /// /tmp/ttyMdmValtetra with three channels (ValtetraInput.xml names two devices, the first
     /// related to a RecordingOutput).
     /// </summary>

@@ -17,7 +17,7 @@ using Xunit;
 namespace Telvatec.Mdm.Tests
 {
     /// <summary>
-    /// The ComPort plug-in (002) joined to the service hosted in this process, behind the licence, with
+    /// The ComPort plug-in joined to the service hosted in this process, behind the licence, with
     /// its settings (ComPortInputConfig.xml) naming the socat pty /tmp/mdmComPort0; a second pair
     /// /tmp/mdmComPort1 is there for a port change. The other ends (/tmp/mdmComPortSimN) play the instrument.
     /// </summary>
