@@ -48,11 +48,11 @@ namespace Telvatec.Mdm.Service
             // ScanInternal runs inside the new domain; only the list of file names crosses back.
             try
             {
-                var scanResult = appDomain.CreateInstanceAndUnwrap(
+                var scanner = appDomain.CreateInstanceAndUnwrap(
                     Assembly.GetExecutingAssembly().FullName,
                     "Telvatec.Mdm.Service.MdmPlugInScanner") as MdmPlugInScanner;
 
-                return scanResult.ScanInternal(strPath, pluginType);
+                return scanner.ScanInternal(strPath, pluginType);
             }
             finally
             {

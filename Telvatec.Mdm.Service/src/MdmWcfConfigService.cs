@@ -341,16 +341,16 @@ namespace Telvatec.Mdm.Service {
         /// </summary>
         public IList<DeviceWcfBase> GetDevices() {
             try {
-                IList<DeviceWcfBase> _list = new List<DeviceWcfBase>();
+                IList<DeviceWcfBase> devices = new List<DeviceWcfBase>();
                 // get all devices from all inputs
                 foreach (InputBase input in Database.Instance.InputList.Values)
                 {
                     // Concat plus ToList copies the list each pass, so the result keeps input
                     // order, then device order within an input.
-                    _list = _list.Concat(input.GetDeviceList("stored")).ToList();
+                    devices = devices.Concat(input.GetDeviceList("stored")).ToList();
                 }
 
-                return _list;
+                return devices;
             }
             catch(Exception ex) {
                 _logger.ErrorException(ex, "MdmWcfConfigService GetDeviceList failed to get devicelist in Database()");
