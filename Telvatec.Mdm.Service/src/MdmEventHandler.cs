@@ -72,7 +72,7 @@ namespace Telvatec.Mdm.Service
 
             string input = ((InputBase)sender).Id;
             string data = ((EventMeasureData)e).MeasureData;
-            string serialnumber = ((DeviceWcfBase)((EventMeasureData)e).Sender).SerialNumber;
+            string serialnumber = ((EventMeasureData)e).Sender.SerialNumber;
 
             _logger.Debug("NewMeasureDataConfigService: {0} , {1} , {2}", input, serialnumber, data);
 
@@ -122,7 +122,7 @@ namespace Telvatec.Mdm.Service
 
             string input = ((InputBase)sender).Id;
             string data = ((EventMeasureData)e).MeasureData;
-            string serialnumber = ((DeviceWcfBase)((EventMeasureData)e).Sender).SerialNumber;
+            string serialnumber = ((EventMeasureData)e).Sender.SerialNumber;
             // Records the receive time per device for the measurement client path only.
             LastMeasurement[((EventMeasureData)e).Sender] = DateTime.Now;
 
