@@ -207,8 +207,7 @@ namespace Telvatec.Mdm.Service
 
             if (_logger.IsDebugEnabled)
             {
-                string v = string.Join(";", value);
-                _logger.Debug("UpdatedConfigData: {0} , {1} , {2} ", input, parameter, v);
+                _logger.Debug("UpdatedConfigData: {0} , {1} , {2} ", input, parameter, string.Join(";", value));
             }
 
             // The semaphore allows one config broadcast at a time; unlike the other handlers it
@@ -268,8 +267,7 @@ namespace Telvatec.Mdm.Service
 
             if (_logger.IsDebugEnabled)
             {
-                string v = string.Join(";", value);
-                _logger.Debug("UpdatedDeviceConfigData: {0} , {1} , {2} , {3}", input, serialNumber, parameter, v);
+                _logger.Debug("UpdatedDeviceConfigData: {0} , {1} , {2} , {3}", input, serialNumber, parameter, string.Join(";", value));
             }
 
             lock (MdmWcfConfigService.configSubscribers)
