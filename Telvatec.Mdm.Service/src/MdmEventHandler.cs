@@ -72,7 +72,7 @@ namespace Telvatec.Mdm.Service
 
             string input = ((InputBase)sender).Id;
             string data = ((EventMeasureData)e).MeasureData;
-            string serialnumber = ((DeviceWcfBase)((EventMeasureData)e).Sender).SerialNumber;
+            string serialnumber = ((EventMeasureData)e).Sender.SerialNumber;
 
             _logger.Debug("NewMeasureDataConfigService: {0} , {1} , {2}", input, serialnumber, data);
 
@@ -122,7 +122,7 @@ namespace Telvatec.Mdm.Service
 
             string input = ((InputBase)sender).Id;
             string data = ((EventMeasureData)e).MeasureData;
-            string serialnumber = ((DeviceWcfBase)((EventMeasureData)e).Sender).SerialNumber;
+            string serialnumber = ((EventMeasureData)e).Sender.SerialNumber;
             // Records the receive time per device for the measurement client path only.
             LastMeasurement[((EventMeasureData)e).Sender] = DateTime.Now;
 
@@ -207,8 +207,7 @@ namespace Telvatec.Mdm.Service
 
             if (_logger.IsDebugEnabled)
             {
-                string v = string.Join(";", value);
-                _logger.Debug("UpdatedConfigData: {0} , {1} , {2} ", input, parameter, v);
+                _logger.Debug("UpdatedConfigData: {0} , {1} , {2} ", input, parameter, string.Join(";", value));
             }
 
             // The semaphore allows one config broadcast at a time; unlike the other handlers it
@@ -268,8 +267,7 @@ namespace Telvatec.Mdm.Service
 
             if (_logger.IsDebugEnabled)
             {
-                string v = string.Join(";", value);
-                _logger.Debug("UpdatedDeviceConfigData: {0} , {1} , {2} , {3}", input, serialNumber, parameter, v);
+                _logger.Debug("UpdatedDeviceConfigData: {0} , {1} , {2} , {3}", input, serialNumber, parameter, string.Join(";", value));
             }
 
             lock (MdmWcfConfigService.configSubscribers)
