@@ -130,7 +130,7 @@ namespace Telvatec.Mdm.Tool.ViewModels
         /// </summary>
         public MeasurementDeviceModel Device { get; private set; }
 
-        private string _reactPluginNameEditable;
+        private string _reactOutputIDEditable;
 
         public string ReactOutputID
         {
@@ -149,11 +149,11 @@ namespace Telvatec.Mdm.Tool.ViewModels
 
         public string ReactOutputIDEditable
         {
-            get { return _reactPluginNameEditable; }
+            get { return _reactOutputIDEditable; }
             set
             {
-                if (value == _reactPluginNameEditable) return;
-                _reactPluginNameEditable = value;
+                if (value == _reactOutputIDEditable) return;
+                _reactOutputIDEditable = value;
                 OnPropertyChanged("ReactOutputIDEditable");
             }
         }
@@ -216,15 +216,15 @@ namespace Telvatec.Mdm.Tool.ViewModels
                 {
                     
                     Relations.Clear();
-                    foreach (var output in Device.ConnectedOutputPlugins.Keys)
+                    foreach (var outputId in Device.ConnectedOutputPlugins.Keys)
                     {
                         foreach (var outputpluginViewModel in MainViewModel.Current.OutputList.AllOutputPlugins)
                         {
-                            if (outputpluginViewModel.OutputModel.OutputID == output)
+                            if (outputpluginViewModel.OutputModel.OutputID == outputId)
                             {
                                 RelationViewModel rvm;
                                 // The relation to the react output is marked by passing true.
-                                if (ReactOutputID == output)
+                                if (ReactOutputID == outputId)
                                     rvm = new RelationViewModel(this, outputpluginViewModel, true);
                                 else
                                     rvm = new RelationViewModel(this, outputpluginViewModel, false);
@@ -266,14 +266,14 @@ namespace Telvatec.Mdm.Tool.ViewModels
         {
             // Defaults to allowed; only when protection is active can the double-click connect
             // function block it.
-            bool protectedState = true;
+            bool connectAllowed = true;
             if (FunctionPasswordProtection.Instance.IsProtected)
             {
-                protectedState =
+                connectAllowed =
                     !FunctionPasswordProtection.Instance.GetFunctionProtectionState(FunctionPasswordProtection
                         .FunctionName.ConnectByMouseDoubleClickEnabled);
             }
-            if (protectedState)
+            if (connectAllowed)
             {
                 // Nothing happens when no output is selected.
                 if (MainViewModel.Current.OutputList.SelectedOutput != null)

@@ -31,17 +31,17 @@ namespace Telvatec.Mdm.Tool.ViewModels
 
             // Visible names are refreshed before copying so the dialog shows current names.
             FunctionPasswordProtection.Instance.RefreshVisibleNames();
-            foreach (ProtectionInfo prI in FunctionPasswordProtection.Instance.ProtectionDetailList)
+            foreach (ProtectionInfo info in FunctionPasswordProtection.Instance.ProtectionDetailList)
             {
                 // Each entry is copied field by field; binding the shared entries directly would
                 // apply checkbox edits before OK.
                 ProtectionInfo item = new ProtectionInfo();
 
-                item.CanChanged = prI.CanChanged;
-                item.DefaultProtectionState = prI.DefaultProtectionState;
-                item.InternalName = prI.InternalName;
-                item.ProtectionState = prI.ProtectionState;
-                item.VisibleName = prI.VisibleName;
+                item.CanChanged = info.CanChanged;
+                item.DefaultProtectionState = info.DefaultProtectionState;
+                item.InternalName = info.InternalName;
+                item.ProtectionState = info.ProtectionState;
+                item.VisibleName = info.VisibleName;
 
                 _protectionDetailList.Add(item);
             }
@@ -70,21 +70,21 @@ namespace Telvatec.Mdm.Tool.ViewModels
         /// </summary>
         void OnSetDefaultCommandClicked()
         {
-            List<ProtectionInfo> _protectionDetailListTemp = new List<ProtectionInfo>();
-            foreach (ProtectionInfo prI in _protectionDetailList)
+            List<ProtectionInfo> defaultList = new List<ProtectionInfo>();
+            foreach (ProtectionInfo info in _protectionDetailList)
             {
                 ProtectionInfo item = new ProtectionInfo();
 
-                item.CanChanged = prI.CanChanged;
-                item.DefaultProtectionState = prI.DefaultProtectionState;
-                item.InternalName = prI.InternalName;
-                item.ProtectionState = prI.DefaultProtectionState;
-                item.VisibleName = prI.VisibleName;
+                item.CanChanged = info.CanChanged;
+                item.DefaultProtectionState = info.DefaultProtectionState;
+                item.InternalName = info.InternalName;
+                item.ProtectionState = info.DefaultProtectionState;
+                item.VisibleName = info.VisibleName;
 
-                _protectionDetailListTemp.Add(item);
+                defaultList.Add(item);
             }
 
-            ProtectionDetailList = _protectionDetailListTemp;
+            ProtectionDetailList = defaultList;
             OnPropertyChanged("ProtectionDetailList");
         }
 

@@ -290,10 +290,10 @@ namespace Telvatec.Mdm.Tool.ViewModels
                 // Invoke the event-handler, if it's attached and show the reason.
                 if (this.ErrorDialog != null)
                 {
-                    ShowNotificationEventArgs e0 = new ShowNotificationEventArgs();
+                    ShowNotificationEventArgs args = new ShowNotificationEventArgs();
                     // The message shown is the second entry of the fault detail values.
-                    e0.Data = new NotificationBoxViewModel(LocExtension.GetLocalizedValue<string>("Telvatec.Common.Language:Language:Error"), ex.Detail.Value[1]);
-                    this.ErrorDialog(this, e0);
+                    args.Data = new NotificationBoxViewModel(LocExtension.GetLocalizedValue<string>("Telvatec.Common.Language:Language:Error"), ex.Detail.Value[1]);
+                    this.ErrorDialog(this, args);
                 }
             }
             _plugin.AutoResponse = AutoResponse;
