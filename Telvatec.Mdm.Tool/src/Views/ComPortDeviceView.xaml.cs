@@ -16,10 +16,10 @@ namespace Telvatec.Mdm.Tool.Views
         public ComPortDeviceView()
         {
             InitializeComponent();
-            DataContextChanged += new DependencyPropertyChangedEventHandler(InputTreeView_DataContextChanged);
+            DataContextChanged += new DependencyPropertyChangedEventHandler(ComPortDeviceView_DataContextChanged);
         }
 
-        void InputTreeView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        void ComPortDeviceView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             // Each DataContext change moves the RemoveDialog handler from the old view model to the
             // new one.

@@ -18,10 +18,10 @@ namespace Telvatec.Mdm.Tool.Views
         {
             InitializeComponent();
 
-            DataContextChanged += InputTreeView_DataContextChanged;
+            DataContextChanged += MeasurementDeviceView_DataContextChanged;
         }
 
-        private void InputTreeView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        private void MeasurementDeviceView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             var oldViewModel = e.OldValue as MeasurementDeviceViewModel;
             if (oldViewModel != null)
@@ -65,10 +65,10 @@ namespace Telvatec.Mdm.Tool.Views
             if (e.Key == Key.A &&
                 (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
             {
-                foreach (object test in listViewer.Items)
+                foreach (object value in listViewer.Items)
                 {
                     // The items are the bound values; their containers are asked of the generator.
-                    var item = (ListViewItem)listViewer.ItemContainerGenerator.ContainerFromItem(test);
+                    var item = (ListViewItem)listViewer.ItemContainerGenerator.ContainerFromItem(value);
                     if (item != null) item.IsSelected = true;
                 }
             }

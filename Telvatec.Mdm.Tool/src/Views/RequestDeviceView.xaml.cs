@@ -17,10 +17,10 @@ namespace Telvatec.Mdm.Tool.Views
         {
             InitializeComponent();
 
-            DataContextChanged += InputTreeView_DataContextChanged;
+            DataContextChanged += RequestDeviceView_DataContextChanged;
         }
 
-        private void InputTreeView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        private void RequestDeviceView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             var oldViewModel = e.OldValue as RequestDeviceViewModel;
             if (oldViewModel != null)
