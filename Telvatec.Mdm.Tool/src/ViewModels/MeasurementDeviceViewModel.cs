@@ -117,12 +117,10 @@ namespace Telvatec.Mdm.Tool.ViewModels
 
         private void SaveActiveProtocolValues()
         {
-            var activeValues =
+            Device.ActiveProtocolValues =
                 ProtocolValues.Where(p => p.IsSelected)
                     .Select(p => p.Data)
                     .ToArray();
-
-            Device.ActiveProtocolValues = activeValues;
         }
 
         /// <summary>

@@ -57,15 +57,13 @@ namespace Telvatec.Mdm.Tool.ViewModels
         public void NewPasswordChanged(object sender, System.Windows.RoutedEventArgs routedEventArgs)
         {
             
-            System.Windows.Controls.PasswordBox source = (System.Windows.Controls.PasswordBox)sender;
-            this._newPassword = source.Password;
+            this._newPassword = ((System.Windows.Controls.PasswordBox)sender).Password;
             EnableDisableSettingDlgItems();
         }
 
         public void RepeatNewPasswordChanged(object sender, System.Windows.RoutedEventArgs routedEventArgs)
         {
-            System.Windows.Controls.PasswordBox source = (System.Windows.Controls.PasswordBox)sender;
-            this._repeatNewPassword = source.Password;
+            this._repeatNewPassword = ((System.Windows.Controls.PasswordBox)sender).Password;
             EnableDisableSettingDlgItems();
         }
 
@@ -94,8 +92,7 @@ namespace Telvatec.Mdm.Tool.ViewModels
         }
         public void KeyDownRepeatNewPw(object sender, System.Windows.RoutedEventArgs routedEventArgs)
         {
-            System.Windows.Input.KeyEventArgs keyEvArgs = (System.Windows.Input.KeyEventArgs)routedEventArgs;
-            Key key = keyEvArgs.Key;
+            Key key = ((System.Windows.Input.KeyEventArgs)routedEventArgs).Key;
 
 
             if (key == Key.Return)
@@ -112,8 +109,7 @@ namespace Telvatec.Mdm.Tool.ViewModels
 
         public void KeyDownNewPw(object sender, System.Windows.RoutedEventArgs routedEventArgs)
         {
-            System.Windows.Input.KeyEventArgs keyEvArgs = (System.Windows.Input.KeyEventArgs)routedEventArgs;
-            Key key = keyEvArgs.Key;
+            Key key = ((System.Windows.Input.KeyEventArgs)routedEventArgs).Key;
 
 
             if (key == Key.Return)

@@ -126,14 +126,12 @@ namespace Telvatec.Mdm.Tool.ViewModels
 
         public void PasswordChanged(object sender, System.Windows.RoutedEventArgs routedEventArgs)
         {
-            System.Windows.Controls.PasswordBox source = (System.Windows.Controls.PasswordBox)sender;
-            _passwordEntered = source.Password;
+            _passwordEntered = ((System.Windows.Controls.PasswordBox)sender).Password;
             EnableDisableSettingMenueItems();
         }
         public void KeyDown(object sender, System.Windows.RoutedEventArgs routedEventArgs)
         {
-            System.Windows.Input.KeyEventArgs keyEvArgs = (System.Windows.Input.KeyEventArgs)routedEventArgs;
-            Key key = keyEvArgs.Key;
+            Key key = ((System.Windows.Input.KeyEventArgs)routedEventArgs).Key;
 
 
             if (key == Key.Return)

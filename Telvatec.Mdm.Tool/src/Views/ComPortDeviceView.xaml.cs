@@ -42,10 +42,9 @@ namespace Telvatec.Mdm.Tool.Views
             if (e.DeviceVM != null)
             {
                 dlg.Data = e.DeviceVM;
-                bool? result = dlg.ShowDialog();
                 // The callback runs only on explicit confirmation; cancel or close returns false
                 // or null.
-                if (result == true)
+                if (dlg.ShowDialog() == true)
                 {
                     e.Callback(dlg.Data);
                 }

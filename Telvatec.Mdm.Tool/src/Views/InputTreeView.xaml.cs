@@ -44,8 +44,7 @@ namespace Telvatec.Mdm.Tool.Views
 
             // OneWayToSource pushes ScrollviewerOffset into the DataContext's TreeOffset and never
             // reads it back, so the view model cannot scroll the tree through it.
-            var binding = new Binding("TreeOffset") {Mode = BindingMode.OneWayToSource};
-            SetBinding(ScrollviewerOffsetProperty, binding);
+            SetBinding(ScrollviewerOffsetProperty, new Binding("TreeOffset") {Mode = BindingMode.OneWayToSource});
 
             DataContextChanged += InputTreeView_DataContextChanged;
         }
