@@ -16,10 +16,10 @@ namespace Telvatec.Mdm.Tool.Views
         public ComPortDeviceView()
         {
             InitializeComponent();
-            DataContextChanged += new DependencyPropertyChangedEventHandler(InputTreeView_DataContextChanged);
+            DataContextChanged += new DependencyPropertyChangedEventHandler(ComPortDeviceView_DataContextChanged);
         }
 
-        void InputTreeView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        void ComPortDeviceView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             // Each DataContext change moves the RemoveDialog handler from the old view model to the
             // new one.
@@ -42,10 +42,9 @@ namespace Telvatec.Mdm.Tool.Views
             if (e.DeviceVM != null)
             {
                 dlg.Data = e.DeviceVM;
-                bool? result = dlg.ShowDialog();
                 // The callback runs only on explicit confirmation; cancel or close returns false
                 // or null.
-                if (result == true)
+                if (dlg.ShowDialog() == true)
                 {
                     e.Callback(dlg.Data);
                 }
