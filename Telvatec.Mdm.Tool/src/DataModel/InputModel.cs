@@ -110,7 +110,7 @@ namespace Telvatec.Mdm.Tool.DataModel {
 
                 // The specialized type is used only when exactly one subclass matches. With zero
                 // or several matches, the base category type is kept.
-                Type[] types = Assembly.GetExecutingAssembly().GetTypes().Where(types1 => types1.IsClass && types1.IsSubclassOf(typeToCreate) && types1.Name.StartsWith(inputName, StringComparison.OrdinalIgnoreCase)).ToArray();
+                Type[] types = Assembly.GetExecutingAssembly().GetTypes().Where(type => type.IsClass && type.IsSubclassOf(typeToCreate) && type.Name.StartsWith(inputName, StringComparison.OrdinalIgnoreCase)).ToArray();
                 if (types.Length == 1) {
                     typeToCreate = types[0];
                 } else {

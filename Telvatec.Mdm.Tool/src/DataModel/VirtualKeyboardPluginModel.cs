@@ -183,14 +183,14 @@ namespace Telvatec.Mdm.Tool.DataModel
             // Only the "writeOut" parameter triggers typing; value[0] holds the formatted text.
             if (parameter == "writeOut")
             {
-                string fp = GetActiveProcess();
+                string foregroundProcess = GetActiveProcess();
                 
                 bool sendStr = true;
                 // Prefix match without regard to case, so a process name such as "mdmtool" with
                 // any suffix also blocks output and the tool never types into its own windows.
-                foreach (string s in _blockedProcesses)
+                foreach (string blockedProcess in _blockedProcesses)
                 {
-                    if (fp.StartsWith(s, StringComparison.OrdinalIgnoreCase))
+                    if (foregroundProcess.StartsWith(blockedProcess, StringComparison.OrdinalIgnoreCase))
                     {
                         sendStr = false;
                         break;

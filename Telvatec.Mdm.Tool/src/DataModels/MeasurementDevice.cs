@@ -77,15 +77,15 @@ namespace Telvatec.Mdm.Tool.DataModels
 
 		public override bool Equals(object obj)
 		{
-			bool Ok = false;
+			bool equal = false;
 			MeasurementDevice otherDevice = obj as MeasurementDevice;
 			// Hash codes are compared first as a quick reject; the serial number comparison below
 			// decides the result.
 			if ((otherDevice != null) && otherDevice.GetHashCode() == this.GetHashCode())
 			{
-				Ok = this.SerialNumber.Equals(otherDevice.SerialNumber);
+				equal = this.SerialNumber.Equals(otherDevice.SerialNumber);
 			}
-			return Ok;
+			return equal;
 		}
 
 		/// <summary>
