@@ -436,7 +436,7 @@ namespace Telvatec.Mdm.Tool.DataModel
                 // layout. Picking the wrong struct makes SendInput reject the size and type
                 // nothing.
                 INPUTx64 keyboardInput = new INPUTx64();
-                keyboardInput.type = 1;
+                keyboardInput.type = (int)InputType.INPUT_KEYBOARD;
                 if (!boolUnicode)
                 {
                     keyboardInput.ki.wVk = usht_KeyCode;
@@ -467,7 +467,7 @@ namespace Telvatec.Mdm.Tool.DataModel
             else
             {
                 INPUT keyboardInput = new INPUT();
-                keyboardInput.type = 1;
+                keyboardInput.type = (int)InputType.INPUT_KEYBOARD;
                 if (!boolUnicode)
                 {
                     keyboardInput.ki.wVk = usht_KeyCode;
