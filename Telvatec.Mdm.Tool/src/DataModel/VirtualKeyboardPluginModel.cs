@@ -183,14 +183,14 @@ namespace Telvatec.Mdm.Tool.DataModel
             // Only the "writeOut" parameter triggers typing; value[0] holds the formatted text.
             if (parameter == "writeOut")
             {
-                string fp = GetActiveProcess();
+                string foregroundProcess = GetActiveProcess();
                 
                 bool sendStr = true;
                 // Prefix match without regard to case, so a process name such as "mdmtool" with
                 // any suffix also blocks output and the tool never types into its own windows.
-                foreach (string s in _blockedProcesses)
+                foreach (string blockedProcess in _blockedProcesses)
                 {
-                    if (fp.StartsWith(s, StringComparison.OrdinalIgnoreCase))
+                    if (foregroundProcess.StartsWith(blockedProcess, StringComparison.OrdinalIgnoreCase))
                     {
                         sendStr = false;
                         break;
@@ -436,7 +436,7 @@ namespace Telvatec.Mdm.Tool.DataModel
                 // layout. Picking the wrong struct makes SendInput reject the size and type
                 // nothing.
                 INPUTx64 keyboardInput = new INPUTx64();
-                keyboardInput.type = 1;
+                keyboardInput.type = (int)InputType.INPUT_KEYBOARD;
                 if (!boolUnicode)
                 {
                     keyboardInput.ki.wVk = usht_KeyCode;
@@ -467,7 +467,7 @@ namespace Telvatec.Mdm.Tool.DataModel
             else
             {
                 INPUT keyboardInput = new INPUT();
-                keyboardInput.type = 1;
+                keyboardInput.type = (int)InputType.INPUT_KEYBOARD;
                 if (!boolUnicode)
                 {
                     keyboardInput.ki.wVk = usht_KeyCode;
