@@ -38,12 +38,9 @@ namespace Telvatec.Mdm.Plugins
         /// <returns>Wenn true wurden die Parameter erfolgreich gesetzt</returns>
         protected override bool SetConfigParameter(ParameterValueUpdate parameterValueUpdate)
         {
-            string parameter = parameterValueUpdate.Parameter;
-            string[] value = parameterValueUpdate.Value;
             _logger.Trace("MuxInputDevice SetConfigParameter. ({0})", parameterValueUpdate);
             // No device parameter is handled here, so this always returns false.
-            bool isParameterSet = false;
-            return isParameterSet;
+            return false;
         }
 
         
