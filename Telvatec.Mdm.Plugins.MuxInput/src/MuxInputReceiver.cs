@@ -265,7 +265,7 @@ namespace Telvatec.Mdm.Plugins
                         // Key example: Id "MuxInput_0001" and channel "3" give "MuxInput_0001_3",
                         // the same scheme ChangeNumberOfChannels uses. For an inactive device the
                         // reading is discarded, but the telegram is still removed.
-                        if(((MuxInputDevice)(StoredDevices[base.Id + "_" + channel])).IsActive){
+                        if(StoredDevices[base.Id + "_" + channel].IsActive){
                             FireNewMeasureDataEvent(StoredDevices[base.Id + "_" + channel].SerialNumber, measuredValue);
                         }
                     }
@@ -318,7 +318,7 @@ namespace Telvatec.Mdm.Plugins
                     
                     try
                     {
-                        if (((MuxInputDevice)(StoredDevices[base.Id + "_" + channel])).IsActive)
+                        if (StoredDevices[base.Id + "_" + channel].IsActive)
                         {
                             FireNewMeasureDataEvent(StoredDevices[base.Id + "_" + channel].SerialNumber, measuredValue);
                         }
