@@ -14,12 +14,12 @@ namespace Telvatec.Mdm.Plugins
         /// <summary>
         /// Constructor
         /// </summary>
-        /// <param name="inputPlugin">In diesem Input befindet sich der Receiver</param>
+        /// <param name="receiver">In diesem Input befindet sich der Receiver</param>
         /// <param name="serialNumber">Eindeutige seriennummer des Eingabegerätes</param>
-        public MuxInputDevice(MuxInputReceiver inputPlugin, string serialNumber)
-            : base(inputPlugin, serialNumber)
+        public MuxInputDevice(MuxInputReceiver receiver, string serialNumber)
+            : base(receiver, serialNumber)
         {
-            _logger.Trace("MuxInputDevice Konstruktor. Receiver = {0}", inputPlugin);
+            _logger.Trace("MuxInputDevice Konstruktor. Receiver = {0}", receiver);
 
             DeviceType = "MUX";
             // The multiplexer sends readings on its own, so no measurement can be requested.

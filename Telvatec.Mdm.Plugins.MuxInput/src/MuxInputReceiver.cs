@@ -526,14 +526,14 @@ namespace Telvatec.Mdm.Plugins
 
             if (newChannelNumber != oldChannelNumber)
             {
-                string seriennummer = base.Id + "_";
+                string serialPrefix = base.Id + "_";
                 if (oldChannelNumber > newChannelNumber)
                 {
                     // Shrinking removes the highest numbers. Example: 4 to 2 removes Id_3 and
                     // Id_4.
                     for (int i = newChannelNumber + 1; i <= oldChannelNumber; i++)
                     {
-                        StoredDevices.Remove(seriennummer + i.ToString());
+                        StoredDevices.Remove(serialPrefix + i.ToString());
                     }
                 }
                 else if (newChannelNumber > oldChannelNumber)
@@ -542,7 +542,7 @@ namespace Telvatec.Mdm.Plugins
                     // and "4" and active.
                     for (int i = oldChannelNumber + 1; i <= newChannelNumber; i++)
                     {
-                        string serial = seriennummer + i.ToString();
+                        string serial = serialPrefix + i.ToString();
                         MuxInputDevice device = new MuxInputDevice(this, serial);
                         device.Name = i.ToString();
                         device.IsActive = true;
