@@ -267,7 +267,7 @@ namespace Telvatec.Mdm.Plugins
                 }
                 catch
                 {
-                    device.IsActive = false; ;
+                    device.IsActive = false;
                 }
 
                 try
