@@ -14,12 +14,12 @@ namespace Telvatec.Mdm.Plugins
         /// <summary>
         /// Constructor
         /// </summary>
-        /// <param name="inputPlugin">In diesem Input befindet sich der Receiver</param>
+        /// <param name="receiver">In diesem Input befindet sich der Receiver</param>
         /// <param name="serialNumber">Eindeutige seriennummer des Eingabegerätes</param>
-        public MuxInputDevice(MuxInputReceiver inputPlugin, string serialNumber)
-            : base(inputPlugin, serialNumber)
+        public MuxInputDevice(MuxInputReceiver receiver, string serialNumber)
+            : base(receiver, serialNumber)
         {
-            _logger.Trace("MuxInputDevice Konstruktor. Receiver = {0}", inputPlugin);
+            _logger.Trace("MuxInputDevice Konstruktor. Receiver = {0}", receiver);
 
             DeviceType = "MUX";
             // The multiplexer sends readings on its own, so no measurement can be requested.
@@ -38,12 +38,9 @@ namespace Telvatec.Mdm.Plugins
         /// <returns>Wenn true wurden die Parameter erfolgreich gesetzt</returns>
         protected override bool SetConfigParameter(ParameterValueUpdate parameterValueUpdate)
         {
-            string parameter = parameterValueUpdate.Parameter;
-            string[] value = parameterValueUpdate.Value;
             _logger.Trace("MuxInputDevice SetConfigParameter. ({0})", parameterValueUpdate);
             // No device parameter is handled here, so this always returns false.
-            bool isParameterSet = false;
-            return isParameterSet;
+            return false;
         }
 
         

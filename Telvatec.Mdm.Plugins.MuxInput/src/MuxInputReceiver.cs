@@ -265,7 +265,7 @@ namespace Telvatec.Mdm.Plugins
                         // Key example: Id "MuxInput_0001" and channel "3" give "MuxInput_0001_3",
                         // the same scheme ChangeNumberOfChannels uses. For an inactive device the
                         // reading is discarded, but the telegram is still removed.
-                        if(((MuxInputDevice)(StoredDevices[base.Id + "_" + channel])).IsActive){
+                        if(StoredDevices[base.Id + "_" + channel].IsActive){
                             FireNewMeasureDataEvent(StoredDevices[base.Id + "_" + channel].SerialNumber, measuredValue);
                         }
                     }
@@ -318,7 +318,7 @@ namespace Telvatec.Mdm.Plugins
                     
                     try
                     {
-                        if (((MuxInputDevice)(StoredDevices[base.Id + "_" + channel])).IsActive)
+                        if (StoredDevices[base.Id + "_" + channel].IsActive)
                         {
                             FireNewMeasureDataEvent(StoredDevices[base.Id + "_" + channel].SerialNumber, measuredValue);
                         }
@@ -526,14 +526,14 @@ namespace Telvatec.Mdm.Plugins
 
             if (newChannelNumber != oldChannelNumber)
             {
-                string seriennummer = base.Id + "_";
+                string serialPrefix = base.Id + "_";
                 if (oldChannelNumber > newChannelNumber)
                 {
                     // Shrinking removes the highest numbers. Example: 4 to 2 removes Id_3 and
                     // Id_4.
                     for (int i = newChannelNumber + 1; i <= oldChannelNumber; i++)
                     {
-                        StoredDevices.Remove(seriennummer + i.ToString());
+                        StoredDevices.Remove(serialPrefix + i.ToString());
                     }
                 }
                 else if (newChannelNumber > oldChannelNumber)
@@ -542,7 +542,7 @@ namespace Telvatec.Mdm.Plugins
                     // and "4" and active.
                     for (int i = oldChannelNumber + 1; i <= newChannelNumber; i++)
                     {
-                        string serial = seriennummer + i.ToString();
+                        string serial = serialPrefix + i.ToString();
                         MuxInputDevice device = new MuxInputDevice(this, serial);
                         device.Name = i.ToString();
                         device.IsActive = true;
