@@ -107,9 +107,9 @@ namespace Telvatec.Mdm.Plugins
                 FTDI.FT_DEVICE_INFO_NODE[] ftdiDeviceList = new FTDI.FT_DEVICE_INFO_NODE[255];
                 if (_ftdiDevice.GetDeviceList(ftdiDeviceList) == FTDI.FT_STATUS.FT_OK)
                 {
-                    // This flag is true while no receiver has been found, despite its name. Only
-                    // then is a leftover open handle closed below.
-                    bool valtetraFound = true;
+                    // This flag is true while no receiver has been found. Only then is a leftover
+                    // open handle closed below.
+                    bool valtetraNotFound = true;
                     foreach (var device in ftdiDeviceList)
                     {
                         // Entries left unset in the 255-slot array are null, and nodes without a
@@ -129,7 +129,7 @@ namespace Telvatec.Mdm.Plugins
                             // all three words, compared in lower case.
                             if (ftdiDev.FTDIDescription.ToLower().Contains("valtetra") && ftdiDev.FTDIDescription.ToLower().Contains("input") && ftdiDev.FTDIDescription.ToLower().Contains("blue-dat"))
                             {
-                                valtetraFound = false;
+                                valtetraNotFound = false;
                                 _logger.Info("Valtetra Device found: {0}", ftdiDev.FTDIDescription);
                                 _valtetraDevice = ftdiDev;
                                 ConnectValtetra();
@@ -138,7 +138,7 @@ namespace Telvatec.Mdm.Plugins
                             }
                         }
                     }
-                    if (valtetraFound && _ftdiDevice != null && _ftdiDevice.IsOpen)
+                    if (valtetraNotFound && _ftdiDevice != null && _ftdiDevice.IsOpen)
                     {
                         _ftdiDevice.Close();
                     }
