@@ -169,12 +169,12 @@ namespace Telvatec.Mdm.Plugins
 
             _ftdiDevice.SetDTR(true);
             _ftdiDevice.SetFlowControl(0, 0, 0);
-            _ftdiDevice.SetDataCharacteristics(8, 0, 0);
+            _ftdiDevice.SetDataCharacteristics(FTDI.FT_DATA_BITS.FT_BITS_8, FTDI.FT_STOP_BITS.FT_STOP_BITS_1, FTDI.FT_PARITY.FT_PARITY_NONE);
             _ftdiDevice.SetBaudRate(4800);
             _eventHandle = new ManualResetEvent(false);
-            // Mask 1 asks the driver to signal the event when characters are received; the worker
+            // The mask asks the driver to signal the event when characters are received; the worker
             // waits on this handle.
-            _ftdiDevice.SetEventNotification(1, _eventHandle);
+            _ftdiDevice.SetEventNotification(FTDI.FT_EVENTS.FT_EVENT_RXCHAR, _eventHandle);
             _worker = new BackgroundWorker();
             _worker.DoWork += Worker_DoWork;
             _worker.RunWorkerAsync(_eventHandle);
