@@ -189,10 +189,9 @@ namespace Telvatec.Mdm.Plugins
                 uint bytesWrote = 0;
                 // The byte count passed to Write equals the string length, which matches only
                 // while the text is single-byte.
-                var arrayToSend = data.Length;
                 // After a failed write, the handle is closed and the search timer restarted so the
                 // device is found again.
-                if (_ftdiDevice.Write(data,arrayToSend, ref bytesWrote) != FTDI.FT_STATUS.FT_OK)
+                if (_ftdiDevice.Write(data, data.Length, ref bytesWrote) != FTDI.FT_STATUS.FT_OK)
                 {
                     try
                     {
