@@ -62,7 +62,7 @@ namespace Telvatec.Mdm.Plugins
         {
             // Each value is sent as "01 <value>" ending in a carriage return, the same terminator
             // the receiver uses for its lines.
-            SendData($"{"01"} {e.MeasureData}\r");
+            SendData($"01 {e.MeasureData}\r");
 
         }
 
