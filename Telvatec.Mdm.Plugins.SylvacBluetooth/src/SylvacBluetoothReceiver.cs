@@ -221,8 +221,8 @@ namespace Telvatec.Mdm.Plugins
             DeviceBase device = GetStoredDevice(serialNumber);
             if (device != null && device.IsActive)
             {
-                var receiver = device as SylvacBluetoothMeasurementDevice;
-                if (receiver != null)
+                var measurementDevice = device as SylvacBluetoothMeasurementDevice;
+                if (measurementDevice != null)
                 {
                     double dvalue;
                     // Invariant-culture parse, so a reading with a dot decimal is accepted
@@ -230,7 +230,7 @@ namespace Telvatec.Mdm.Plugins
                     // value.
                     if (double.TryParse(data, NumberStyles.Any, CultureInfo.InvariantCulture, out dvalue))
                     {
-                        receiver.NewData(data);
+                        measurementDevice.NewData(data);
                     }
                     else
                     {
@@ -246,12 +246,12 @@ namespace Telvatec.Mdm.Plugins
                                 || data.StartsWith("SYSW293", StringComparison.OrdinalIgnoreCase))
                             {
                                 //positiv device; remove and change in request device
-                                RemoveDevice(receiver);
+                                RemoveDevice(measurementDevice);
 
-                                var instrumentTmp = receiver.Instrument;
+                                var instrumentTmp = measurementDevice.Instrument;
                                 instrumentTmp.name = data;
 
-                                AddDeviceToStored(new SylvacBluetoothRequestDevice(this, instrumentTmp) { Connected = receiver.Connected });
+                                AddDeviceToStored(new SylvacBluetoothRequestDevice(this, instrumentTmp) { Connected = measurementDevice.Connected });
                                 FireupdatedConfigDataEvent("deviceList");
                                 SaveSettings();
                             }
@@ -260,10 +260,10 @@ namespace Telvatec.Mdm.Plugins
                 }
                 else  if (!data.StartsWith("sy", StringComparison.OrdinalIgnoreCase))
                 {
-                    var requestReceiver = device as SylvacBluetoothRequestDevice;
-                    if (requestReceiver != null)
+                    var requestDevice = device as SylvacBluetoothRequestDevice;
+                    if (requestDevice != null)
                     {
-                        requestReceiver.NewRequestMeasurementEvent(new EventRequestData());
+                        requestDevice.NewRequestMeasurementEvent(new EventRequestData());
                     }
                 }
             }
@@ -474,10 +474,10 @@ namespace Telvatec.Mdm.Plugins
 
             foreach (DeviceBase device in StoredDevices.Values)
             {
-                var receiver = device as SylvacBluetoothMeasurementDevice;
-                if (receiver != null)
+                var measurementDevice = device as SylvacBluetoothMeasurementDevice;
+                if (measurementDevice != null)
                 {
-                    receiver.RequestMeasurementFromDevice();
+                    measurementDevice.RequestMeasurementFromDevice();
                 }
             }
         }
