@@ -204,8 +204,8 @@ namespace Telvatec.Mdm.Plugins
             string replaceValue = _formatString.Replace(_timeFormat, DateTime.Now.ToString(@"HH:mm:ss"));
             replaceValue = replaceValue.Replace(_dateFormat, DateTime.Now.ToString(@"dd-MM-yyyy"));
             replaceValue = replaceValue.Replace(_valueFormat, FormatValue(e.MeasureData));
-            replaceValue = replaceValue.Replace(_serialFormat, ((DeviceWcfBase)e.Sender).SerialNumber);
-            replaceValue = replaceValue.Replace(_nameFormat, ((DeviceWcfBase)e.Sender).Name);
+            replaceValue = replaceValue.Replace(_serialFormat, e.Sender.SerialNumber);
+            replaceValue = replaceValue.Replace(_nameFormat, e.Sender.Name);
 
             // "<P>" or "<P:n>" splits the output into pieces. Each piece is sent as its own
             // writeOut, followed by a pause of n milliseconds. For "12<P:500>34" this sends "12",
