@@ -62,7 +62,7 @@ namespace Telvatec.Mdm.Plugins
         {
             // Each value is sent as "01 <value>" ending in a carriage return, the same terminator
             // the receiver uses for its lines.
-            SendData($"{"01"} {e.MeasureData}\r");
+            SendData($"01 {e.MeasureData}\r");
 
         }
 
@@ -107,9 +107,9 @@ namespace Telvatec.Mdm.Plugins
                 FTDI.FT_DEVICE_INFO_NODE[] ftdiDeviceList = new FTDI.FT_DEVICE_INFO_NODE[255];
                 if (_ftdiDevice.GetDeviceList(ftdiDeviceList) == FTDI.FT_STATUS.FT_OK)
                 {
-                    // This flag is true while no receiver has been found, despite its name. Only
-                    // then is a leftover open handle closed below.
-                    bool valtetraFound = true;
+                    // This flag is true while no receiver has been found. Only then is a leftover
+                    // open handle closed below.
+                    bool valtetraNotFound = true;
                     foreach (var device in ftdiDeviceList)
                     {
                         // Entries left unset in the 255-slot array are null, and nodes without a
@@ -129,7 +129,7 @@ namespace Telvatec.Mdm.Plugins
                             // all three words, compared in lower case.
                             if (ftdiDev.FTDIDescription.ToLower().Contains("valtetra") && ftdiDev.FTDIDescription.ToLower().Contains("input") && ftdiDev.FTDIDescription.ToLower().Contains("blue-dat"))
                             {
-                                valtetraFound = false;
+                                valtetraNotFound = false;
                                 _logger.Info("Valtetra Device found: {0}", ftdiDev.FTDIDescription);
                                 _valtetraDevice = ftdiDev;
                                 ConnectValtetra();
@@ -138,7 +138,7 @@ namespace Telvatec.Mdm.Plugins
                             }
                         }
                     }
-                    if (valtetraFound && _ftdiDevice != null && _ftdiDevice.IsOpen)
+                    if (valtetraNotFound && _ftdiDevice != null && _ftdiDevice.IsOpen)
                     {
                         _ftdiDevice.Close();
                     }
@@ -169,12 +169,12 @@ namespace Telvatec.Mdm.Plugins
 
             _ftdiDevice.SetDTR(true);
             _ftdiDevice.SetFlowControl(0, 0, 0);
-            _ftdiDevice.SetDataCharacteristics(8, 0, 0);
+            _ftdiDevice.SetDataCharacteristics(FTDI.FT_DATA_BITS.FT_BITS_8, FTDI.FT_STOP_BITS.FT_STOP_BITS_1, FTDI.FT_PARITY.FT_PARITY_NONE);
             _ftdiDevice.SetBaudRate(4800);
             _eventHandle = new ManualResetEvent(false);
-            // Mask 1 asks the driver to signal the event when characters are received; the worker
+            // The mask asks the driver to signal the event when characters are received; the worker
             // waits on this handle.
-            _ftdiDevice.SetEventNotification(1, _eventHandle);
+            _ftdiDevice.SetEventNotification(FTDI.FT_EVENTS.FT_EVENT_RXCHAR, _eventHandle);
             _worker = new BackgroundWorker();
             _worker.DoWork += Worker_DoWork;
             _worker.RunWorkerAsync(_eventHandle);
@@ -189,10 +189,9 @@ namespace Telvatec.Mdm.Plugins
                 uint bytesWrote = 0;
                 // The byte count passed to Write equals the string length, which matches only
                 // while the text is single-byte.
-                var arrayToSend = data.Length;
                 // After a failed write, the handle is closed and the search timer restarted so the
                 // device is found again.
-                if (_ftdiDevice.Write(data,arrayToSend, ref bytesWrote) != FTDI.FT_STATUS.FT_OK)
+                if (_ftdiDevice.Write(data, data.Length, ref bytesWrote) != FTDI.FT_STATUS.FT_OK)
                 {
                     try
                     {
