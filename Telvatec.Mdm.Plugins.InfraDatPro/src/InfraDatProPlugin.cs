@@ -278,7 +278,7 @@ namespace Telvatec.Mdm.Plugins
             {
                 // A random 700–1500 ms interval re-arms the timer; when unloaded it is not
                 // re-armed and searching stops.
-                _findReceiverTimer.Interval = (double)(new Random().Next(700, 1500));
+                _findReceiverTimer.Interval = new Random().Next(700, 1500);
             }
         }
 
