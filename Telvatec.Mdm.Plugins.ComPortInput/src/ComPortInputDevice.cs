@@ -204,7 +204,6 @@ namespace Telvatec.Mdm.Plugins
                     _comPort.DataReceived -= _serialDataReceivedEventHandler;
                     SafeDisconnect(_comPort, _comPort.BaseStream);
                     _comPort = null;
-                    _comPort = null;
                 }
             }
             catch (Exception ex)
