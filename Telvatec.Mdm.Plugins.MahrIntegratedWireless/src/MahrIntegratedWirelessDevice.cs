@@ -59,7 +59,7 @@ namespace Telvatec.Mdm.Plugins
             // the same device.
             _waitCloseHandle.WaitOne();
             MwlReturnCodes resultCode = MwlWrapper.Open(ref _mwlDevice);
-            if (resultCode != 0)
+            if (resultCode != MwlReturnCodes.MCI_SUCCESS)
             {
                 _logger.Error("MwlOpen failed with: {0}", resultCode);
             }
@@ -71,8 +71,8 @@ namespace Telvatec.Mdm.Plugins
             // Registers the callback for this one device id only; if Open failed this is still the
             // -1 from the constructor.
             int[] deviceIds = { DeviceId };
-            resultCode = MwlWrapper.RegisterDataCallback(_dataCallbackDelegate, 1, deviceIds, (new IntPtr(0)));
-            if (resultCode != 0)
+            resultCode = MwlWrapper.RegisterDataCallback(_dataCallbackDelegate, 1, deviceIds, IntPtr.Zero);
+            if (resultCode != MwlReturnCodes.MCI_SUCCESS)
                 _logger.Error("MwlRegisterDataCallback failed with: {0}", resultCode);
             else
                 _logger.Trace("MwlRegisterDataCallback success");
@@ -83,7 +83,7 @@ namespace Telvatec.Mdm.Plugins
             _waitCloseHandle.Reset();
             _logger.Trace("CloseConnection");
             MwlReturnCodes resultCode = MwlWrapper.Close(DeviceId);
-            if (resultCode != 0)
+            if (resultCode != MwlReturnCodes.MCI_SUCCESS)
             {
                 _logger.Error("MwlClose failed with: {0}", resultCode);
             }
@@ -93,7 +93,7 @@ namespace Telvatec.Mdm.Plugins
 
             resultCode = MwlWrapper.UnregisterDataCallback(_dataCallbackDelegate);
             _logger.Trace("MwlUnregisterDataCallback result: {0}",resultCode);
-            if (resultCode != 0)
+            if (resultCode != MwlReturnCodes.MCI_SUCCESS)
             {
                 _logger.Error("MwlUnregisterDataCallback failed with: {0}", resultCode);
             }
@@ -142,7 +142,7 @@ namespace Telvatec.Mdm.Plugins
             if (!Connected)
                 return;
             MwlReturnCodes resultCode = MwlWrapper.RequestData(DeviceId);
-            if (resultCode != 0)
+            if (resultCode != MwlReturnCodes.MCI_SUCCESS)
                 _logger.Error("MwlRequestData failed with: {0}", resultCode);
         }
 

@@ -92,14 +92,14 @@ namespace Telvatec.Mdm.Plugins
             CloseAllConnections();
 
             MwlReturnCodes returncode = MwlWrapper.UnregisterMsgCallback();
-            if (returncode != 0)
+            if (returncode != MwlReturnCodes.MCI_SUCCESS)
             {
                 _logger.Error("MwlRegisterMsgCallback failed with: {0}", returncode);
             }
 
             _logger.Debug("MwlFreeLibrary");
             returncode = MwlWrapper.FreeLibrary();
-            if (returncode == 0)
+            if (returncode == MwlReturnCodes.MCI_SUCCESS)
             {
                 _logger.Debug("MwlFreeLibrary success");
             }
@@ -114,7 +114,7 @@ namespace Telvatec.Mdm.Plugins
             _logger.Trace("InitializeInput");
 
             MwlReturnCodes returncode = MwlWrapper.InitializeLibrary();
-            if (returncode == 0)
+            if (returncode == MwlReturnCodes.MCI_SUCCESS)
             {
                 _logger.Debug("MwlInitializeLibrary success");
             }
@@ -125,7 +125,7 @@ namespace Telvatec.Mdm.Plugins
 
             MwlVersion version = new MwlVersion();
             returncode = MwlWrapper.GetVersion(ref version);
-            if (returncode != 0)
+            if (returncode != MwlReturnCodes.MCI_SUCCESS)
             {
                 _logger.Warn("MwlGetVersion failed with: {0}", returncode);
             }
@@ -135,7 +135,7 @@ namespace Telvatec.Mdm.Plugins
             }
 
             returncode = MwlWrapper.RegisterMsgCallback(_msgCallbackDelegate);
-            if (returncode != 0)
+            if (returncode != MwlReturnCodes.MCI_SUCCESS)
             {
                 _logger.Error("MwlRegisterMsgCallback failed with: {0}", returncode);
             }
