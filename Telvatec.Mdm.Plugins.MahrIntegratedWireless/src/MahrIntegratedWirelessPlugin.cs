@@ -140,7 +140,7 @@ namespace Telvatec.Mdm.Plugins
                         return;
                     }
 
-                    foreach (XElement tcpClient in savedData.Descendants("receiver"))
+                    foreach (XElement receiverElement in savedData.Descendants("receiver"))
                     {
                         // Clears inputs on each receiver element, so with several elements only
                         // the last one's result is kept.
@@ -148,7 +148,7 @@ namespace Telvatec.Mdm.Plugins
                         try
                         {
                             _receiver.StoredDevices.Clear();
-                            foreach (XElement device in tcpClient.Descendants("MahrIntWireless-Device"))
+                            foreach (XElement device in receiverElement.Descendants("MahrIntWireless-Device"))
                             {
                                 try
                                 {
@@ -215,7 +215,7 @@ namespace Telvatec.Mdm.Plugins
                             if (_receiver.StoredDevices.Count > 0)
                             {
                                 _inputs.Add(_receiver.Id, _receiver);
-                                receiverActive = (bool)tcpClient.Attribute("isActive");
+                                receiverActive = (bool)receiverElement.Attribute("isActive");
                             }
                             _receiver.SetInputConfigParameter("isActive", receiverActive.ToString());
                         }

@@ -173,11 +173,11 @@ namespace Telvatec.Mdm.Plugins
 
         protected override void RemovedDevice(DeviceBase device)
         {
-            MahrIntegratedWirelessDevice ComPortDevice = device as MahrIntegratedWirelessDevice;
+            MahrIntegratedWirelessDevice mahrDevice = device as MahrIntegratedWirelessDevice;
 
-            if (ComPortDevice != null)
+            if (mahrDevice != null)
             {
-                ComPortDevice.CloseConnection();
+                mahrDevice.CloseConnection();
             }
         }
 
