@@ -33,9 +33,6 @@ namespace Telvatec.Mdm.Plugins
         /// </summary>
         protected override bool SetConfigParameter(ParameterValueUpdate parameterValueUpdate)
         {
-            var requestedParam = parameterValueUpdate.Parameter;
-            string[] newVal = parameterValueUpdate.Value;
-
             _logger.Trace("ManualInputDevice SetConfigParameter. ({0})", parameterValueUpdate);
 
             // Returning false means no per-device config parameter is ever accepted, whatever the

@@ -730,8 +730,7 @@ namespace Telvatec.Mdm.Plugins
         /// <returns></returns>
         private string getFriendlyName(string portName)
         {
-            string friendlyName = portName + ": " + SerialPortReceiver.GetFriendlyComPortName(portName);
-            return friendlyName;
+            return portName + ": " + SerialPortReceiver.GetFriendlyComPortName(portName);
         }
 
         /// <summary>
