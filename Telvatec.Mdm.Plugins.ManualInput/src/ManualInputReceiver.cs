@@ -518,12 +518,12 @@ namespace Telvatec.Mdm.Plugins
             }
             else if (parameter.Equals("BaudRate", System.StringComparison.OrdinalIgnoreCase))
             {
-                int erg;
+                int baudRate;
                 // TryParse guards against non-numeric input; an empty array also throws
                 // InvalidValueException.
-                if (value.Length > 0 && int.TryParse(value[0], out erg))
+                if (value.Length > 0 && int.TryParse(value[0], out baudRate))
                 {
-                    ChangeBaudRate(erg);
+                    ChangeBaudRate(baudRate);
                     success = true;
                 }
                 else
@@ -533,10 +533,10 @@ namespace Telvatec.Mdm.Plugins
             }
             else if (parameter.Equals("NumberOfChannels", System.StringComparison.OrdinalIgnoreCase))
             {
-                int erg;
-                if (value.Length > 0 && int.TryParse(value[0], out erg))
+                int numberOfChannels;
+                if (value.Length > 0 && int.TryParse(value[0], out numberOfChannels))
                 {
-                    ChangeNumberOfChannels(erg);
+                    ChangeNumberOfChannels(numberOfChannels);
                     success = true;
                 }
                 else
@@ -552,16 +552,16 @@ namespace Telvatec.Mdm.Plugins
         /// <summary>
         /// Ändert das Eingabeformat.
         /// </summary>
-        /// <param name="ManualFormat">Neues Eingabeformat.</param>
-        private void ChangeManualFormat(string ManualFormat)
+        /// <param name="manualFormat">Neues Eingabeformat.</param>
+        private void ChangeManualFormat(string manualFormat)
         {
             _logger.Trace("ManualInputReceiver ChangeManualFormat.");
 
-            if (ManualFormat.Equals("Manual10", System.StringComparison.OrdinalIgnoreCase) || ManualFormat.Equals("Manual50", System.StringComparison.OrdinalIgnoreCase))
+            if (manualFormat.Equals("Manual10", System.StringComparison.OrdinalIgnoreCase) || manualFormat.Equals("Manual50", System.StringComparison.OrdinalIgnoreCase))
             {
-                this._manualFormat = ManualFormat;
+                this._manualFormat = manualFormat;
                 // Announced under "ManualFormat", the name the configuration tool reads it by.
-                base.FireupdatedConfigDataEvent("ManualFormat", new string[] { ManualFormat });
+                base.FireupdatedConfigDataEvent("ManualFormat", new string[] { manualFormat });
             }
             else
             {
