@@ -20,8 +20,6 @@ namespace Telvatec.Mdm.Plugins
 
         protected override bool SetConfigParameter(ParameterValueUpdate parameterValueUpdate) 
         {
-            string parameter = parameterValueUpdate.Parameter;
-            var value = parameterValueUpdate.Value;
             _logger.Trace("ValtetraInputDevice SetConfigParameter. ({0})", parameterValueUpdate);
             // No device parameter is accepted; every update reports false.
             return false;              
