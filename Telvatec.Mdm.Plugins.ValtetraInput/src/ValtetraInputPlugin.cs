@@ -155,9 +155,9 @@ namespace Telvatec.Mdm.Plugins
             try
             {
                 // A missing ID attribute gives a null id.
-                string serialnumber = (string)receiverElement.Attribute("ID");
+                string receiverId = (string)receiverElement.Attribute("ID");
                 //setinputreceiver
-                ValtetraInputReceiver receiver = new ValtetraInputReceiver(this, serialnumber);
+                ValtetraInputReceiver receiver = new ValtetraInputReceiver(this, receiverId);
                 try
                 {
                     // An explicit string cast of a missing attribute gives null rather than

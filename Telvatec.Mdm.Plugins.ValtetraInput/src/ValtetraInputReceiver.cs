@@ -286,16 +286,16 @@ namespace Telvatec.Mdm.Plugins
 
             if (newChannelNumber != numberOfChannels)
             {
-                string sn = Id + "_";
+                string devicePrefix = Id + "_";
                 // Removing from the top down keeps the keys Id_1..Id_n without gaps, e.g. going
                 // from 8 channels to 4 removes Id_5..Id_8.
                 if (numberOfChannels > newChannelNumber)
                     for (int i = newChannelNumber + 1; i <= numberOfChannels; i++)
-                        StoredDevices.Remove(sn + i);
+                        StoredDevices.Remove(devicePrefix + i);
                 else if (newChannelNumber > numberOfChannels)
                     for (int i = numberOfChannels + 1; i <= newChannelNumber; i++)
                     {
-                        string serialNumber = sn + i;
+                        string serialNumber = devicePrefix + i;
                         // New channels are named by their number and start active.
                         var device = new ValtetraInputDevice(this, serialNumber) { Name = i.ToString(), IsActive = true };
                         AddDeviceToStored(device);
